@@ -2214,7 +2214,7 @@ namespace Tvsukernel
                 };
             });
 
-            if (RebootCountingDownWindow.ShowWindow() == RebootCountingDownWindow.RebootChoice.Now)
+            if (RebootCountingDownWindow.ShowWindow() == Messages.MessageChoice.ACCEPT)
             {
                 Tvsu.Util.ExitWindows.RestartSystem();
                 if (null != DllImportWrapper.KillProcessFunc)

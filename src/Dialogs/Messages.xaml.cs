@@ -32,7 +32,8 @@ namespace Tvsukernel.Dialogs
         {
             ACCEPT,
             CANCEL,
-            DONOTSHOW
+            DONOTSHOW,
+            OK = ACCEPT
         }
 
         public enum MessageType
@@ -194,7 +195,7 @@ namespace Tvsukernel.Dialogs
             Close();
         }
 
-        public static MessageChoice ShowStaticMessage(string message, string title, MessageType t, bool check)
+        public static MessageChoice ShowStaticMessage(string message, string title, MessageType t, bool check = false)
         {
             bool needRetry = false;
 

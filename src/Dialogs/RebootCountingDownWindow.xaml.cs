@@ -11,6 +11,7 @@ using Tvsu.Nls;
 using Tvsu.Util.Log;
 using System.Runtime.InteropServices;
 using Tvsukernel.FlowScreens;
+using Tvsukernel.Logic;
 
 namespace Tvsukernel.Dialogs
 {

@@ -12,7 +12,6 @@ using System.Windows.Media;
 
 using Tvsukernel.Logic;
 using Tvsu.Util.Log;
-using Tvsu.Update;
 using Tvsu.Beans;
 using Tvsu.Environment;
 

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Tvsu.Beans;
 using Tvsu.Egather;
 using Tvsu.Environment;
-using Tvsu.EnvKeyGetter;
 using Tvsu.Util;
 using Tvsu.Util.Log;
 using Tvsukernel.CustomControls;

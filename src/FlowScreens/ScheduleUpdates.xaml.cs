@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Tvsu.Environment;
 using Tvsu.Util;
 using Tvsu.Util.Log;
-using Tvsukernel.Presentation;
 using Tvsukernel.Logic;
 
 namespace Tvsukernel.FlowScreens

@@ -5,7 +5,6 @@ using Tvsu.Util.Log;
 using System.Diagnostics;
 
 using Tvsukernel;
-using Tvsukernel.Presentation;
 using Tvsukernel.CustomControls;
 using Tvsukernel.Logic;
 

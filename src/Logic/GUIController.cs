@@ -1049,7 +1049,7 @@ namespace Tvsukernel.Logic
                 if (!update.Package.Hide && 
                     update.Status != UpdateStatus.DECLINED && 
                     update.Status != UpdateStatus.DOWNLOADED && 
-                    SeverityType.Critical == update.Package.Severity.Type)
+                    SeverityType.CRITICAL == update.Package.Severity.Type)
                 {
                     isCritical = true;
                     break;
@@ -1136,7 +1136,7 @@ namespace Tvsukernel.Logic
                 {
                     if (update.Package.Reboot != null)
                     {
-                        if (update.Package.Reboot.Type == RebootType.Forced || update.Package.Reboot.Type == RebootType.Express)
+                        if (update.Package.Reboot.Type == RebootType.RebootForced || update.Package.Reboot.Type == RebootType.RebootRequired)
                         {
                             rebooting = true;
                             break;
@@ -1463,12 +1463,12 @@ namespace Tvsukernel.Logic
                         // ExpressForced marks a delayed reboot, and it wins over Forced or
                         // Express. If any selected update is ExpressForced, the delayed-reboot
                         // prompt is shown instead of the plain reboot prompt.
-                        if (update.Package.Reboot.Type == RebootType.ExpressForced)
+                        if (update.Package.Reboot.Type == RebootType.RebootDelayed)
                         {
                             rebootDelayed = true;
                         }
-                        else if (update.Package.Reboot.Type == RebootType.Forced ||
-                            update.Package.Reboot.Type == RebootType.Express)
+                        else if (update.Package.Reboot.Type == RebootType.RebootForced ||
+                            update.Package.Reboot.Type == RebootType.RebootRequired)
                         {
                             rebootRequired = true;
                         }
@@ -1488,9 +1488,9 @@ namespace Tvsukernel.Logic
                     {
                         if (u.Package.Reboot != null)
                         {
-                            if (u.Package.Reboot.Type == RebootType.ExpressForced ||
-                                u.Package.Reboot.Type == RebootType.Forced ||
-                                u.Package.Reboot.Type == RebootType.Express)
+                            if (u.Package.Reboot.Type == RebootType.RebootDelayed ||
+                                u.Package.Reboot.Type == RebootType.RebootForced ||
+                                u.Package.Reboot.Type == RebootType.RebootRequired)
                             {
                                 updateTitles += BULLET_INDENTION + u.Title + "\r\n";
                             }
@@ -1541,7 +1541,7 @@ namespace Tvsukernel.Logic
                             List<Update> updatesToInstallOnThisRound = new List<Update>();
                             foreach (Update rebootDelayedUpdate in lh.InstallDetails)
                             {
-                                if (rebootDelayedUpdate.Package.Reboot != null && rebootDelayedUpdate.Package.Reboot.Type == RebootType.ExpressForced)
+                                if (rebootDelayedUpdate.Package.Reboot != null && rebootDelayedUpdate.Package.Reboot.Type == RebootType.RebootDelayed)
                                 {
                                     IgnoreChildUpdates(rebootDelayedUpdate, ref ignoreDueToNoACPower);
                                 }
@@ -1612,7 +1612,7 @@ namespace Tvsukernel.Logic
                 upd.InstallDate = DateTime.Now.Ticks;
                 DataBase.Instance.ChangeStatus(upd, UpdateStatus.INSTALL_CANCELLED);
                 DataBase.Instance.ChangeInstallDate(upd);
-                UpdateTaskListDataBase.Instance.ChangeUpdateTaskStatus(upd.Package.Id, UpdateTaskStatus.CANCELLED);
+                UpdateTaskListDataBase.Instance.ChangeUpdateTaskStatus(upd.Package.Id, UpdateTaskStatus.Canceled);
                 string version = string.Empty == upd.Package.InstalledVersion ? "none" : upd.Package.InstalledVersion;
                 version = version + ","+ upd.Package.Version;               
                 string installedBy = System.Environment.UserName.Contains("evritra_tmp_") ? "user" : "admin";

@@ -8,11 +8,9 @@ using XmlHelp=Tvt.XmlHelp.XmlHelp;
 using System.Diagnostics;
 using Common.tvt_util;
 using Tvsu.Beans;
-using Tvt.MetricReport;
 using Tvsu.Util;
 
 using Tvsu.Sdk;
-using Tvsu.Sdk.Info;
 using Tvt.FileDownloader;
 using Tvsu.Util.Log;
 using Tvt.ConnectionSettings;
@@ -20,7 +18,6 @@ using Common;
 
 using Tvt.XmlPackageProcessor;
 using Tvsu.Nls;
-using Tvt.VersionInfo;
 using System.IO;
 using System.Xml.Serialization;
 using Tvsu.Environment;
