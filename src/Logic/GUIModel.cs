@@ -51,10 +51,10 @@ namespace Tvsukernel.Logic
             set { this.pickListUpdates = value; }
         }
 
-        /// <summary>Gets the device id of the system drive (e.g. "C:"), whose free space is checked.</summary>
+        /// <summary>Gets the device id (e.g. "C:") of the drive of the application data folder, where updates are downloaded.</summary>
         public string LogicalDisk
         {
-            get { return Path.GetPathRoot(System.Environment.SystemDirectory).TrimEnd('\\', '/'); }
+            get { return Path.GetPathRoot(EnvironmentManager.GetAppDataFolder()).TrimEnd('\\', '/'); }
         }
 
         /// <summary>Gets the message window of the GUI thread (also a lock object).</summary>

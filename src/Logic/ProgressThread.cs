@@ -45,6 +45,7 @@ namespace Tvsukernel.Logic
 
         private const string EXIT = "EXIT";
         private const int POLL_INTERVAL = 250;
+        private const string INSTALL_GROUP = "InstallGroup";
         private static TvsuLogger logger = TvsuLogger.Instance;
         private GUIController controller;
         private ProgressType type;
@@ -90,8 +91,10 @@ namespace Tvsukernel.Logic
 
         /// <summary>
         /// Asks the work to stop ("CANCEL", or "EXIT" when the window closes). Returns CancelSuccessful
-        /// when the work stops now; during a critical step the stop is recorded, the SDK is asked to
-        /// cancel after it, and the end of the work then goes back (or exits, for "EXIT").
+        /// when the work can stop now (a search past its system-properties step, or finished work);
+        /// during a critical step (system properties, an install) it returns CancelingCriticalProcess:
+        /// an install asks the SDK to cancel after the current package (the SDK search has no cancel:
+        /// it runs to its end), and the end of the work then shows the results (or exits, for "EXIT").
         /// </summary>
         public ThreadStatus Stop(string reason)
         {
@@ -100,7 +103,7 @@ namespace Tvsukernel.Logic
             ThreadStatus result = this.SetThreadStatus(ThreadStatus.CancelSuccessful);
             try
             {
-                if (result == ThreadStatus.CancelSuccessful || this.type != ProgressType.SEARCH)
+                if (this.type != ProgressType.SEARCH)
                 {
                     this.controller.Sdk.CancelCurrentTask();
                 }
@@ -138,7 +141,7 @@ namespace Tvsukernel.Logic
             {
                 if (newStatus == ThreadStatus.CancelSuccessful)
                 {
-                    if (this.status == ThreadStatus.SafeClose)
+                    if (this.status == ThreadStatus.SafeClose || this.status == ThreadStatus.ProcessFinishedAlready)
                     {
                         this.status = ThreadStatus.CancelSuccessful;
                     }
@@ -382,18 +385,19 @@ namespace Tvsukernel.Logic
         }
 
         /// <summary>
-        /// Polls the running SDK task and shows its progress until the work ends.
+        /// Polls the running SDK task and shows its progress until the work ends: the search
+        /// percentage, or the overall install percentage and, once the SDK task reaches its
+        /// "InstallGroup", the update being installed (the first one the SDK has not given a result).
         /// </summary>
         private void Report()
         {
-            string group = null;
-            int installStep = 0;
+            bool installing = false;
             while (!this.finished)
             {
                 Thread.Sleep(POLL_INTERVAL);
                 try
                 {
-                    TaskEvent te = this.controller.Sdk.IsTaskRunning() ? this.controller.Sdk.getCurrentTaskProgress() : null;
+                    TaskEvent te = this.controller.Sdk.getCurrentTaskProgress();
                     if (te == null || this.pausing || this.finished)
                     {
                         continue;
@@ -406,24 +410,55 @@ namespace Tvsukernel.Logic
                     }
 
                     this.screen.OverallProgress = Math.Min(te.Progress, 99);
-                    if (te.Event != null && te.Event.DownloadEvent == null && te.Event.GroupProcessName != null && te.Event.GroupProcessName != group)
+                    if (te.Event != null && INSTALL_GROUP.Equals(te.Event.GroupProcessName))
                     {
-                        group = te.Event.GroupProcessName;
-                        installStep++;
-                        if (installStep == 1)
+                        if (!installing)
                         {
+                            installing = true;
                             this.screen.SetStepImage(2, Step.StepImage.DONE);
                             this.screen.SetBoldStep(2, false);
                             this.screen.SetBoldStep(3, true);
                         }
 
-                        this.screen.InstallingUpdate = group;
+                        this.ReportInstalling(te.Progress);
                     }
                 }
                 catch (Exception e)
                 {
                     logger.Fine("Progress report skipped: " + e.Message);
                 }
+            }
+        }
+
+        private void ReportInstalling(int progress)
+        {
+            Update[] toInstall = this.controller.Model.UpdatesToInstall ?? new Update[0];
+            int done = 0;
+            while (done < toInstall.Length && HasResult(toInstall[done]))
+            {
+                done++;
+            }
+
+            if (done < toInstall.Length)
+            {
+                this.screen.SetInstallNumber(done + 1, toInstall.Length, Math.Min(progress, 99));
+                this.screen.InstallingUpdate = toInstall[done].Title;
+            }
+        }
+
+        private static bool HasResult(Update u)
+        {
+            switch (u.Status)
+            {
+                case UpdateStatus.SUCCESS:
+                case UpdateStatus.NEEDS_REBOOT:
+                case UpdateStatus.ForcedReboot:
+                case UpdateStatus.INSTALL_FAILED:
+                case UpdateStatus.DOWNLOAD_FAILED:
+                case UpdateStatus.INSTALL_CANCELLED:
+                    return true;
+                default:
+                    return false;
             }
         }
     }

@@ -97,7 +97,7 @@ namespace Tvsukernel.Logic
         /// </summary>
         public static System.Windows.Size MeasureTextSize(string text, double fontSize)
         {
-            Typeface typeface = new Typeface(SystemFonts.MessageFontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+            Typeface typeface = new Typeface(System.Windows.SystemFonts.MessageFontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             FormattedText formatted = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontSize, System.Windows.Media.Brushes.Black, 1.0);
             return new System.Windows.Size(formatted.WidthIncludingTrailingWhitespace, formatted.Height);
         }
