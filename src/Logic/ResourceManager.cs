@@ -13,6 +13,7 @@ namespace Tvsukernel.Logic
 
     /// <summary>
     /// The kernel's face of the NLS strings and of its shared images and files.
+    /// It holds no field of a WPF type, so the command line can use its strings where WPF is absent.
     /// </summary>
     public static class ResourceManager
     {
@@ -22,10 +23,6 @@ namespace Tvsukernel.Logic
         private const string WELCOME_FILE = "Welcome.rtf";
         private const string WELCOME_NO_SCHEDULER_FILE = "WelcomeNoScheduler.rtf";
         private static NlsResources nls;
-        private static ImageSource error;
-        private static ImageSource warning;
-        private static ImageSource info;
-        private static ImageSource question;
 
         /// <summary>
         /// Sets the NLS tables the strings come from (GUIManager.InitializeGUI sets them).
@@ -59,25 +56,25 @@ namespace Tvsukernel.Logic
         /// <summary>Gets the error icon.</summary>
         public static ImageSource Error
         {
-            get { return error ?? (error = FromIcon(SystemIcons.Error)); }
+            get { return FromIcon(SystemIcons.Error); }
         }
 
         /// <summary>Gets the warning icon.</summary>
         public static ImageSource Warning
         {
-            get { return warning ?? (warning = FromIcon(SystemIcons.Warning)); }
+            get { return FromIcon(SystemIcons.Warning); }
         }
 
         /// <summary>Gets the information icon.</summary>
         public static ImageSource Info
         {
-            get { return info ?? (info = FromIcon(SystemIcons.Information)); }
+            get { return FromIcon(SystemIcons.Information); }
         }
 
         /// <summary>Gets the question icon.</summary>
         public static ImageSource Question
         {
-            get { return question ?? (question = FromIcon(SystemIcons.Question)); }
+            get { return FromIcon(SystemIcons.Question); }
         }
 
         /// <summary>Gets the path of the welcome text (language folder first, then the default one).</summary>
