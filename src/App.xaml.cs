@@ -1,7 +1,7 @@
+using System.Windows.Threading;
+
 namespace Tvsukernel
 {
-    using System.Windows.Threading;
-
     /// <summary>
     /// The WPF application of a GUI run; made on the thread that runs the GUI.
     /// </summary>

@@ -756,7 +756,8 @@ namespace Tvsukernel
                     strMsg += strRebootUpdate + "\r\n";
 
                     string title = ResourceManager.ProductName;
-                    if (Tvsukernel.Dialogs.Messages.ShowStaticMessage(strMsg, title, Tvsukernel.Dialogs.Messages.MessageType.INFORMATIONWITHCANCEL) == Tvsukernel.Dialogs.Messages.MessageChoice.OK)
+                    // Called through a delegate, so LaunchBallon names no WPF type and also runs where WPF is absent.
+                    if (new Func<bool>(() => Tvsukernel.Dialogs.Messages.ShowStaticMessage(strMsg, title, Tvsukernel.Dialogs.Messages.MessageType.INFORMATIONWITHCANCEL) == Tvsukernel.Dialogs.Messages.MessageChoice.OK)())
                     {
                         ConnectionSettings.ShowDialog = true;
                         ArrayList secondRoundUpdateArray = new ArrayList();

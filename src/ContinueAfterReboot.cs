@@ -1,11 +1,11 @@
+using Tvsu.Beans;
+using Tvsu.Engine;
+using Tvsu.Sdk;
+using Tvsu.Util.Log;
+using Tvsukernel.Logic;
+
 namespace Tvsukernel
 {
-    using Tvsu.Beans;
-    using Tvsu.Engine;
-    using Tvsu.Sdk;
-    using Tvsu.Util.Log;
-    using Tvsukernel.Logic;
-
     /// <summary>
     /// The CONTINUEINSTALL launch mode: after the reboot an install step asked for, continues the
     /// installation in the install-progress GUI with the updates it left to install.

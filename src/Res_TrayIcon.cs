@@ -1,8 +1,8 @@
+using System.Drawing;
+using System.IO;
+
 namespace Tvsukernel
 {
-    using System.Drawing;
-    using System.IO;
-
     /// <summary>
     /// The tray icon shown during command-line runs (embedded Resources/trayIcon.ico).
     /// </summary>

@@ -18,10 +18,6 @@ namespace Common
     /// </summary>
     public enum CURRENT_ACTION_TYPE
     {
-        /// <summary>Downloading packages.</summary>
-        Download,
-        /// <summary>Installing packages.</summary>
-        Install
     }
 
     /// <summary>

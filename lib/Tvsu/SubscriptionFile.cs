@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Text;
 using Tvsu.Environment;
-using Tvsu.Util.Log;
+using Tvsu.Nls;
 
 namespace Tvsu
 {
     /// <summary>
     /// The downloaded subscription (web policy) settings: <c>&lt;AppData&gt;subscription.txt</c>,
-    /// UTF-8 lines <c>Name=Value</c> (names case-insensitive; blank lines and '#' lines skipped),
+    /// lines <c>Name=Value</c> in the format of the NLS tables (names case-insensitive),
     /// e.g. <c>SchedulerFrequency=WEEKLY</c>.
     /// </summary>
     public static class SubscriptionFile
@@ -19,35 +17,15 @@ namespace Tvsu
 
         private static Dictionary<string, string> settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Loads the file; false when it is missing or unreadable.</summary>
+        /// <summary>Loads the file (read as an NLS table); false when it is missing, unreadable or empty.</summary>
         public static bool InitSettings()
         {
-            Dictionary<string, string> loaded = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            string path = EnvironmentManager.GetAppDataFolder() + FileName;
-            try
+            settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (KeyValuePair<string, string> pair in NlsStringTable.Load(EnvironmentManager.GetAppDataFolder() + FileName))
             {
-                if (!File.Exists(path))
-                {
-                    settings = loaded;
-                    return false;
-                }
-                foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
-                {
-                    int eq = line.IndexOf('=');
-                    if (!line.TrimStart().StartsWith("#") && eq > 0)
-                    {
-                        loaded[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
-                    }
-                }
-                settings = loaded;
-                return true;
+                settings[pair.Key] = pair.Value.Trim();
             }
-            catch (Exception e)
-            {
-                TvsuLogger.Instance.Info("Cannot read subscription file " + path, e);
-                settings = loaded;
-                return false;
-            }
+            return settings.Count > 0;
         }
 
         /// <summary>The value of a setting; empty when absent.</summary>

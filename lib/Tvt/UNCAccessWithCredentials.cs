@@ -21,9 +21,9 @@ namespace Tvt
         /// </summary>
         public static void Disconnect()
         {
-            foreach (string path in GetRepositoryPaths())
+            foreach (string path in Tvsu.Sdk.SuSdk.GetRepositoryFolders())
             {
-                if (path == null || !path.StartsWith(@"\\"))
+                if (!path.StartsWith(@"\\"))
                 {
                     continue;
                 }
@@ -37,20 +37,6 @@ namespace Tvt
                     TvsuLogger.Instance.Info("Disconnect " + path + " failed", e);
                 }
             }
-        }
-
-        /// <summary>
-        /// The repositories the engine searches: those of the -repository option when it is set,
-        /// else the configured repository location.
-        /// </summary>
-        private static string[] GetRepositoryPaths()
-        {
-            Tvsu.Environment.EnvironmentManager env = Tvsu.Environment.EnvironmentManager.Instance;
-            if (env.RepositorySwitch && env.AryStrLocalRepositories != null)
-            {
-                return env.AryStrLocalRepositories;
-            }
-            return new string[] { env.RepositoryLocation };
         }
     }
 }

@@ -1,7 +1,7 @@
+using System;
+
 namespace UNCRemoting
 {
-    using System;
-
     /// <summary>
     /// The actions the user-context process (UNCServer.exe) performs for the kernel.
     /// </summary>

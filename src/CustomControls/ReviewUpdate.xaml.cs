@@ -1,9 +1,9 @@
+using System.Windows;
+using System.Windows.Controls;
+using Tvsukernel.Logic;
+
 namespace Tvsukernel.CustomControls
 {
-    using System.Windows;
-    using System.Windows.Controls;
-    using Tvsukernel.Logic;
-
     /// <summary>
     /// A row of the review and hidden lists (fixed height: HiddenUpdates sums the row heights).
     /// </summary>

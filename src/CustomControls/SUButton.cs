@@ -1,7 +1,7 @@
+using System.Windows.Controls;
+
 namespace Tvsukernel.CustomControls
 {
-    using System.Windows.Controls;
-
     /// <summary>
     /// A button that knows the row it belongs to.
     /// </summary>

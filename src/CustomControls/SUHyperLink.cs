@@ -1,7 +1,7 @@
+using System.Windows.Documents;
+
 namespace Tvsukernel.CustomControls
 {
-    using System.Windows.Documents;
-
     /// <summary>
     /// A hyperlink that knows the view owning it (the row or window it sits in).
     /// </summary>

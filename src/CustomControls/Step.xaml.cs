@@ -1,8 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
+
 namespace Tvsukernel.CustomControls
 {
-    using System.Windows;
-    using System.Windows.Controls;
-
     /// <summary>
     /// One row of a progress checklist: a state mark and a text, bold while the step runs.
     /// </summary>
@@ -13,14 +13,8 @@ namespace Tvsukernel.CustomControls
         /// </summary>
         public enum StepImage
         {
-            /// <summary>The step has not started.</summary>
-            NONE,
-            /// <summary>The step is running.</summary>
-            CURRENT,
             /// <summary>The step is finished.</summary>
-            DONE,
-            /// <summary>The step failed.</summary>
-            ERROR
+            DONE
         }
 
         /// <summary>
@@ -49,21 +43,7 @@ namespace Tvsukernel.CustomControls
         {
             set
             {
-                switch (value)
-                {
-                    case StepImage.CURRENT:
-                        this.tb_image.Text = "\u25BA";
-                        break;
-                    case StepImage.DONE:
-                        this.tb_image.Text = "\u2714";
-                        break;
-                    case StepImage.ERROR:
-                        this.tb_image.Text = "\u2716";
-                        break;
-                    default:
-                        this.tb_image.Text = string.Empty;
-                        break;
-                }
+                this.tb_image.Text = value == StepImage.DONE ? "\u2714" : string.Empty;
             }
         }
 

@@ -1,13 +1,13 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using Tvsu.Beans;
+using Tvsu.Environment;
+using Tvsukernel.Logic;
+
 namespace Tvsukernel.CustomControls
 {
-    using System;
-    using System.Windows;
-    using System.Windows.Controls;
-    using System.Windows.Documents;
-    using Tvsu.Beans;
-    using Tvsu.Environment;
-    using Tvsukernel.Logic;
-
     /// <summary>
     /// One pick-list row: the update to select, whether to install it later, and its links.
     /// </summary>
@@ -124,14 +124,15 @@ namespace Tvsukernel.CustomControls
                 return english;
             }
 
-            Tvt.XmlPackageProcessor.Language lang = Tvt.XmlPackageProcessor.Language.ENUS;
-            try
+            string active = EnvironmentManager.Instance.ActiveLanguage;
+            Tvt.XmlPackageProcessor.Language lang;
+            if ("PT" == active.ToUpper())
             {
-                string active = EnvironmentManager.Instance.ActiveLanguage;
-                lang = "PT" == active.ToUpper() ? Tvt.XmlPackageProcessor.Language.PTBR : (Tvt.XmlPackageProcessor.Language)Enum.Parse(typeof(Tvt.XmlPackageProcessor.Language), active, true);
+                lang = Tvt.XmlPackageProcessor.Language.PTBR;
             }
-            catch (Exception)
+            else if (!Enum.TryParse(active, true, out lang))
             {
+                lang = Tvt.XmlPackageProcessor.Language.ENUS;
             }
 
             foreach (Tvt.XmlPackageProcessor.TextElement desc in u.Package.Summary.Descs)

@@ -1,15 +1,15 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Documents;
+using System.Windows.Interop;
+using Tvsu.Util.Log;
+using Tvsukernel.FlowScreens;
+using Tvsukernel.Logic;
+
 namespace Tvsukernel.Dialogs
 {
-    using System;
-    using System.IO;
-    using System.Runtime.InteropServices;
-    using System.Windows;
-    using System.Windows.Documents;
-    using System.Windows.Interop;
-    using Tvsu.Util.Log;
-    using Tvsukernel.FlowScreens;
-    using Tvsukernel.Logic;
-
     /// <summary>
     /// Modal dialog showing the product's license notices and the license or readme files of
     /// packages.

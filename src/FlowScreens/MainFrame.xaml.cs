@@ -1,14 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using Tvsu.Environment;
+using Tvsu.Util.Log;
+using Tvsukernel.Logic;
+
 namespace Tvsukernel.FlowScreens
 {
-    using System;
-    using System.Collections.Generic;
-    using System.ComponentModel;
-    using System.Windows;
-    using System.Windows.Controls;
-    using Tvsu.Environment;
-    using Tvsu.Util.Log;
-    using Tvsukernel.Logic;
-
     /// <summary>
     /// The wizard shell: hosts the current screen, the navigation panel and the three shared
     /// buttons.
@@ -83,6 +83,17 @@ namespace Tvsukernel.FlowScreens
 
             b.Click += h;
             handlers.Add(h);
+        }
+
+        /// <summary>
+        /// Gives the button one Click handler (those AddButtonEvent added before are removed) and
+        /// the text of a resource key.
+        /// </summary>
+        public static void SetButtonAction(Button b, RoutedEventHandler h, string textKey)
+        {
+            ClearButtonEvent(b);
+            AddButtonEvent(b, h);
+            b.Content = ResourceManager.GetString(textKey, "0");
         }
 
         /// <summary>

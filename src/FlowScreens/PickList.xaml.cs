@@ -1,13 +1,13 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using Tvsu.Beans;
+using Tvsukernel.CustomControls;
+using Tvsukernel.Logic;
+using Tvt.XmlPackageProcessor;
+
 namespace Tvsukernel.FlowScreens
 {
-    using System.Collections.Generic;
-    using System.Windows;
-    using System.Windows.Controls;
-    using Tvsu.Beans;
-    using Tvsukernel.CustomControls;
-    using Tvsukernel.Logic;
-    using Tvt.XmlPackageProcessor;
-
     /// <summary>
     /// The pick list: the updates found (or the deferred, downloaded ones) by severity, one
     /// UpdatePanel a row. The choice is handed on through EvritraOffer's static members.
@@ -108,12 +108,8 @@ namespace Tvsukernel.FlowScreens
         public void SetActions(RoutedEventHandler[] eh)
         {
             this.eh = eh;
-            MainFrame.ClearButtonEvent(MainFrame.Instance.btn_2);
-            MainFrame.AddButtonEvent(MainFrame.Instance.btn_2, eh[0]);
-            MainFrame.ClearButtonEvent(MainFrame.Instance.btn_3);
-            MainFrame.AddButtonEvent(MainFrame.Instance.btn_3, eh[1]);
-            MainFrame.Instance.btn_2.Content = ResourceManager.GetString("NEXT_TEXT", "0");
-            MainFrame.Instance.btn_3.Content = ResourceManager.GetString("CANCEL_TEXT", "0");
+            MainFrame.SetButtonAction(MainFrame.Instance.btn_2, eh[0], "NEXT_TEXT");
+            MainFrame.SetButtonAction(MainFrame.Instance.btn_3, eh[1], "CANCEL_TEXT");
         }
 
         private List<UpdatePanel> Rows(params StackPanel[] panels)

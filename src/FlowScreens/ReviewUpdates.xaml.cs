@@ -1,12 +1,12 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using Tvsu.Environment;
+using Tvsukernel.CustomControls;
+using Tvsukernel.Logic;
+
 namespace Tvsukernel.FlowScreens
 {
-    using System.Collections.Generic;
-    using System.Windows;
-    using System.Windows.Controls;
-    using Tvsu.Environment;
-    using Tvsukernel.CustomControls;
-    using Tvsukernel.Logic;
-
     /// <summary>
     /// Shows the chosen updates split into those installed now and those downloaded now and
     /// installed later; the offer package joins the first list when the user chose to try it.
@@ -104,15 +104,9 @@ namespace Tvsukernel.FlowScreens
         /// </summary>
         public void SetActions(RoutedEventHandler[] eh)
         {
-            MainFrame.ClearButtonEvent(MainFrame.Instance.btn_1);
-            MainFrame.AddButtonEvent(MainFrame.Instance.btn_1, eh[0]);
-            MainFrame.ClearButtonEvent(MainFrame.Instance.btn_2);
-            MainFrame.AddButtonEvent(MainFrame.Instance.btn_2, eh[1]);
-            MainFrame.ClearButtonEvent(MainFrame.Instance.btn_3);
-            MainFrame.AddButtonEvent(MainFrame.Instance.btn_3, eh[2]);
-            MainFrame.Instance.btn_1.Content = ResourceManager.GetString("BACK_TEXT", "0");
-            MainFrame.Instance.btn_2.Content = ResourceManager.GetString("INSTALL_TEXT", "0");
-            MainFrame.Instance.btn_3.Content = ResourceManager.GetString("CANCEL_TEXT", "0");
+            MainFrame.SetButtonAction(MainFrame.Instance.btn_1, eh[0], "BACK_TEXT");
+            MainFrame.SetButtonAction(MainFrame.Instance.btn_2, eh[1], "INSTALL_TEXT");
+            MainFrame.SetButtonAction(MainFrame.Instance.btn_3, eh[2], "CANCEL_TEXT");
         }
     }
 }

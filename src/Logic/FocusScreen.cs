@@ -1,7 +1,7 @@
+using System.Windows;
+
 namespace Tvsukernel.Logic
 {
-    using System.Windows;
-
     /// <summary>
     /// A screen hosted by MainFrame.
     /// </summary>

@@ -1,16 +1,16 @@
+using System.Timers;
+using Common.tvt_util;
+using Tvsu.Beans;
+using Tvsu.Environment;
+using Tvsu.Nls;
+using Tvsu.Sdk;
+using Tvsu.UpdateHistory;
+using Tvsu.Util;
+using Tvsu.Util.Log;
+using Tvsukernel.Dialogs;
+
 namespace Tvsukernel.Logic
 {
-    using System.Timers;
-    using Common.tvt_util;
-    using Tvsu.Beans;
-    using Tvsu.Environment;
-    using Tvsu.Nls;
-    using Tvsu.Sdk;
-    using Tvsu.UpdateHistory;
-    using Tvsu.Util;
-    using Tvsu.Util.Log;
-    using Tvsukernel.Dialogs;
-
     /// <summary>
     /// Starts the GUI on a given screen; each Start*GUI blocks until the main window closes.
     /// </summary>

@@ -1,11 +1,11 @@
+using System;
+using System.IO;
+using Tvsu.Beans;
+using Tvsu.Environment;
+using Tvsukernel.Dialogs;
+
 namespace Tvsukernel.Logic
 {
-    using System;
-    using System.IO;
-    using Tvsu.Beans;
-    using Tvsu.Environment;
-    using Tvsukernel.Dialogs;
-
     /// <summary>
     /// The state shared by the GUIController, MainFrame, the screens and the ProgressThread.
     /// Made on the GUI thread (Messages is a window).

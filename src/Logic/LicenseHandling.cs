@@ -1,8 +1,8 @@
+using System.Collections.Generic;
+using Tvsu.Beans;
+
 namespace Tvsukernel.Logic
 {
-    using System.Collections.Generic;
-    using Tvsu.Beans;
-
     /// <summary>
     /// Asks, through the controller, for the license of each update chosen for install and splits
     /// the review screen's choice into the install and defer lists.

@@ -1,9 +1,8 @@
+using System;
+using Tvsukernel.CustomControls;
+
 namespace Tvsukernel.Logic
 {
-    using System;
-    using System.Windows.Controls;
-    using Tvsukernel.CustomControls;
-
     /// <summary>
     /// A screen that shows the progress of a ProgressThread.
     /// </summary>
@@ -17,9 +16,6 @@ namespace Tvsukernel.Logic
 
         /// <summary>Sets the name of the update being processed.</summary>
         string InstallingUpdate { set; }
-
-        /// <summary>Sets the progress animation image.</summary>
-        Image ProgressImage { set; }
 
         /// <summary>Sets the overall percentage.</summary>
         int OverallProgress { set; }

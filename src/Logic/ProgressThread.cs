@@ -1,19 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using Tvsu.Beans;
+using Tvsu.Engine;
+using Tvsu.Sdk;
+using Tvsu.Sdk.Event;
+using Tvsu.Util;
+using Tvsu.Util.Log;
+using Tvsukernel.CustomControls;
+using Tvsukernel.Dialogs;
+using Tvsukernel.FlowScreens;
+
 namespace Tvsukernel.Logic
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Diagnostics;
-    using System.Threading;
-    using Tvsu.Beans;
-    using Tvsu.Engine;
-    using Tvsu.Sdk;
-    using Tvsu.Sdk.Event;
-    using Tvsu.Util;
-    using Tvsu.Util.Log;
-    using Tvsukernel.CustomControls;
-    using Tvsukernel.Dialogs;
-    using Tvsukernel.FlowScreens;
-
     /// <summary>
     /// The GUI's counterpart of ProgressThreadEService: runs the search, the install or the deferred
     /// install on a worker thread through the SuSdk, reports to its ProgressScreen and calls the
@@ -26,8 +26,11 @@ namespace Tvsukernel.Logic
         /// </summary>
         public enum ProgressType
         {
+            /// <summary>Searches for the updates that apply.</summary>
             SEARCH,
+            /// <summary>Downloads and installs the chosen updates.</summary>
             INSTALL,
+            /// <summary>Installs the updates downloaded earlier.</summary>
             INSTALLDEFERRED
         }
 
@@ -36,10 +39,15 @@ namespace Tvsukernel.Logic
         /// </summary>
         public enum ThreadStatus
         {
+            /// <summary>No work is running: stopping is safe.</summary>
             SafeClose = 0,
+            /// <summary>A step that must not be broken off is running.</summary>
             CriticalProcessRunning = 1,
+            /// <summary>A stop was asked during a critical step; the work stops after it.</summary>
             CancelingCriticalProcess = 2,
+            /// <summary>The work was stopped.</summary>
             CancelSuccessful = 3,
+            /// <summary>The work had already ended.</summary>
             ProcessFinishedAlready = 4
         }
 

@@ -1,16 +1,16 @@
+using System;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Tvsu.Environment;
+using Tvsu.Nls;
+
 namespace Tvsukernel.Logic
 {
-    using System;
-    using System.Drawing;
-    using System.Globalization;
-    using System.IO;
-    using System.Windows;
-    using System.Windows.Interop;
-    using System.Windows.Media;
-    using System.Windows.Media.Imaging;
-    using Tvsu.Environment;
-    using Tvsu.Nls;
-
     /// <summary>
     /// The kernel's face of the NLS strings and of its shared images and files.
     /// It holds no field of a WPF type, so the command line can use its strings where WPF is absent.

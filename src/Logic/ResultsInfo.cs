@@ -1,9 +1,9 @@
+using System.Collections.Generic;
+using Tvsu.Beans;
+using Tvt.XmlPackageProcessor;
+
 namespace Tvsukernel.Logic
 {
-    using System.Collections.Generic;
-    using Tvsu.Beans;
-    using Tvt.XmlPackageProcessor;
-
     /// <summary>
     /// The summary of a finished installation shown by the Results screen.
     /// </summary>

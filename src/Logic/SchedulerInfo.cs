@@ -1,8 +1,8 @@
+using System;
+using Tvsu.Environment;
+
 namespace Tvsukernel.Logic
 {
-    using System;
-    using Tvsu.Environment;
-
     /// <summary>
     /// The settings of the scheduler form, as numbers and as the keywords of the scheduler registry values.
     /// </summary>
@@ -20,7 +20,9 @@ namespace Tvsukernel.Logic
         /// </summary>
         public enum UpdateTypeEnum
         {
+            /// <summary>Critical and recommended updates.</summary>
             RecomendedUpdates,
+            /// <summary>Critical updates only.</summary>
             CriticalUpdates
         }
 

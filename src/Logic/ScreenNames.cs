@@ -28,6 +28,6 @@ namespace Tvsukernel.Logic
         /// <summary>The review screen (updates to install and to defer).</summary>
         public const string REVIEW_UPDATES = "REVIEW_UPDATES";
         /// <summary>The offer screen (EvritraOffer).</summary>
-        public const string LENOVOOFFER = "LENOVOOFFER";
+        public const string LENOVOOFFER = "EVRITRA_OFFER";
     }
 }

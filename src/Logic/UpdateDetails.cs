@@ -1,7 +1,7 @@
+using Tvsu.Beans;
+
 namespace Tvsukernel.Logic
 {
-    using Tvsu.Beans;
-
     /// <summary>
     /// View model of one update row and the list it is shown in.
     /// </summary>
@@ -15,8 +15,11 @@ namespace Tvsukernel.Logic
         /// </summary>
         public enum ReviewType
         {
+            /// <summary>Download and install now.</summary>
             FLOW_INSTALL,
+            /// <summary>Download now, install later.</summary>
             FLOW_DEFER,
+            /// <summary>Hidden by the user.</summary>
             FLOW_HIDDEN
         }
 

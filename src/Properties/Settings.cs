@@ -1,7 +1,7 @@
+using System.Configuration;
+
 namespace Tvsukernel.Properties
 {
-    using System.Configuration;
-
     /// <summary>
     /// The application settings of the kernel (no named entry; saved before a reboot).
     /// </summary>

@@ -1,12 +1,12 @@
 // Stand-in for the product's UNCServer.exe: publishes a UNCRemoting.Connector over IPC remoting.
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Threading;
+using UNCRemoting;
+
 namespace UNCServer
 {
-    using System.Runtime.Remoting;
-    using System.Runtime.Remoting.Channels;
-    using System.Runtime.Remoting.Channels.Ipc;
-    using System.Threading;
-    using UNCRemoting;
-
     /// <summary>
     /// Registers the IPC channel the kernel connects to and serves a Connector until killed.
     /// </summary>

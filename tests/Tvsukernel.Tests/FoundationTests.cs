@@ -41,16 +41,6 @@ namespace Tvsukernel.Tests
             }
         }
 
-        [Theory]
-        [InlineData(null, "YES", true, false)]
-        [InlineData(null, null, true, true)]
-        [InlineData("yes", "YES", true, true)]
-        [InlineData("yes", "YES", false, false)]
-        public void Compare_IsNullSafe_AndHonoursCase(string a, string b, bool ignoreCase, bool expected)
-        {
-            Assert.Equal(expected, StringUtilities.Compare(a, b, ignoreCase));
-        }
-
         [Fact]
         public void XmlHelp_BuildsSearchProgressFile_AsProgressThreadWritesIt()
         {

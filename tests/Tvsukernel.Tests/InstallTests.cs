@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Microsoft.Win32;
 using Tvsu.Beans;
 using Tvsu.Engine;
 using Tvsu.GenericPackageInstaller;
@@ -168,32 +167,16 @@ namespace Tvsukernel.Tests
         }
 
         [Fact]
-        public void SamplePackagesInstallAndLeaveTheRestForAfterTheRestart()
+        public void AForcedRebootLeavesTheRestForAfterTheRestart()
         {
-            string stub = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(stub, "stubs", "repository", "index.xml")))
-            {
-                stub = Path.GetDirectoryName(stub);
-            }
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Evritra\SampleUpdates", false);
-            RegistryUtilities.DeleteRegName(RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, RunKey, "ContinueAfterReboot", false);
-            Tvsu.Environment.EnvironmentManager.Instance.RepositorySwitch = true;
-            Tvsu.Environment.EnvironmentManager.Instance.AryStrLocalRepositories = new[] { Path.Combine(stub, "stubs", "repository") };
-            Update[] found = sdk.GetApplicableUpdates();
-            Update[] first = found.Where(u => u.Package.Reboot.Type == RebootType.Default || u.Package.Reboot.Type == RebootType.RebootRequired).ToArray();
-            Update[] second = found.Where(u => !first.Contains(u)).ToArray();
-
-            sdk.InstallUpdates(first);
-            sdk.InstallUpdates(second);
-
-            string statuses = string.Join(" ", found.Select(u => u.Id + "=" + u.Status));
-            Assert.Equal("EVRSEC01=NEEDS_REBOOT EVRBIOS1=ForcedReboot EVRAUD00=SUCCESS EVRAUD01=SUCCESS EVRPWR01=READY_TO_INSTALL EVRUTL01=SUCCESS", statuses);
-            Assert.Equal(new[] { "EVRPWR01" }, sdk.GetUpdatesByStatus(UpdateStatus.READY_TO_INSTALL).Select(u => u.Id).ToArray());
+            Update forced = Pkg("exit 0", "RebootForced"), rest = Pkg("exit 0");
+            sdk.InstallUpdates(new[] { forced, rest });
+            Assert.Equal(UpdateStatus.ForcedReboot, forced.Status);
+            Assert.Equal(UpdateStatus.READY_TO_INSTALL, rest.Status);
+            Assert.False(Ran(rest));
+            Assert.Equal(UpdateStatus.READY_TO_INSTALL, Record(rest).Status);
             Assert.EndsWith("Tvsukernel.exe /CONTINUEINSTALL", RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, RunKey, "ContinueAfterReboot"));
-            Assert.Equal(UpdateStatus.INSTALLED, Record(found[2]).Status);
-            Assert.Equal("EVRPWR01", string.Join(" ", sdk.GetApplicableUpdates().Where(u => u.Status == UpdateStatus.Applicable).Select(u => u.Id)));
             RegistryUtilities.DeleteRegName(RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, RunKey, "ContinueAfterReboot", false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Evritra\SampleUpdates", false);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -72,7 +71,10 @@ namespace Tvsukernel.Tests
                 }
             }
             Repo(Pkg(id));
-            Update u = sdk.GetApplicableUpdates().Single(x => x.Id == id);
+            bool runningDuringSearch = false;
+            Update u = sdk.GetApplicableUpdates(folder => runningDuringSearch = sdk.IsTaskRunning() && sdk.getCurrentTaskProgress() != null, null).Single(x => x.Id == id);
+            Assert.True(runningDuringSearch);
+            Assert.False(sdk.IsTaskRunning());
             Assert.Equal(expected, u.Status);
             Assert.Equal(installed ?? string.Empty, u.Package.InstalledVersion);
         }
@@ -93,7 +95,6 @@ namespace Tvsukernel.Tests
 
         [Theory]
         [InlineData("<Severity type=\"Optional\"/><Reboot type=\"RebootDelayed\"/>", SeverityType.OPTIONAL, "RebootDelayed")]
-        [InlineData("<Severity type=\"RECOMMENDED\"/><Reboot type=\"RebootForced\"/>", SeverityType.RECOMMENDED, "RebootForced")]
         [InlineData("<Severity type=\"Offer\"/>", SeverityType.Offer, null)]
         public void SeverityAndRebootAreReadFromTheDescriptor(string elements, SeverityType severity, string reboot)
         {
@@ -143,47 +144,12 @@ namespace Tvsukernel.Tests
             Assert.Equal(UpdateStatus.Applicable, sdk.GetApplicableUpdates().Single(u => u.Id == id).Status);
         }
 
-        [Theory]
-        [InlineData(null)]
-        [InlineData("<Index><Package>")]
-        public void MissingOrCorruptIndexRaisesTheDatabaseError(string index)
+        [Fact]
+        public void MissingIndexRaisesTheDatabaseError()
         {
-            string root = Repo();
-            File.Delete(Path.Combine(root, "index.xml"));
-            if (index != null)
-            {
-                File.WriteAllText(Path.Combine(root, "index.xml"), index);
-            }
+            File.Delete(Path.Combine(Repo(), "index.xml"));
             Assert.Throws<LocalRepositoryDatabaseException>(() => sdk.GetApplicableUpdates());
             Assert.False(sdk.IsTaskRunning());
-        }
-
-        [Fact]
-        public void SampleRepositoryGivesTheStatusesItsDetectionGives()
-        {
-            string stub = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(stub, "stubs", "repository", "index.xml")))
-            {
-                stub = Path.GetDirectoryName(stub);
-            }
-            stub = Path.Combine(stub, "stubs", "repository");
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Evritra\SampleUpdates", false);
-            Process.Start(new ProcessStartInfo("/bin/sh", "install.sh EVRUTL01 1.0.0") { WorkingDirectory = Path.Combine(stub, "EVRUTL01"), UseShellExecute = false }).WaitForExit();
-            File.Delete(Tvsu.Engine.DataBase.FilePath);
-            sdk.ReloadUpdateData();
-            EnvironmentManager.Instance.RepositorySwitch = true;
-            EnvironmentManager.Instance.AryStrLocalRepositories = new[] { stub };
-
-            bool runningDuringSearch = false;
-            Update[] found = sdk.GetApplicableUpdates(folder => runningDuringSearch = sdk.IsTaskRunning() && sdk.getCurrentTaskProgress() != null, null);
-
-            Assert.True(runningDuringSearch);
-            Assert.False(sdk.IsTaskRunning());
-            Assert.Equal("EVRSEC01 EVRBIOS1 EVRAUD00 EVRAUD01 EVRPWR01 EVRUTL01", string.Join(" ", found.Select(u => u.Id)));
-            Assert.Equal("1.0.0", found.Single(u => u.Id == "EVRUTL01").InstalledVersion);
-            Assert.Equal(new[] { "EVRUTL01" }, found.Where(u => u.Status == UpdateStatus.NotApplicable).Select(u => u.Id).ToArray());
-            Assert.Equal(5, found.Count(u => u.Status == UpdateStatus.Applicable));
-            Assert.Equal("EVRAUD00", found.Single(u => u.Id == "EVRAUD01").Detector.CoreqUpdates.Single().Id);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Tvt.Util;
 
@@ -63,9 +62,7 @@ namespace Common.tvt_util
 
         private static void KillProcess(string imageName)
         {
-            string name = imageName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
-                ? imageName.Substring(0, imageName.Length - 4) : imageName;
-            foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcessesByName(name))
+            foreach (System.Diagnostics.Process p in ProcessRunningUtil.GetProcesses(imageName))
             {
                 try
                 {

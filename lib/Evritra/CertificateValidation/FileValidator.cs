@@ -1,11 +1,10 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Tvsu.Util.Log;
+
 namespace Evritra.CertificateValidation
 {
-    using System;
-    using System.IO;
-    using System.Security.Cryptography;
-    using System.Security.Cryptography.X509Certificates;
-    using Tvsu.Util.Log;
-
     /// <summary>
     /// The trust of a file's code signature.
     /// </summary>

@@ -184,7 +184,7 @@ namespace Tvsu.Beans
         {
             foreach (FileElement f in files)
             {
-                list.Add(new FileToDownloadBean { Name = f.Name, Size = f.Size, ServerPath = Path.Combine(ServerURL, f.Name), LocalPath = Path.Combine(LocalPath, f.Name) });
+                list.Add(new FileToDownloadBean { Size = f.Size, ServerPath = Path.Combine(ServerURL, f.Name), LocalPath = Path.Combine(LocalPath, f.Name) });
             }
         }
     }

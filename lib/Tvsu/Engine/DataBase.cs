@@ -104,22 +104,7 @@ namespace Tvsu.Engine
         {
             lock (sync)
             {
-                records = new List<Update>();
-                if (!File.Exists(FilePath))
-                {
-                    return;
-                }
-                try
-                {
-                    using (FileStream fs = File.OpenRead(FilePath))
-                    {
-                        records = (List<Update>)new BinaryFormatter().Deserialize(fs);
-                    }
-                }
-                catch (Exception e)
-                {
-                    TvsuLogger.Instance.Severe("Update database unreadable, starting empty: " + FilePath, e);
-                }
+                records = LoadFile<List<Update>>(FilePath) ?? new List<Update>();
             }
         }
 
@@ -139,10 +124,37 @@ namespace Tvsu.Engine
 
         private void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            using (FileStream fs = File.Create(FilePath))
+            SaveFile(FilePath, records);
+        }
+
+        /// <summary>Writes a graph to a file with BinaryFormatter, creating the file's folder.</summary>
+        internal static void SaveFile(string path, object graph)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (FileStream fs = File.Create(path))
             {
-                new BinaryFormatter().Serialize(fs, records);
+                new BinaryFormatter().Serialize(fs, graph);
+            }
+        }
+
+        /// <summary>Reads a graph written by SaveFile; null when the file is missing or unreadable.</summary>
+        internal static T LoadFile<T>(string path) where T : class
+        {
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+            try
+            {
+                using (FileStream fs = File.OpenRead(path))
+                {
+                    return (T)new BinaryFormatter().Deserialize(fs);
+                }
+            }
+            catch (Exception e)
+            {
+                TvsuLogger.Instance.Severe("Store unreadable, starting empty: " + path, e);
+                return null;
             }
         }
     }

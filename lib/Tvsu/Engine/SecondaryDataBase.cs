@@ -1,9 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 using Tvsu.Beans;
-using Tvsu.Util.Log;
 
 namespace Tvsu.Engine
 {
@@ -35,38 +32,18 @@ namespace Tvsu.Engine
         {
             lock (instance)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                using (FileStream fs = File.Create(FilePath))
-                {
-                    new BinaryFormatter().Serialize(fs, byId);
-                }
+                DataBase.SaveFile(FilePath, byId);
             }
         }
 
         /// <summary>Fills both tables from the file; they are left empty when it is missing or unreadable.</summary>
         public void GetDataBase(ref Dictionary<string, Update> byId, ref Dictionary<Update, string> index)
         {
-            byId = new Dictionary<string, Update>();
-            index = new Dictionary<Update, string>();
             lock (instance)
             {
-                if (!File.Exists(FilePath))
-                {
-                    return;
-                }
-                try
-                {
-                    using (FileStream fs = File.OpenRead(FilePath))
-                    {
-                        byId = (Dictionary<string, Update>)new BinaryFormatter().Deserialize(fs);
-                    }
-                }
-                catch (Exception e)
-                {
-                    TvsuLogger.Instance.Severe("Secondary database unreadable: " + FilePath, e);
-                    return;
-                }
+                byId = DataBase.LoadFile<Dictionary<string, Update>>(FilePath) ?? new Dictionary<string, Update>();
             }
+            index = new Dictionary<Update, string>();
             foreach (KeyValuePair<string, Update> pair in byId)
             {
                 index[pair.Value] = pair.Key;

@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Management;
-using Microsoft.Win32;
 using Tvsu.Beans;
 using Tvsu.Util.Log;
+using Tvt.Util;
 
 namespace Tvsu.Environment
 {
@@ -133,25 +132,14 @@ namespace Tvsu.Environment
 
         /// <summary>
         /// %ALLUSERSPROFILE%\Evritra\SystemUpdate\ with its trailing backslash, read from the
-        /// environment at each call. Never throws.
+        /// environment at each call (the common application-data folder when it is unset).
         /// </summary>
         public static string GetAppDataFolder()
         {
-            string root = null;
-            try
-            {
-                root = System.Environment.GetEnvironmentVariable("ALLUSERSPROFILE");
-                if (string.IsNullOrEmpty(root))
-                {
-                    root = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-                }
-            }
-            catch (System.Exception)
-            {
-            }
+            string root = System.Environment.GetEnvironmentVariable("ALLUSERSPROFILE");
             if (string.IsNullOrEmpty(root))
             {
-                return @"Evritra\SystemUpdate\";
+                root = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
             }
             return root.TrimEnd('\\', '/') + @"\Evritra\SystemUpdate\";
         }
@@ -183,33 +171,15 @@ namespace Tvsu.Environment
         /// <summary>Reads an HKLM string value; the default when the key or value is missing or unreadable.</summary>
         internal static string ReadValue(string subKey, string name, string defaultValue)
         {
-            try
-            {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey))
-                {
-                    object value = key == null ? null : key.GetValue(name);
-                    return value == null ? defaultValue : value.ToString();
-                }
-            }
-            catch (System.Exception)
-            {
-                return defaultValue;
-            }
+            return RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, subKey, name, defaultValue);
         }
 
         /// <summary>Writes an HKLM string value, creating the key; a failure is logged.</summary>
         internal static void WriteValue(string subKey, string name, string value)
         {
-            try
+            if (RegistryUtilities.WriteRegistryValue(RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, subKey, name, value ?? string.Empty) != RegistryUtilities.SUCCESS)
             {
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(subKey))
-                {
-                    key.SetValue(name, value ?? string.Empty);
-                }
-            }
-            catch (System.Exception e)
-            {
-                TvsuLogger.Instance.Info("Cannot write registry value " + subKey + "\\" + name, e);
+                TvsuLogger.Instance.Info("Cannot write registry value " + subKey + "\\" + name);
             }
         }
 
@@ -263,7 +233,8 @@ namespace Tvsu.Environment
             }
         }
 
-        private static string QueryWmi(string query, string property)
+        /// <summary>The first non-empty value of a property in the answer to a WMI query; empty when none or when WMI fails.</summary>
+        internal static string QueryWmi(string query, string property)
         {
             try
             {
@@ -272,7 +243,7 @@ namespace Tvsu.Environment
                     foreach (ManagementBaseObject o in searcher.Get())
                     {
                         object value = o[property];
-                        if (value != null)
+                        if (value != null && value.ToString().Trim().Length > 0)
                         {
                             return value.ToString().Trim();
                         }

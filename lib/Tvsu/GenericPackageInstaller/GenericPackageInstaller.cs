@@ -1,8 +1,7 @@
-using System;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using Tvsu.Beans;
+using Tvsu.Util;
 using Tvsu.Util.Log;
 
 namespace Tvsu.GenericPackageInstaller
@@ -46,18 +45,10 @@ namespace Tvsu.GenericPackageInstaller
                 throw new FileNotFoundException("The package has no install command");
             }
             string local = Path.Combine(folder, program);
-            ProcessStartInfo info = new ProcessStartInfo(File.Exists(local) ? local : program, line.Substring(split).Trim());
-            info.WorkingDirectory = folder;
-            info.UseShellExecute = false;
-            info.CreateNoWindow = true;
             TvsuLogger.Instance.Info("Running \"" + line + "\" in " + folder);
             try
             {
-                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(info))
-                {
-                    p.WaitForExit();
-                    exitCode = p.ExitCode;
-                }
+                exitCode = Tools.RunAndWait(File.Exists(local) ? local : program, line.Substring(split).Trim(), folder);
             }
             catch (Win32Exception e) when (e.NativeErrorCode == 2 || e.NativeErrorCode == 3)
             {

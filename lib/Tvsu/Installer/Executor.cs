@@ -1,7 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using Tvsu.Util;
 using Tvsu.Util.Log;
 
 namespace Tvsu.Installer
@@ -45,27 +45,17 @@ namespace Tvsu.Installer
         /// </summary>
         public int Execute()
         {
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(workingDirectory, program));
-            info.WorkingDirectory = workingDirectory;
-            info.UseShellExecute = false;
-            info.CreateNoWindow = true;
-            if (arguments.Length > 0)
-            {
-                info.Arguments = arguments.IndexOf(' ') >= 0 && !arguments.StartsWith("\"") ? "\"" + arguments + "\"" : arguments;
-            }
+            string file = Path.Combine(workingDirectory, program);
             TvsuLogger.Instance.Info("Executor: running " + script);
             try
             {
-                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(info))
-                {
-                    p.WaitForExit();
-                    TvsuLogger.Instance.Info("Executor: " + program + " exited with code " + p.ExitCode);
-                    return p.ExitCode;
-                }
+                int code = Tools.RunAndWait(file, arguments.IndexOf(' ') >= 0 && !arguments.StartsWith("\"") ? "\"" + arguments + "\"" : arguments, workingDirectory);
+                TvsuLogger.Instance.Info("Executor: " + program + " exited with code " + code);
+                return code;
             }
             catch (Exception e)
             {
-                TvsuLogger.Instance.Severe("Executor: cannot run " + info.FileName, e);
+                TvsuLogger.Instance.Severe("Executor: cannot run " + file, e);
                 throw;
             }
         }

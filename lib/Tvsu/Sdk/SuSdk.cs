@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Management;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using Microsoft.Win32;
 using Tvsu.Beans;
 using Tvsu.Egather;
 using Tvsu.Engine;
@@ -19,6 +17,7 @@ using Tvsu.Util.Log;
 using Tvt.FileDownloader;
 using Tvt.Helpcenter.LocalRepositoryIndexProcessor;
 using Tvt.Helpcenter.Quest;
+using Tvt.Util;
 using Tvt.XmlPackageProcessor;
 
 namespace Tvsu.Sdk
@@ -34,8 +33,8 @@ namespace Tvsu.Sdk
     /// task updates with <c>SetTaskProgress(percent, download)</c> (download counters may be null;
     /// a DownloadEvent must have a non-zero total). The group name ("RecognizerGroup" for the
     /// search, e.g. "DownloadGroup"/"InstallGroup" for the install) is kept until the next
-    /// BeginTask or <c>SetTaskGroup</c>. EndTask waits up to 200 ms until a poller has seen the
-    /// task once (the E-Service reporter waits for IsTaskRunning without a timeout).
+    /// BeginTask or <c>SetTaskGroup</c>. EndTask waits up to 200 ms until IsTaskRunning has answered
+    /// true once (the E-Service reporter waits for IsTaskRunning without a timeout).
     /// Status store: <see cref="DataBase"/> (ChangeStatus/ChangeInstallDate); the updates of the
     /// last search are held in <c>currentUpdates</c>; GetUpdatesByStatus joins both.
     /// </summary>
@@ -91,15 +90,11 @@ namespace Tvsu.Sdk
             }
         }
 
-        /// <summary>Snapshot of the running task; null when none runs.</summary>
+        /// <summary>Snapshot of the running task; null when none runs (the task's own callbacks read it, so it does not count as seen).</summary>
         public TaskEvent getCurrentTaskProgress()
         {
             lock (taskSync)
             {
-                if (currentTask != null)
-                {
-                    taskObserved = true;
-                }
                 return currentTask;
             }
         }
@@ -157,39 +152,16 @@ namespace Tvsu.Sdk
             SystemProperties props = EgatherManager.Cached;
             if (props == null)
             {
-                string mtm = QueryWmi("SELECT Name FROM Win32_ComputerSystemProduct", "Name");
+                string mtm = EnvironmentManager.Instance.MTM;
                 if (mtm.Length == 0)
                 {
-                    mtm = QueryWmi("SELECT Model FROM Win32_ComputerSystem", "Model");
+                    mtm = EnvironmentManager.QueryWmi("SELECT Model FROM Win32_ComputerSystem", "Model");
                 }
                 props = new SystemProperties(mtm, System.Environment.OSVersion.VersionString, CultureInfo.InstalledUICulture.Name);
                 EgatherManager.Cached = props;
                 logger.Info("System properties gathered: MTM=" + props.Mtm + " OS=" + props.Os + " Language=" + props.OsLanguage);
             }
             return props;
-        }
-
-        private string QueryWmi(string query, string property)
-        {
-            try
-            {
-                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
-                {
-                    foreach (ManagementBaseObject mo in searcher.Get())
-                    {
-                        object value = mo[property];
-                        if (value != null && value.ToString().Trim().Length > 0)
-                        {
-                            return value.ToString().Trim();
-                        }
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                logger.Info("WMI query failed: " + query, e);
-            }
-            return string.Empty;
         }
 
         #endregion
@@ -305,7 +277,7 @@ namespace Tvsu.Sdk
         /// The repository folders: the -repository folders when RepositorySwitch is set, else the
         /// General value RepositoryLocation (several folders separated by ';').
         /// </summary>
-        private static string[] GetRepositoryFolders()
+        internal static string[] GetRepositoryFolders()
         {
             EnvironmentManager env = EnvironmentManager.Instance;
             string[] folders = env.RepositorySwitch && env.AryStrLocalRepositories != null
@@ -404,25 +376,9 @@ namespace Tvsu.Sdk
         }
 
         /// <summary>The string value HKLM\DetectKey\DetectValue; string.Empty when absent.</summary>
-        private string DetectInstalledVersion(Package package)
+        private static string DetectInstalledVersion(Package package)
         {
-            if (string.IsNullOrEmpty(package.DetectKey))
-            {
-                return string.Empty;
-            }
-            try
-            {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(package.DetectKey))
-                {
-                    object value = key == null ? null : key.GetValue(package.DetectValue);
-                    return value == null ? string.Empty : value.ToString().Trim();
-                }
-            }
-            catch (Exception e)
-            {
-                logger.Warning("Detection of " + package.Id + " failed: " + e.Message);
-                return string.Empty;
-            }
+            return string.IsNullOrEmpty(package.DetectKey) ? string.Empty : RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, package.DetectKey, package.DetectValue).Trim();
         }
 
         /// <summary>Compares dotted versions part by part, numerically where both parts are numbers.</summary>

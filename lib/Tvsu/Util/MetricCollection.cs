@@ -27,14 +27,12 @@ namespace Tvsu.Util
         {
             get
             {
-                EnvironmentManager env = EnvironmentManager.Instance;
-                string location = env.RepositorySwitch && env.AryStrLocalRepositories != null && env.AryStrLocalRepositories.Length > 0
-                    ? env.AryStrLocalRepositories[0] : env.RepositoryLocation;
-                if (string.IsNullOrEmpty(location))
+                string[] folders = Tvsu.Sdk.SuSdk.GetRepositoryFolders();
+                if (folders.Length == 0)
                 {
                     return "SUPPORTCENTER";
                 }
-                return location.StartsWith(@"\\") ? "UNC" : "LOCAL";
+                return folders[0].StartsWith(@"\\") ? "UNC" : "LOCAL";
             }
         }
 

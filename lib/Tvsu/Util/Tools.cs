@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Management;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using Tvsu.Beans;
@@ -91,21 +90,28 @@ namespace Tvsu.Util
         {
             try
             {
-                ProcessStartInfo info = new ProcessStartInfo("sc.exe", "triggerinfo " + ServiceName + " start/networkon");
-                info.UseShellExecute = false;
-                info.CreateNoWindow = true;
-                info.WorkingDirectory = installDir;
-                using (System.Diagnostics.Process sc = System.Diagnostics.Process.Start(info))
-                {
-                    sc.WaitForExit();
-                    TvsuLogger.Instance.Info("Set service trigger start, exit code " + sc.ExitCode);
-                    return sc.ExitCode == 0;
-                }
+                int code = RunAndWait("sc.exe", "triggerinfo " + ServiceName + " start/networkon", installDir);
+                TvsuLogger.Instance.Info("Set service trigger start, exit code " + code);
+                return code == 0;
             }
             catch (System.Exception e)
             {
                 TvsuLogger.Instance.Info("Cannot set the service trigger start", e);
                 return false;
+            }
+        }
+
+        /// <summary>Runs a program without a window in a folder, waits for it and returns its exit code; throws when it cannot start.</summary>
+        internal static int RunAndWait(string file, string arguments, string folder)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(file, arguments);
+            info.WorkingDirectory = folder;
+            info.UseShellExecute = false;
+            info.CreateNoWindow = true;
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(info))
+            {
+                p.WaitForExit();
+                return p.ExitCode;
             }
         }
 
@@ -198,25 +204,8 @@ namespace Tvsu.Util
         {
             get
             {
-                try
-                {
-                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Manufacturer FROM Win32_ComputerSystem"))
-                    {
-                        foreach (ManagementBaseObject o in searcher.Get())
-                        {
-                            object maker = o["Manufacturer"];
-                            if (maker != null && maker.ToString().IndexOf("Evritra", StringComparison.OrdinalIgnoreCase) >= 0)
-                            {
-                                return Vendor.Evritra;
-                            }
-                        }
-                    }
-                }
-                catch (System.Exception e)
-                {
-                    TvsuLogger.Instance.Info("Cannot read the machine maker", e);
-                }
-                return Vendor.Other;
+                string maker = EnvironmentManager.QueryWmi("SELECT Manufacturer FROM Win32_ComputerSystem", "Manufacturer");
+                return maker.IndexOf("Evritra", StringComparison.OrdinalIgnoreCase) >= 0 ? Vendor.Evritra : Vendor.Other;
             }
         }
     }

@@ -1,35 +1,13 @@
+using System;
+
 namespace Tvt.ConnectionSettings
 {
-    using System;
-
     /// <summary>
     /// The proxy credentials are wrong or missing.
     /// </summary>
     [Serializable]
     public class ProxyAuthenticationException : Exception
     {
-        /// <summary>
-        /// Creates the exception with the default message.
-        /// </summary>
-        public ProxyAuthenticationException()
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message.
-        /// </summary>
-        public ProxyAuthenticationException(string message)
-            : base(message)
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message and the exception that caused it.
-        /// </summary>
-        public ProxyAuthenticationException(string message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>
@@ -38,28 +16,6 @@ namespace Tvt.ConnectionSettings
     [Serializable]
     public class ProxyAuthenticationCanceledException : ProxyAuthenticationException
     {
-        /// <summary>
-        /// Creates the exception with the default message.
-        /// </summary>
-        public ProxyAuthenticationCanceledException()
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message.
-        /// </summary>
-        public ProxyAuthenticationCanceledException(string message)
-            : base(message)
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message and the exception that caused it.
-        /// </summary>
-        public ProxyAuthenticationCanceledException(string message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>
@@ -68,28 +24,6 @@ namespace Tvt.ConnectionSettings
     [Serializable]
     public class ProxyConnectionException : Exception
     {
-        /// <summary>
-        /// Creates the exception with the default message.
-        /// </summary>
-        public ProxyConnectionException()
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message.
-        /// </summary>
-        public ProxyConnectionException(string message)
-            : base(message)
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message and the exception that caused it.
-        /// </summary>
-        public ProxyConnectionException(string message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>
@@ -98,28 +32,6 @@ namespace Tvt.ConnectionSettings
     [Serializable]
     public class SocksConnectionException : Exception
     {
-        /// <summary>
-        /// Creates the exception with the default message.
-        /// </summary>
-        public SocksConnectionException()
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message.
-        /// </summary>
-        public SocksConnectionException(string message)
-            : base(message)
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message and the exception that caused it.
-        /// </summary>
-        public SocksConnectionException(string message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>
@@ -128,27 +40,5 @@ namespace Tvt.ConnectionSettings
     [Serializable]
     public class AutoScriptEvaluationException : Exception
     {
-        /// <summary>
-        /// Creates the exception with the default message.
-        /// </summary>
-        public AutoScriptEvaluationException()
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message.
-        /// </summary>
-        public AutoScriptEvaluationException(string message)
-            : base(message)
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message and the exception that caused it.
-        /// </summary>
-        public AutoScriptEvaluationException(string message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
     }
 }

@@ -8,9 +8,6 @@ namespace Tvt.FileDownloader
     [Serializable]
     public class FileToDownloadBean
     {
-        /// <summary>File name (relative to the package's repository folder).</summary>
-        public string Name { get; set; }
-
         /// <summary>Size in bytes given by the descriptor.</summary>
         public long Size { get; set; }
 

@@ -1,8 +1,8 @@
+using System;
+using System.Windows.Forms;
+
 namespace Tvt.Notification
 {
-    using System;
-    using System.Windows.Forms;
-
     /// <summary>
     /// A tray icon with balloon tips. Its hidden target window, titled
     /// "Hidden NotifyIconTarget Window", turns the tray message another kernel instance sends to
@@ -39,24 +39,9 @@ namespace Tvt.Notification
         public enum NotifyInfoFlags
         {
             /// <summary>
-            /// No icon.
-            /// </summary>
-            None,
-
-            /// <summary>
             /// Information icon.
             /// </summary>
-            Info,
-
-            /// <summary>
-            /// Warning icon.
-            /// </summary>
-            Warning,
-
-            /// <summary>
-            /// Error icon.
-            /// </summary>
-            Error
+            Info = (int)ToolTipIcon.Info
         }
 
         /// <summary>
@@ -127,20 +112,7 @@ namespace Tvt.Notification
         /// </summary>
         public void ShowBalloon(string title, string text, NotifyInfoFlags icon, int timeoutMs)
         {
-            ToolTipIcon tipIcon = ToolTipIcon.None;
-            switch (icon)
-            {
-                case NotifyInfoFlags.Info:
-                    tipIcon = ToolTipIcon.Info;
-                    break;
-                case NotifyInfoFlags.Warning:
-                    tipIcon = ToolTipIcon.Warning;
-                    break;
-                case NotifyInfoFlags.Error:
-                    tipIcon = ToolTipIcon.Error;
-                    break;
-            }
-            notifyIcon.ShowBalloonTip(timeoutMs, title, text, tipIcon);
+            notifyIcon.ShowBalloonTip(timeoutMs, title, text, (ToolTipIcon)icon);
         }
 
         /// <summary>

@@ -1,10 +1,10 @@
+using System;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using UNCRemoting;
+
 namespace Tvt.UNC_Authenticator
 {
-    using System;
-    using System.Runtime.Remoting.Channels;
-    using System.Runtime.Remoting.Channels.Ipc;
-    using UNCRemoting;
-
     /// <summary>
     /// Access to UNCServer.exe, the process that runs in the signed-in user's context.
     /// </summary>

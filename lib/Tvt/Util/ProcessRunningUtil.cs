@@ -14,18 +14,20 @@ namespace Tvt.Util
         /// </summary>
         public static bool IsProcessRunning(string processName)
         {
-            if (string.IsNullOrEmpty(processName))
-            {
-                return false;
-            }
-            string name = processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
-                ? Path.GetFileNameWithoutExtension(processName) : processName;
-            Process[] processes = Process.GetProcessesByName(name);
+            Process[] processes = GetProcesses(processName);
             foreach (Process p in processes)
             {
                 p.Dispose();
             }
             return processes.Length > 0;
+        }
+
+        /// <summary>
+        /// The running processes of an image name (with or without ".exe").
+        /// </summary>
+        internal static Process[] GetProcesses(string imageName)
+        {
+            return Process.GetProcessesByName(imageName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? Path.GetFileNameWithoutExtension(imageName) : imageName);
         }
     }
 }

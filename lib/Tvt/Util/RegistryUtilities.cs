@@ -26,21 +26,22 @@ namespace Tvt.Util
         public const int FAILURE = 1;
 
         /// <summary>
-        /// Reads a value as a string: "" when the key or value is missing or cannot be read.
+        /// Reads a value as a string: <paramref name="defaultValue"/> when the key or value is
+        /// missing or cannot be read.
         /// </summary>
-        public static string ReadSZ(REGUTIL_KEYS root, string subKey, string valueName)
+        public static string ReadSZ(REGUTIL_KEYS root, string subKey, string valueName, string defaultValue = "")
         {
             try
             {
                 using (RegistryKey key = GetRoot(root).OpenSubKey(subKey, false))
                 {
                     object value = key == null ? null : key.GetValue(valueName);
-                    return value == null ? string.Empty : value.ToString();
+                    return value == null ? defaultValue : value.ToString();
                 }
             }
             catch (Exception)
             {
-                return string.Empty;
+                return defaultValue;
             }
         }
 

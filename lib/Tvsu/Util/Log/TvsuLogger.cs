@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Tvt.Util.Log;
 
 namespace Tvsu.Util.Log
@@ -19,8 +18,7 @@ namespace Tvsu.Util.Log
 
         private TvsuLogger()
         {
-            string allUsers = System.Environment.GetEnvironmentVariable("ALLUSERSPROFILE") ?? string.Empty;
-            logger = new Logger(Path.Combine(allUsers, @"Evritra\SystemUpdate\") + LogFileName);
+            logger = new Logger(Tvsu.Environment.EnvironmentManager.GetAppDataFolder() + LogFileName);
         }
 
         /// <summary>The single product logger.</summary>

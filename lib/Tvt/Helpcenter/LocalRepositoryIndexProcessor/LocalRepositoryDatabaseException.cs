@@ -1,28 +1,13 @@
+using System;
+
 namespace Tvt.Helpcenter.LocalRepositoryIndexProcessor
 {
-    using System;
-
     /// <summary>
     /// The index database of the local repository is missing or corrupt.
     /// </summary>
     [Serializable]
     public class LocalRepositoryDatabaseException : Exception
     {
-        /// <summary>
-        /// Creates the exception with the default message.
-        /// </summary>
-        public LocalRepositoryDatabaseException()
-        {
-        }
-
-        /// <summary>
-        /// Creates the exception with a message.
-        /// </summary>
-        public LocalRepositoryDatabaseException(string message)
-            : base(message)
-        {
-        }
-
         /// <summary>
         /// Creates the exception with a message and the exception that caused it.
         /// </summary>

@@ -23,12 +23,6 @@ namespace Tvt.Util.Log
             this.filePath = filePath;
         }
 
-        /// <summary>The file this logger appends to.</summary>
-        public string FilePath
-        {
-            get { return filePath; }
-        }
-
         /// <summary>Writes one record.</summary>
         public void Log(Level level, string message)
         {
