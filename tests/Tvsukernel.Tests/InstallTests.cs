@@ -16,11 +16,12 @@ namespace Tvsukernel.Tests
     public class InstallTests
     {
         private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-        private readonly SuSdk sdk = SuSdk.Instance;
+        private readonly SuSdk sdk;
 
         public InstallTests()
         {
             Assert.NotNull(TestEnvironment.Root);
+            sdk = SuSdk.Instance;
         }
 
         /// <summary>An update whose repository folder holds install.sh (the script body) and readme.txt.</summary>

@@ -15,11 +15,12 @@ namespace Tvsukernel.Tests
     public class SearchTests
     {
         private const string DetectRoot = @"SOFTWARE\Evritra\System Update\tests\search\";
-        private readonly SuSdk sdk = SuSdk.Instance;
+        private readonly SuSdk sdk;
 
         public SearchTests()
         {
             Assert.NotNull(TestEnvironment.Root);
+            sdk = SuSdk.Instance;
             Registry.LocalMachine.DeleteSubKeyTree(DetectRoot.TrimEnd('\\'), false);
         }
 
