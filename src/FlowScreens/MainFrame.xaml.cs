@@ -34,6 +34,12 @@ namespace Tvsukernel.FlowScreens
             this.nav_scheduler.Content = ResourceManager.GetString("NAV_SCHEDULE_TEXT");
             this.nav_history.Content = ResourceManager.GetString("NAV_HISTORY_TEXT");
             this.nav_hidden.Content = ResourceManager.GetString("NAV_HIDDEN_TEXT");
+
+            // The window opens maximized when it was so before the reboot the controller asked for.
+            if ("Maximized".Equals(Tvt.Util.RegistryUtilities.ReadSZ(Tvt.Util.RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, "SOFTWARE\\Evritra\\System Update\\Preferences\\UserSettings\\General", "WindowState")))
+            {
+                this.WindowState = WindowState.Maximized;
+            }
         }
 
         /// <summary>

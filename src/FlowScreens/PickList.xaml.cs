@@ -29,8 +29,8 @@ namespace Tvsukernel.FlowScreens
         }
 
         /// <summary>
-        /// Builds the list. In NORMAL mode each selected update can also be chosen to be downloaded
-        /// now and installed later.
+        /// Builds the list (updates hidden meanwhile are left out, as when Back rebuilds it). In
+        /// NORMAL mode each selected update can also be chosen to be downloaded now and installed later.
         /// </summary>
         public PickList(Update[] updates, PickListMode mode, RoutedEventHandler[] updateEvents)
         {
@@ -41,6 +41,11 @@ namespace Tvsukernel.FlowScreens
             {
                 foreach (Update u in updates)
                 {
+                    if (u.Status == UpdateStatus.DECLINED)
+                    {
+                        continue;
+                    }
+
                     StackPanel sp;
                     switch (u.Package.Severity.Type)
                     {
