@@ -38,7 +38,6 @@ namespace Tvsukernel
                 DataBase.Instance.ChangeStatus(u, UpdateStatus.READY_TO_INSTALL);
             }
 
-            sdk.ReloadUpdateData();
             if (sdk.GetUpdatesByStatus(UpdateStatus.READY_TO_INSTALL).Length == 0)
             {
                 logger.Info("No installation is left to continue.");

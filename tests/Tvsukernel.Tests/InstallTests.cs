@@ -170,6 +170,9 @@ namespace Tvsukernel.Tests
         [Fact]
         public void AForcedRebootLeavesTheRestForAfterTheRestart()
         {
+            Update delayed = Pkg("exit 0", "RebootDelayed"), next = Pkg("exit 0");
+            sdk.InstallUpdates(new[] { delayed, next });
+            Assert.Equal(UpdateStatus.SUCCESS, next.Status);
             Update forced = Pkg("exit 0", "RebootForced"), rest = Pkg("exit 0");
             sdk.InstallUpdates(new[] { forced, rest });
             Assert.Equal(UpdateStatus.ForcedReboot, forced.Status);

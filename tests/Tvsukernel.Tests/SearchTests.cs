@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Win32;
 using Tvsu.Beans;
 using Tvsu.Coreq;
+using Tvsu.Engine;
 using Tvsu.Environment;
 using Tvsu.Sdk;
 using Tvt.Helpcenter.LocalRepositoryIndexProcessor;
@@ -86,12 +87,14 @@ namespace Tvsukernel.Tests
             string expired = NewId(), broken = NewId();
             string root = Repo(Pkg(expired, extra: "<ExpirationDate>2001-01-01</ExpirationDate>"), Pkg(broken));
             File.Delete(Path.Combine(root, broken, "install.sh"));
+            DataBase.Instance.ChangeStatus(new Update(DescriptorParser.Parse(Path.Combine(root, expired, expired + ".xml")), root, RepositoryTypes.LOCAL), UpdateStatus.INSTALLED);
             Assert.Empty(sdk.GetApplicableUpdates());
             Assert.Contains(sdk.GetUpdatesByStatus(UpdateStatus.EXPIRED), u => u.Id == expired);
             Assert.Contains(sdk.GetUpdatesByStatus(UpdateStatus.INVALID_REPOSITORY), u => u.Id == broken);
             sdk.DeleteExpiredAndNotSupportedUpdates();
             Assert.Empty(sdk.GetUpdatesByStatus(UpdateStatus.EXPIRED));
             Assert.Empty(sdk.GetUpdatesByStatus(UpdateStatus.INVALID_REPOSITORY));
+            Assert.Contains(sdk.GetUpdatesByStatus(UpdateStatus.INSTALLED), u => u.Id == expired);
         }
 
         [Theory]

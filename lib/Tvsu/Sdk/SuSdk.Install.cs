@@ -85,7 +85,7 @@ namespace Tvsu.Sdk
                             lock (pendingSync)
                             {
                                 pendingInstall.Remove(u);
-                                if (u.Status == UpdateStatus.ForcedReboot && pendingInstall.Count > 0)
+                                if (u.Status == UpdateStatus.ForcedReboot && u.Package.Reboot.Type != RebootType.RebootDelayed && pendingInstall.Count > 0)
                                 {
                                     LeaveForRestart();
                                 }
@@ -277,7 +277,8 @@ namespace Tvsu.Sdk
         }
 
         /// <summary>
-        /// Ends the install after a package that forces a restart: the updates not installed become
+        /// Ends the install after a RebootForced or Shutdown package (a RebootDelayed one lets the
+        /// rest install first, its restart comes after the round): the updates not installed become
         /// READY_TO_INSTALL and the Run value ContinueAfterReboot continues them after the restart.
         /// </summary>
         private void LeaveForRestart()
@@ -307,7 +308,6 @@ namespace Tvsu.Sdk
             u.InstallDate = DateTime.Now.Ticks;
             Update record = Copy(u);
             DataBase.Instance.ChangeStatus(record, recorded);
-            DataBase.Instance.ChangeInstallDate(record);
             UpdateTaskListDataBase.Instance.ChangeUpdateTaskStatus(u.Id, task);
         }
 

@@ -483,17 +483,9 @@ namespace Tvsu.Sdk
             }
         }
 
-        /// <summary>Drops the EXPIRED and INVALID_REPOSITORY updates from the last search and the DataBase.</summary>
+        /// <summary>Drops the EXPIRED and INVALID_REPOSITORY updates from the last search (the DataBase never records these statuses, and keeps the history of their ids).</summary>
         public void DeleteExpiredAndNotSupportedUpdates()
         {
-            foreach (Update u in GetUpdatesByStatus(UpdateStatus.EXPIRED))
-            {
-                DataBase.Instance.Remove(u.Id);
-            }
-            foreach (Update u in GetUpdatesByStatus(UpdateStatus.INVALID_REPOSITORY))
-            {
-                DataBase.Instance.Remove(u.Id);
-            }
             lock (updatesSync)
             {
                 currentUpdates.RemoveAll(u => u.Status == UpdateStatus.EXPIRED || u.Status == UpdateStatus.INVALID_REPOSITORY);
