@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Interop;
@@ -45,10 +44,6 @@ namespace Tvsukernel.Dialogs
             /// <summary>A readme or license file shown for reading only (OK).</summary>
             Readme
         }
-
-        [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
-        [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
-        private static extern IntPtr GetForegroundWindow();
 
         private LicenseNotice(string title, LicenseType type)
         {
@@ -120,7 +115,7 @@ namespace Tvsukernel.Dialogs
             {
                 if (MainFrame.Instance == null)
                 {
-                    new WindowInteropHelper(this).Owner = GetForegroundWindow();
+                    new WindowInteropHelper(this).Owner = Messages.GetForegroundWindow();
                 }
                 else
                 {
