@@ -2127,10 +2127,14 @@ namespace Tvsukernel
                         }
                     }
 
-                    PromptForEService pfes = new PromptForEService();
-                    pfes.ShowConfirmationDialog(this.hasRebootDelayed);
+                    bool? dialogResult = new Func<bool?>(() =>
+                    {
+                        PromptForEService pfes = new PromptForEService();
+                        pfes.ShowConfirmationDialog(this.hasRebootDelayed);
+                        return pfes.DialogResult;
+                    })();
 
-                    if (pfes.DialogResult == true && pfes.DialogResult != null)
+                    if (dialogResult == true && dialogResult != null)
                     {
                         try
                         {

@@ -53,16 +53,35 @@ namespace Tvsukernel.Tests
             Assert.Equal(runs ? "deletelogintask" : null, File.Exists(record) ? File.ReadAllText(record).Trim() : null);
         }
 
+        private static string NewId()
+        {
+            return "E" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
+        }
+
+        /// <summary>A folder repository with a critical package per id, coreqs[i] (when given and not empty) being the coreq of ids[i].</summary>
+        private static string Repository(string[] ids, params string[] coreqs)
+        {
+            string repo = TestEnvironment.NewFolder("repo");
+            string index = "";
+            for (int i = 0; i < ids.Length; i++)
+            {
+                string id = ids[i];
+                Directory.CreateDirectory(Path.Combine(repo, id));
+                File.WriteAllText(Path.Combine(repo, id, id + ".xml"), "<Package id=\"" + id + "\" version=\"1\"><Severity type=\"CRITICAL\"/><Reboot type=\"Default\"/>"
+                    + "<Install>install.sh</Install><Files><Installer name=\"install.sh\" size=\"3\"/></Files>"
+                    + (i < coreqs.Length && coreqs[i].Length > 0 ? "<Coreqs><Id>" + coreqs[i] + "</Id></Coreqs>" : "") + "</Package>");
+                File.WriteAllText(Path.Combine(repo, id, "install.sh"), "ok\n");
+                index += "<Package>" + id + "\\" + id + ".xml</Package>";
+            }
+            File.WriteAllText(Path.Combine(repo, "index.xml"), "<Index>" + index + "</Index>");
+            return repo;
+        }
+
         [Fact]
         public void EServiceSearchReturnsTheApplicableUpdatesAndWritesTheProgressFile()
         {
-            string id = "E" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
-            string repo = TestEnvironment.NewFolder("repo");
-            Directory.CreateDirectory(Path.Combine(repo, id));
-            File.WriteAllText(Path.Combine(repo, id, id + ".xml"), "<Package id=\"" + id + "\" version=\"1\"><Severity type=\"CRITICAL\"/>"
-                + "<Install>install.sh</Install><Files><Installer name=\"install.sh\" size=\"3\"/></Files></Package>");
-            File.WriteAllText(Path.Combine(repo, id, "install.sh"), "ok\n");
-            File.WriteAllText(Path.Combine(repo, "index.xml"), "<Index><Package>" + id + "\\" + id + ".xml</Package></Index>");
+            string id = NewId();
+            string repo = Repository(new[] { id });
             string progress = EnvironmentManager.GetAppDataFolder() + "sessionSE\\searchprogress.xml";
             FieldInfo field = typeof(CommandLineParameters).GetField("strProgressFileForEService", BindingFlags.NonPublic | BindingFlags.Static);
             field.SetValue(null, progress);
@@ -94,6 +113,61 @@ namespace Tvsukernel.Tests
                 CommandLineParameters.StrXmlFileRootNodeName = "root";
                 EnvironmentManager.Instance.RepositorySwitch = false;
                 EnvironmentManager.Instance.AryStrLocalRepositories = null;
+            }
+        }
+
+        [Fact]
+        public void EServiceSearchJobWritesEachApplicablePackageWithItsCoreqsAsDependency()
+        {
+            string a = NewId();
+            string b = NewId();
+            EnvironmentManager.Instance.RepositorySwitch = true;
+            EnvironmentManager.Instance.AryStrLocalRepositories = new[] { Repository(new[] { a, b }, "", a) };
+            try
+            {
+                new CommandLineParameters().StartCommanLineParametersForEService(new[] { "SEARCH" });
+                XmlDocument doc = new XmlDocument();
+                doc.Load(EnvironmentManager.GetAppDataFolder() + "sessionSE\\searchresult.xml");
+                Assert.Equal(new[] { a + " ", b + " " + a }, doc.DocumentElement.ChildNodes.Cast<XmlElement>().Select(p => p.GetAttribute("id") + " " + p["Dependency"].InnerText).ToArray());
+            }
+            finally
+            {
+                EnvironmentManager.BEServiceMode = false;
+                EnvironmentManager.Instance.RepositorySwitch = false;
+                EnvironmentManager.Instance.AryStrLocalRepositories = null;
+            }
+        }
+
+        [Fact]
+        public void EServiceInstallWritesEachPackageResultAndEachPhaseProgress()
+        {
+            Update ok = InstallTests.Pkg("exit 0");
+            Update failing = InstallTests.Pkg("exit 7");
+            Update ignored = InstallTests.Pkg("exit 0");
+            string file = EnvironmentManager.GetAppDataFolder() + "sessionSE\\installresult.xml";
+            FieldInfo field = typeof(CommandLineParameters).GetField("strXmlFileForEService", BindingFlags.NonPublic | BindingFlags.Static);
+            field.SetValue(null, file);
+            Tvt.XmlHelp.XmlHelp.StrXmlFileForEService = file;
+            EnvironmentManager.BEServiceMode = true;
+            try
+            {
+                new ProgressThreadEService(ProgressThreadEService.ProgressType.INSTALL, new[] { ok, failing }, new[] { ignored }).StartDownloadAndInstall();
+                XmlDocument doc = new XmlDocument();
+                doc.Load(file);
+                Assert.Equal(new[]
+                {
+                    "Download 100 " + ignored.Id + "=Cancelled_NoPowerSource " + ok.Id + "=DOWNLOADED " + failing.Id + "=DOWNLOADED",
+                    "InstallResult 100 " + ignored.Id + "=Cancelled_NoPowerSource " + ok.Id + "=SUCCESS " + failing.Id + "=INSTALL_FAILED"
+                }, doc.DocumentElement.ChildNodes.Cast<XmlElement>().Select(e => e.Name + " " + e.GetAttribute("Progress")
+                    + string.Concat(e.ChildNodes.Cast<XmlElement>().Select(p => " " + p.GetAttribute("id") + "=" + p.GetAttribute("result"))))
+                    .ToArray());
+            }
+            finally
+            {
+                EnvironmentManager.BEServiceMode = false;
+                field.SetValue(null, "");
+                Tvt.XmlHelp.XmlHelp.StrXmlFileForEService = null;
+                CommandLineParameters.StrXmlFileRootNodeName = "root";
             }
         }
 

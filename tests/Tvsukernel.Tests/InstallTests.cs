@@ -25,7 +25,7 @@ namespace Tvsukernel.Tests
         }
 
         /// <summary>An update whose repository folder holds install.sh (the script body) and readme.txt.</summary>
-        private static Update Pkg(string script, string reboot = "Default")
+        internal static Update Pkg(string script, string reboot = "Default")
         {
             string id = "I" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
             string dir = TestEnvironment.NewFolder("repo");

@@ -156,7 +156,7 @@ namespace Tvsu.Beans
             }
         }
 
-        /// <summary>Resolves the coreq and child ids against GUR2.CandidateUpdates; unknown ids are dropped.</summary>
+        /// <summary>Resolves the coreq and child ids against GUR2.CandidateUpdates; unknown ids are dropped, and a list that resolves to nothing stays null.</summary>
         public void LoadUpdateCoreqs()
         {
             Update[] pool = Tvsu.Gur.GUR2.CandidateUpdates ?? new Update[0];
@@ -177,7 +177,7 @@ namespace Tvsu.Beans
                     }
                 }
             }
-            return found.ToArray();
+            return found.Count == 0 ? null : found.ToArray();
         }
 
         private void AddFiles(List<FileToDownloadBean> list, FileElement[] files)
@@ -200,10 +200,10 @@ namespace Tvsu.Beans
             ChildUpdates = children;
         }
 
-        /// <summary>Updates to install before this one.</summary>
+        /// <summary>Updates to install before this one; null when there are none.</summary>
         public Update[] CoreqUpdates { get; private set; }
 
-        /// <summary>Child updates (skipped with their parent).</summary>
+        /// <summary>Child updates (skipped with their parent); null when there are none.</summary>
         public Update[] ChildUpdates { get; private set; }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
+using System.Xml;
 using Tvsu.Beans;
 using Tvsu.Engine;
 using Tvsu.Environment;
@@ -22,7 +23,8 @@ namespace Tvsu.Sdk
     /// status RESUME (to install) and RESUMEDEFERRED (to download only), which a later run offers
     /// to resume. After a package that forces a restart, the updates still to install are
     /// recorded READY_TO_INSTALL and the Run value ContinueAfterReboot starts
-    /// "Tvsukernel.exe /CONTINUEINSTALL" at the next logon.
+    /// "Tvsukernel.exe /CONTINUEINSTALL" at the next logon. In E-Service mode each package's
+    /// result and each phase's progress are also written into XmlHelp.StrXmlFileForEService.
     /// </summary>
     public partial class SuSdk
     {
@@ -91,6 +93,7 @@ namespace Tvsu.Sdk
                                 }
                             }
                         }
+                        ReportToEService("InstallResult", u.Id, u.Status.ToString(), 100 * (i + 1) / install.Count);
                         SetTaskProgress(50 + 50 * (i + 1) / install.Count, null);
                     }
                     if (cancelRequested)
@@ -188,6 +191,7 @@ namespace Tvsu.Sdk
         {
             long total = 0;
             long done = 0;
+            int handled = 0;
             foreach (Update u in all)
             {
                 total += u.DownloadSize;
@@ -228,11 +232,13 @@ namespace Tvsu.Sdk
                     {
                         SetResult(u, UpdateStatus.DOWNLOADED, UpdateStatus.DOWNLOADED, UpdateTaskStatus.Downloaded);
                     }
+                    ReportToEService("Download", u.Id, UpdateStatus.DOWNLOADED.ToString(), 100 * ++handled / all.Count);
                 }
                 catch (Exception e)
                 {
                     logger.Severe("Download of " + u.Id + " failed", e);
                     SetResult(u, UpdateStatus.DOWNLOAD_FAILED, UpdateStatus.DOWNLOAD_FAILED, UpdateTaskStatus.Failed);
+                    ReportToEService("Download", u.Id, UpdateStatus.DOWNLOAD_FAILED.ToString(), 100 * ++handled / all.Count);
                     lock (pendingSync)
                     {
                         pendingInstall.Remove(u);
@@ -309,6 +315,39 @@ namespace Tvsu.Sdk
             Update record = Copy(u);
             DataBase.Instance.ChangeStatus(record, recorded);
             UpdateTaskListDataBase.Instance.ChangeUpdateTaskStatus(u.Id, task);
+        }
+
+        /// <summary>
+        /// In E-Service mode, sets the Progress (percent of the phase done) of the element
+        /// <paramref name="phase"/> ("Download" or "InstallResult") of the E-Service result file and
+        /// the result of its Package element of the given id. A failed write is logged.
+        /// </summary>
+        private void ReportToEService(string phase, string id, string result, int progress)
+        {
+            string file = Tvt.XmlHelp.XmlHelp.StrXmlFileForEService;
+            if (!EnvironmentManager.BEServiceMode || string.IsNullOrEmpty(file))
+            {
+                return;
+            }
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.Load(file);
+                XmlElement element = doc.DocumentElement[phase];
+                element.SetAttribute("Progress", progress.ToString());
+                foreach (XmlElement package in element.GetElementsByTagName("Package"))
+                {
+                    if (string.Equals(package.GetAttribute("id"), id, StringComparison.OrdinalIgnoreCase))
+                    {
+                        package.SetAttribute("result", result);
+                    }
+                }
+                doc.Save(file);
+            }
+            catch (Exception e)
+            {
+                logger.Severe("Could not write the " + phase + " result of " + id + " to " + file, e);
+            }
         }
 
         /// <summary>A deep copy of the update, so that DataBase records and the callers' objects stay apart.</summary>
