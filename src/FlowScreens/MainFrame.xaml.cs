@@ -10,8 +10,8 @@ using Tvsukernel.Logic;
 namespace Tvsukernel.FlowScreens
 {
     /// <summary>
-    /// The wizard shell: hosts the current screen, the navigation panel and the three shared
-    /// buttons.
+    /// The wizard shell: hosts the current screen, the navigation panel (with the link to the
+    /// metrics settings dialog) and the three shared buttons.
     /// </summary>
     public partial class MainFrame : Window
     {
@@ -34,6 +34,7 @@ namespace Tvsukernel.FlowScreens
             this.nav_scheduler.Content = ResourceManager.GetString("NAV_SCHEDULE_TEXT");
             this.nav_history.Content = ResourceManager.GetString("NAV_HISTORY_TEXT");
             this.nav_hidden.Content = ResourceManager.GetString("NAV_HIDDEN_TEXT");
+            this.hl_metrics.TextContent = ResourceManager.GetString("NAV_METRICS_TEXT");
 
             // The window opens maximized when it was so before the reboot the controller asked for.
             if ("Maximized".Equals(Tvt.Util.RegistryUtilities.ReadSZ(Tvt.Util.RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, "SOFTWARE\\Evritra\\System Update\\Preferences\\UserSettings\\General", "WindowState")))
@@ -228,6 +229,11 @@ namespace Tvsukernel.FlowScreens
 
                 return Tvsu.Util.Tools.SchedulerLockOption.None;
             }
+        }
+
+        private void hl_metrics_Click(object sender, RoutedEventArgs e)
+        {
+            new Tvsukernel.Dialogs.Metrics { Owner = this }.ShowDialog();
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)

@@ -28,9 +28,7 @@ namespace Tvsukernel.FlowScreens
             get
             {
                 // Index 1 maps to CriticalUpdates and any other index, including -1 for no
-                // selection, falls back to RecomendedUpdates. SetNLSTexts adds the critical label
-                // at index 0, so the labels and this mapping disagree; check both before
-                // reordering items.
+                // selection, falls back to RecomendedUpdates.
                 if (cb_packagetype.SelectedIndex == 1)
                     return SchedulerInfo.UpdateTypeEnum.CriticalUpdates;
 
@@ -300,8 +298,8 @@ namespace Tvsukernel.FlowScreens
 
                 tb_packagetype.Text = ResourceManager.GetString("SCHEDULER_PACKAGES_TYPE_TEXT");
                 cb_packagetype.Items.Clear();
-                cb_packagetype.Items.Add(ResourceManager.GetString("CRITICAL_UPDATES_TEXT"));
                 cb_packagetype.Items.Add(ResourceManager.GetString("CRITICAL_RECOMMENDED_UPDATES_TEXT"));
+                cb_packagetype.Items.Add(ResourceManager.GetString("CRITICAL_UPDATES_TEXT"));
 
                 if (EnvironmentManager.Instance.SchedulerFrecuency == "WEEKLY")
                 {

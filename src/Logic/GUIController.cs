@@ -1697,7 +1697,8 @@ namespace Tvsukernel.Logic
 
         /// <summary>
         /// A forced reboot uses the countdown path. An optional reboot is offered only if no reboot
-        /// was already agreed before the install, so the user is not asked twice.
+        /// was already agreed before the install, so the user is not asked twice: an agreed one
+        /// restarts at once.
         /// </summary>
         public void ShowRebootMessage()
         {
@@ -1705,9 +1706,9 @@ namespace Tvsukernel.Logic
             {
                 GUIManager.RebootSystemWithCountingDown();
             }
-            else if (!this.rebooting && this.model.InstallationSummary.RebootNeeded)
+            else if (this.model.InstallationSummary.RebootNeeded)
             {
-                if (RebootSystemMessage("REBOOT_AFTER_INSTALL_MESSAGE"))
+                if (this.rebooting || RebootSystemMessage("REBOOT_AFTER_INSTALL_MESSAGE"))
                 {
                     this.RebootSystem();
                 }
