@@ -661,6 +661,10 @@ namespace Tvsukernel
                 EnvironmentManager.Instance.AryStrLocalRepositories = new string[] { repositoryLocation };
             }
 
+            if (notifyMethod == null || searchMode == null)
+            {
+                return false;
+            }
             notifyMethod = notifyMethod.ToUpper(new CultureInfo("en-US", false));
             searchMode = searchMode.ToUpper(new CultureInfo("en-US", false));
 
@@ -1143,7 +1147,7 @@ namespace Tvsukernel
                         this.childnodeList.Add("Version", updt.Package.Version);
                         this.childnodeList.Add("InstalledVersion", updt.Package.InstalledVersion);
                         this.childnodeList.Add("Severity", updt.Package.Severity.Type.ToString());
-                        this.childnodeList.Add("RebootType", updt.Package.Reboot.Type.ToString());
+                        this.childnodeList.Add("RebootType", updt.Package.Reboot != null ? updt.Package.Reboot.Type.ToString() : "");
                         this.childnodeList.Add("DownloadSize", updt.DownloadSize.ToString());
                         this.childnodeList.Add("DiskSpaceNeeded", updt.DiskSpaceNeeded.ToString());
                         IList filebean1 = updt.GetReadmeFiles();
@@ -1194,9 +1198,11 @@ namespace Tvsukernel
                 XmlReaderSettings setting1 = new XmlReaderSettings();
                 setting1.XmlResolver = null;
                 setting1.DtdProcessing = DtdProcessing.Ignore;
-                XmlReader xmlreader1 = XmlReader.Create(readerPackageToInstall, setting1);
-
-                docPackageToInstallList = new XPathDocument(xmlreader1);
+                setting1.CloseInput = true;
+                using (XmlReader xmlreader1 = XmlReader.Create(readerPackageToInstall, setting1))
+                {
+                    docPackageToInstallList = new XPathDocument(xmlreader1);
+                }
                 naviPackageToInstallList = docPackageToInstallList.CreateNavigator();
                 XPathNodeIterator packageNode = naviPackageToInstallList.Select("/PackagesToInstall/Package");
                 while (packageNode.MoveNext())
@@ -1212,9 +1218,9 @@ namespace Tvsukernel
                 }
                 return res;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                tvsuLogger.Severe("An error ocurred while reading the packages to install", e);
             }
             return null;
         }
@@ -1571,7 +1577,7 @@ namespace Tvsukernel
                             continue;
                         }
                     }
-                    retResult = FilterCoreqReboot(cupd);
+                    retResult |= FilterCoreqReboot(cupd);
                 }
             }
 
@@ -1638,7 +1644,7 @@ namespace Tvsukernel
                 ArrayList newSecondRoundUpdateArray = new ArrayList();
                 foreach (Update upt in secondRoundUpdateArray)
                 {
-                    if (upt != null && upt.Package.Reboot.Type == RebootType.RebootDelayed)
+                    if (upt != null && upt.Package.Reboot != null && upt.Package.Reboot.Type == RebootType.RebootDelayed)
                     {
                         ProcessACNotPluggedIgnoreUpdate(upt, updateToIgnore, secondRoundUpdateArray);
                     }
@@ -1670,7 +1676,7 @@ namespace Tvsukernel
                 ArrayList newSecondRoundUpdateArray = new ArrayList();
                 foreach (Update upt in secondRoundUpdateArray)
                 {
-                    if (upt != null && upt.Package.Reboot.Type == RebootType.RebootDelayed)
+                    if (upt != null && upt.Package.Reboot != null && upt.Package.Reboot.Type == RebootType.RebootDelayed)
                     {
                         ProcessACNotPluggedIgnoreUpdate(upt, updateToIgnore, secondRoundUpdateArray);
                     }
@@ -1923,6 +1929,10 @@ namespace Tvsukernel
                                 updates = this.ArrayListToUpdate(actUpdate);
                             }
                         }
+                        else if (thirdRoundLists.Count == 0)
+                        {
+                            return;
+                        }
                         else
                         {
                             Update[] temp = this.ArrayListToUpdate(thirdRoundLists);
@@ -2111,6 +2121,11 @@ namespace Tvsukernel
                 if (listPackageToInstall != null)
                 {
                     this.InitializeDataBase(listPackageToInstall);
+                    if (updates == null)
+                    {
+                        tvsuLogger.Severe("The database holds no update to install.");
+                        return;
+                    }
 
                     foreach (Update updt in updates)
                     {

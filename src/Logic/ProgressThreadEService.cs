@@ -272,8 +272,9 @@ namespace Tvsukernel.Logic
 
             // This waits for the SDK task to start. Without it, the first pass of the loop would
             // see no running task, take the reported value as 100, and mark the search finished at
-            // once. The wait has no timeout, so it spins forever if the task never starts.
-            while (!Sdk.IsTaskRunning())
+            // once. The wait also ends when the search has ended, so a task that was never seen
+            // running still finishes the loop.
+            while (!Sdk.IsTaskRunning() && !_cancelListProcess.IsCancellationRequested)
                 System.Threading.Thread.Sleep(20);
 
             #endregion
@@ -285,7 +286,7 @@ namespace Tvsukernel.Logic
                 if (Sdk.IsTaskRunning())
                 {
                     te =Sdk.getCurrentTaskProgress();
-                    task = te.Progress;
+                    task = te != null ? te.Progress : max;
                 }
                 else
                 {
@@ -474,8 +475,7 @@ namespace Tvsukernel.Logic
                 TerminateCurrentThread();
                 SetThreadStatus(ThreadStatus.ProcessFinishedAlready);
                 // The return here and the end of the method behave the same. Errors from the
-                // install are swallowed, and the failure only shows in the result status of the
-                // XML files.
+                // install are passed on to the caller.
                 if (threadstatus.Equals(ThreadStatus.CancelingCriticalProcess))
                 {
                     return;
@@ -484,6 +484,7 @@ namespace Tvsukernel.Logic
             catch (Exception)
             {
                 TerminateCurrentThread();
+                throw;
             }
         }
 
@@ -626,8 +627,8 @@ namespace Tvsukernel.Logic
         private void ReportDownloadProgress(long DownloadSize, long TotalSize)
         {
             // Download fills the range 0 to 50. For example, 30 MB of 60 MB gives 100 * 30 / 60 /
-            // 2 = 25. A TotalSize of zero throws DivideByZeroException.
-            int percentage = (int)(100 * DownloadSize / TotalSize / 2);
+            // 2 = 25. A TotalSize of zero counts as 0.
+            int percentage = TotalSize == 0 ? 0 : (int)(100 * DownloadSize / TotalSize / 2);
             if (percentage != iDownloadAndInstallPercentage)
             {
                 LogUpdateProgress(UpdateProcessStage.DownloadAndInstall, percentage);

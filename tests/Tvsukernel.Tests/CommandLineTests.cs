@@ -73,19 +73,20 @@ namespace Tvsukernel.Tests
             return File.Exists(file) ? Ids(File.ReadAllLines(file)) : string.Empty;
         }
 
-        /// <summary>Installed (Default), installed (RebootRequired), optional, RebootForced, Default needing the forced one, already downloaded.</summary>
+        /// <summary>Installed (Default), installed (RebootRequired), optional, RebootForced, Default needing the forced one, Default needing a RebootDelayed one and the first, already downloaded.</summary>
         [Theory]
-        [InlineData("-search A -action INSTALL", "INSTALLED NEEDS_REBOOT INSTALLED none none DOWNLOADED")]
-        [InlineData("-search C -action INSTALL", "INSTALLED none none none none DOWNLOADED")]
-        [InlineData("-search C -action INSTALL -bogus", "none none none none none DOWNLOADED")]
+        [InlineData("-search A -action INSTALL", "INSTALLED NEEDS_REBOOT INSTALLED none none none DOWNLOADED")]
+        [InlineData("-search C -action INSTALL", "INSTALLED none none none none none DOWNLOADED")]
+        [InlineData("-search C -action INSTALL -bogus", "none none none none none none DOWNLOADED")]
         public void InstallJobInstallsTheFilteredFirstRound(string args, string expected)
         {
-            string f = Pkg("CRITICAL", "RebootForced"), a = Pkg("CRITICAL", "Default");
-            string[] ids = { Pkg("CRITICAL", "Default"), Pkg("RECOMMENDED", "RebootRequired"), Pkg("OPTIONAL", "Default"), f, Pkg("CRITICAL", "Default", "<Coreqs><Id>" + f + "</Id></Coreqs>"), a };
+            string f = Pkg("CRITICAL", "RebootForced"), a = Pkg("CRITICAL", "Default"), d = Pkg("CRITICAL", "RebootDelayed"), c = Pkg("CRITICAL", "Default");
+            string[] ids = { c, Pkg("RECOMMENDED", "RebootRequired"), Pkg("OPTIONAL", "Default"), f, Pkg("CRITICAL", "Default", "<Coreqs><Id>" + f + "</Id></Coreqs>"),
+                Pkg("CRITICAL", "Default", "<Coreqs><Id>" + d + "</Id><Id>" + c + "</Id></Coreqs>"), a };
             SuSdk.Instance.InstallUpdates(null, new[] { new Update(DescriptorParser.Parse(Path.Combine(repo, a, a + ".xml")), Path.Combine(repo, a), RepositoryTypes.LOCAL) });
             Run(args + " -noicon -nolicense -includerebootpackages 3 -noreboot");
             Assert.Equal(expected, string.Join(" ", ids.Select(Stored)));
-            Assert.Equal(Ids(ids.Take(5).Where(id => Stored(id) != "none").ToArray()), Installed());
+            Assert.Equal(Ids(ids.Take(6).Where(id => Stored(id) != "none").ToArray()), Installed());
         }
 
         /// <summary>Critical, recommended driver, recommended non-driver, optional driver: a scheduled "-search R" keeps the first two.</summary>

@@ -77,11 +77,14 @@ namespace Tvsukernel.Tests
             return repo;
         }
 
-        [Fact]
-        public void EServiceSearchReturnsTheApplicableUpdatesAndWritesTheProgressFile()
+        /// <summary>An empty repository's search ends before the progress reporter has seen it run.</summary>
+        [Theory]
+        [InlineData(1)]
+        [InlineData(0)]
+        public void EServiceSearchReturnsTheApplicableUpdatesAndWritesTheProgressFile(int packages)
         {
-            string id = NewId();
-            string repo = Repository(new[] { id });
+            string[] ids = Enumerable.Range(0, packages).Select(i => NewId()).ToArray();
+            string repo = Repository(ids);
             string progress = EnvironmentManager.GetAppDataFolder() + "sessionSE\\searchprogress.xml";
             FieldInfo field = typeof(CommandLineParameters).GetField("strProgressFileForEService", BindingFlags.NonPublic | BindingFlags.Static);
             field.SetValue(null, progress);
@@ -90,7 +93,7 @@ namespace Tvsukernel.Tests
             try
             {
                 Update[] found = new ProgressThreadEService(ProgressThreadEService.ProgressType.SEARCH).StartSearch();
-                Assert.Equal(new[] { id + " Applicable" }, found.Select(u => u.Id + " " + u.Status).ToArray());
+                Assert.Equal(ids.Select(id => id + " Applicable"), found.Select(u => u.Id + " " + u.Status));
                 string text = "";
                 for (int i = 0; i < 250 && !text.Contains("Finished"); i++)
                 {
@@ -116,19 +119,24 @@ namespace Tvsukernel.Tests
             }
         }
 
+        /// <summary>The second package names no reboot type.</summary>
         [Fact]
         public void EServiceSearchJobWritesEachApplicablePackageWithItsCoreqsAsDependency()
         {
             string a = NewId();
             string b = NewId();
+            string repo = Repository(new[] { a, b }, "", a);
+            string descriptor = Path.Combine(repo, b, b + ".xml");
+            File.WriteAllText(descriptor, File.ReadAllText(descriptor).Replace("<Reboot type=\"Default\"/>", ""));
             EnvironmentManager.Instance.RepositorySwitch = true;
-            EnvironmentManager.Instance.AryStrLocalRepositories = new[] { Repository(new[] { a, b }, "", a) };
+            EnvironmentManager.Instance.AryStrLocalRepositories = new[] { repo };
             try
             {
                 new CommandLineParameters().StartCommanLineParametersForEService(new[] { "SEARCH" });
                 XmlDocument doc = new XmlDocument();
                 doc.Load(EnvironmentManager.GetAppDataFolder() + "sessionSE\\searchresult.xml");
-                Assert.Equal(new[] { a + " ", b + " " + a }, doc.DocumentElement.ChildNodes.Cast<XmlElement>().Select(p => p.GetAttribute("id") + " " + p["Dependency"].InnerText).ToArray());
+                Assert.Equal(new[] { a + "  Default", b + " " + a + " " }, doc.DocumentElement.ChildNodes.Cast<XmlElement>()
+                    .Select(p => p.GetAttribute("id") + " " + p["Dependency"].InnerText + " " + p["RebootType"].InnerText).ToArray());
             }
             finally
             {
@@ -136,6 +144,27 @@ namespace Tvsukernel.Tests
                 EnvironmentManager.Instance.RepositorySwitch = false;
                 EnvironmentManager.Instance.AryStrLocalRepositories = null;
             }
+        }
+
+        [Fact]
+        public void EServiceInstallJobEndsWhenTheSessionDatabaseHoldsNoUpdate()
+        {
+            typeof(CommandLineParameters).GetField("updates", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            string folder = EnvironmentManager.GetAppDataFolder();
+            Directory.CreateDirectory(folder + "sessionSE");
+            File.Delete(folder + "sessionSE\\updateseservice.ser");
+            File.WriteAllText(folder + "packagetoinstall.xml", "<PackagesToInstall><Package id=\"" + NewId() + "\"/></PackagesToInstall>");
+            try
+            {
+                new CommandLineParameters().StartCommanLineParametersForEService(new[] { "INSTALL" });
+            }
+            finally
+            {
+                EnvironmentManager.BEServiceMode = false;
+                typeof(CommandLineParameters).GetField("strXmlFileForEService", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "");
+                Tvt.XmlHelp.XmlHelp.StrXmlFileForEService = null;
+            }
+            Assert.False(File.Exists(folder + "confirmation.xml"));
         }
 
         [Fact]

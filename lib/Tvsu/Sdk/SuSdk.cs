@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Xml;
 using Tvsu.Beans;
 using Tvsu.Egather;
@@ -33,8 +32,7 @@ namespace Tvsu.Sdk
     /// task updates with <c>SetTaskProgress(percent, download)</c> (download counters may be null;
     /// a DownloadEvent must have a non-zero total). The group name ("RecognizerGroup" for the
     /// search, e.g. "DownloadGroup"/"InstallGroup" for the install) is kept until the next
-    /// BeginTask or <c>SetTaskGroup</c>. EndTask waits up to 200 ms until IsTaskRunning has answered
-    /// true once (the E-Service reporter waits for IsTaskRunning without a timeout).
+    /// BeginTask or <c>SetTaskGroup</c>.
     /// Status store: <see cref="DataBase"/> (ChangeStatus/ChangeInstallDate); the updates of the
     /// last search are held in <c>currentUpdates</c>; GetUpdatesByStatus joins both.
     /// </summary>
@@ -47,7 +45,6 @@ namespace Tvsu.Sdk
         private readonly object searchSync = new object();
         private readonly object updatesSync = new object();
         private TaskEvent currentTask;
-        private bool taskObserved;
         private List<Update> currentUpdates = new List<Update>();
         private readonly TvsuLogger logger = TvsuLogger.Instance;
 
@@ -81,16 +78,11 @@ namespace Tvsu.Sdk
         {
             lock (taskSync)
             {
-                if (currentTask == null)
-                {
-                    return false;
-                }
-                taskObserved = true;
-                return true;
+                return currentTask != null;
             }
         }
 
-        /// <summary>Snapshot of the running task; null when none runs (the task's own callbacks read it, so it does not count as seen).</summary>
+        /// <summary>Snapshot of the running task; null when none runs.</summary>
         public TaskEvent getCurrentTaskProgress()
         {
             lock (taskSync)
@@ -104,7 +96,6 @@ namespace Tvsu.Sdk
         {
             lock (taskSync)
             {
-                taskObserved = false;
                 currentTask = new TaskEvent(0, new ProcessEvent(group, null));
             }
         }
@@ -129,13 +120,9 @@ namespace Tvsu.Sdk
             }
         }
 
-        /// <summary>Ends the running task, after a poller saw it once or 200 ms passed.</summary>
+        /// <summary>Ends the running task.</summary>
         internal void EndTask()
         {
-            for (int i = 0; i < 10 && !taskObserved; i++)
-            {
-                Thread.Sleep(20);
-            }
             lock (taskSync)
             {
                 currentTask = null;
