@@ -621,7 +621,7 @@ namespace Tvsukernel
 
             // Without "utsaccepted" and without an accepted new EULA, no pending helper update is
             // applied, and the execute and UTS folders are left untouched.
-            if (key.GetValue("utsaccepted") == null && !Tools.NewEULAAccepted())
+            if ((key == null || key.GetValue("utsaccepted") == null) && !Tools.NewEULAAccepted())
             {
                 return;
             }
@@ -645,10 +645,8 @@ namespace Tvsukernel
                     if (File.Exists(UTS_CONFIG_FILE))
                         File.Move(UTS_CONFIG_FILE, UTS_CONFIG_TEMP_FILE);
                 }
-                catch (Exception) { /*move failed not need do lanch */}
+                catch (Exception) { /*move failed not need do lanch */ return; }
 
-                // The helper is started even if the move failed. It is pointed at the temp folder
-                // regardless.
                 try
                 {
                     RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\System Update");
@@ -675,8 +673,9 @@ namespace Tvsukernel
             }
             else if (Directory.Exists(UTS_FILE_DIRECTORY))
             {
-                // Retries every 5 seconds until the folder is gone, with no retry limit. Startup
-                // blocks while the folder stays locked.
+                // Retries every 5 seconds until the folder is gone, three tries at most, so a
+                // folder that stays locked does not block startup.
+                int tries = 0;
                 do
                 {
                     try
@@ -684,7 +683,7 @@ namespace Tvsukernel
                         DiskUtilities.DeleteDirectory(UTS_FILE_DIRECTORY);
                     }
                     catch (Exception) { Thread.Sleep(5000); }
-                } while (Directory.Exists(UTS_FILE_DIRECTORY));
+                } while (Directory.Exists(UTS_FILE_DIRECTORY) && ++tries < 3);
             }
         }
 
@@ -717,7 +716,7 @@ namespace Tvsukernel
                         Microsoft.Win32.Registry.LocalMachine.OpenSubKey(REGISTRY_TVSU_ROOT_ENTRY);
                     string last_launched_args = evritraHKLMroot.GetValue(LAST_LAUNCH_ARGS) as string;
 
-                    return last_launched_args;
+                    return last_launched_args ?? "";
                 }
                 catch (Exception) { }
                 return "";

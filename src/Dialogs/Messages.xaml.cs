@@ -182,14 +182,14 @@ namespace Tvsukernel.Dialogs
         }
 
         /// <summary>
-        /// A ticked "do not show again" box wins over the type; ERROR, ErrorShowSupportLink,
-        /// WARNING and RETRY leave the choice at CANCEL even when the OK button is pressed.
+        /// A ticked "do not show again" box wins over the type; ERROR, ErrorShowSupportLink and
+        /// WARNING leave the choice at CANCEL even when the OK button is pressed.
         /// </summary>
         private void UserAccepted(object sender, EventArgs args)
         {
             if (cb_acceptAlways.IsChecked == true)
                 choice = MessageChoice.DONOTSHOW;
-            else if (type.Equals(MessageType.QUESTION) || type.Equals(MessageType.LICENSE) || type.Equals(MessageType.INSTALLNOW) || type.Equals(MessageType.INFORMATION))
+            else if (type.Equals(MessageType.QUESTION) || type.Equals(MessageType.LICENSE) || type.Equals(MessageType.INSTALLNOW) || type.Equals(MessageType.INFORMATION) || type.Equals(MessageType.RETRY))
                 choice = MessageChoice.ACCEPT;
 
             Close();

@@ -81,7 +81,8 @@ namespace Tvsukernel.Dialogs
                 }
                 instance.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 // Starts at 5:00, matching the initial XAML text, and decreases by one second per
-                // tick; for example, 4:59 is shown as "4:59", with seconds padded to two digits.
+                // tick down to 0:00, where the timer stops; for example, 4:59 is shown as "4:59",
+                // with seconds padded to two digits.
                 TimeSpan remains = new TimeSpan(0,5,0);
                 TimeSpan interval = new TimeSpan(0, 0, 1);
                 Timer t = new Timer(1000);
@@ -95,6 +96,10 @@ namespace Tvsukernel.Dialogs
                         instance.Dispatcher.Invoke(()=>
                         {
                             remains -= interval;
+                            if (remains <= TimeSpan.Zero)
+                            {
+                                t.Enabled = false;
+                            }
                             instance.tb_countingdown.Text = string.Format("{0:D1}",remains.Minutes) + ":" + string.Format("{0:D2}", remains.Seconds);
                             AutomationProperties.SetName(instance.tb_countingdown, remains.Minutes.ToString() + "Minutes" + remains.Seconds.ToString() + "seconds before restart");
                         });

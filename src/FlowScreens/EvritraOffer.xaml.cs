@@ -423,10 +423,10 @@ namespace Tvsukernel.FlowScreens
             }
             else
             {
-                // Un-declining drops the last entry, whatever it is: "a,b," becomes "a,b" and then
-                // "a,". This removes this offer only when it was the most recently appended id.
-                EnvironmentManager.Instance.DeclinedOffer = EnvironmentManager.Instance.DeclinedOffer.Substring(0, EnvironmentManager.Instance.DeclinedOffer.Length - 1);
-                EnvironmentManager.Instance.DeclinedOffer = EnvironmentManager.Instance.DeclinedOffer.Substring(0, EnvironmentManager.Instance.DeclinedOffer.LastIndexOf(",") + 1);
+                // Un-declining drops this offer's entry wherever it stands: "a,b,c," becomes "a,c,"
+                // for offer b.
+                string declined = "," + EnvironmentManager.Instance.DeclinedOffer;
+                EnvironmentManager.Instance.DeclinedOffer = declined.Replace("," + EnvironmentManager.OfferPackage.Id + ",", ",").Substring(1);
             }
         }
 

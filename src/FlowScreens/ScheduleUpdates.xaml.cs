@@ -303,7 +303,7 @@ namespace Tvsukernel.FlowScreens
 
                 if (EnvironmentManager.Instance.SchedulerFrecuency == "WEEKLY")
                 {
-                    tb_selectDay.Text = ResourceManager.GetString("NONE_SELECTED_MONTHLY_TEXT");
+                    tb_selectDay.Text = ResourceManager.GetString("RUN_ON_TEXT");
                 }
                 else
                 {
@@ -437,8 +437,7 @@ namespace Tvsukernel.FlowScreens
         private void Lock_Unlock_All_Components(bool b)
         {
             cb_enable_scheduler.IsEnabled = b;
-            // cb_includereboot is not listed here; its enabled state is left to the other
-            // handlers.
+            cb_includereboot.IsEnabled = b;
             tb_packagetype.IsEnabled = b;
             cb_packagetype.IsEnabled = b;
             tb_selectDay.IsEnabled = b;

@@ -94,13 +94,12 @@ namespace Tvsukernel.FlowScreens
             }
             catch (System.Exception ex)
             {
-                // The retry uses the same file and the same format chosen from its extension, and
-                // is not guarded, so a second failure escapes the constructor.
+                // The retry reads the same file as plain text.
                 logger.Info("Error trying to load Welcome text as RTF, will use Plain stream type", ex);
                 if (schedulerlock == Tvsu.Util.Tools.SchedulerLockOption.Partial || schedulerlock == Tvsu.Util.Tools.SchedulerLockOption.Full)
-                    LoadFile(ResourceManager.WelcomeTextNoScheduler, rtb_welcome, ref raw_rtb);
+                    LoadFile(ResourceManager.WelcomeTextNoScheduler, rtb_welcome, ref raw_rtb, true);
                 else
-                    LoadFile(ResourceManager.WelcomeText, rtb_welcome, ref raw_rtb);
+                    LoadFile(ResourceManager.WelcomeText, rtb_welcome, ref raw_rtb, true);
             }
 
             // Lets the hyperlinks inside the read-only loaded document respond to clicks.
@@ -120,9 +119,10 @@ namespace Tvsukernel.FlowScreens
         }
 
         /// <summary>
-        /// Loads a text, rtf or xaml file into the rich text box and returns its plain text
+        /// Loads a text, rtf or xaml file (any file as text when plainText is set) into the rich
+        /// text box and returns its plain text
         /// </summary>
-        private static void LoadFile(string filename, RichTextBox richTextBox, ref string richContent)
+        private static void LoadFile(string filename, RichTextBox richTextBox, ref string richContent, bool plainText = false)
         {
             // Missing or empty paths are skipped quietly, so the FileNotFoundException handler in
             // the caller is only hit if the file vanishes between this check and the open.
@@ -133,7 +133,7 @@ namespace Tvsukernel.FlowScreens
             {
                 TextRange range = new TextRange(richTextBox.Document.ContentStart, richTextBox.Document.ContentEnd);
                 string dataFormat = DataFormats.Text;
-                string extension = Path.GetExtension(filename);
+                string extension = plainText ? string.Empty : Path.GetExtension(filename);
 
                 // Extension match ignores case, so "Welcome.RTF" loads as RTF; any extension other
                 // than .xaml or .rtf is read as plain text.
