@@ -301,14 +301,7 @@ namespace Tvsukernel.FlowScreens
                 cb_packagetype.Items.Add(ResourceManager.GetString("CRITICAL_RECOMMENDED_UPDATES_TEXT"));
                 cb_packagetype.Items.Add(ResourceManager.GetString("CRITICAL_UPDATES_TEXT"));
 
-                if (EnvironmentManager.Instance.SchedulerFrecuency == "WEEKLY")
-                {
-                    tb_selectDay.Text = ResourceManager.GetString("RUN_ON_TEXT");
-                }
-                else
-                {
-                    tb_selectDay.Text = ResourceManager.GetString("RUN_ON_TEXT");
-                }
+                tb_selectDay.Text = ResourceManager.GetString("RUN_ON_TEXT");
 
                 // Index 0 in both lists is a placeholder, which RunOnChanged removes at the first
                 // non-zero selection.
