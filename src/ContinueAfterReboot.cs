@@ -33,9 +33,9 @@ namespace Tvsukernel
             }
 
             SuSdk sdk = SuSdk.Instance;
-            foreach (Update u in sdk.GetUpdatesByStatus(UpdateStatus.RESUME))
+            foreach (Update update in sdk.GetUpdatesByStatus(UpdateStatus.RESUME))
             {
-                DataBase.Instance.ChangeStatus(u, UpdateStatus.READY_TO_INSTALL);
+                DataBase.Instance.ChangeStatus(update, UpdateStatus.READY_TO_INSTALL);
             }
 
             if (sdk.GetUpdatesByStatus(UpdateStatus.READY_TO_INSTALL).Length == 0)

@@ -48,7 +48,7 @@ namespace Tvsukernel
         private const string PACKAGE = "PACKAGE";
 
         private const string FIREWALL_REGISTRY_STANDARD = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\StandardProfile\AuthorizedApplications\List";
-        private const string FIREWALL_REGISTRY_DOMANIN = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\DomainProfile\AuthorizedApplications\List";
+        private const string FIREWALL_REGISTRY_DOMAIN = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\DomainProfile\AuthorizedApplications\List";
         private const string APPNAME = "Tvsu";
         private const string LAST_LAUNCH_ARGS = "LastLaunchedArgs";
         private const string REGISTRY_TVSU_RUNTIME = @"\Preferences\UCSettings\RunTime";
@@ -292,13 +292,13 @@ namespace Tvsukernel
                     TvsuLogger.Instance.Logger.Log(Tvt.Util.Log.Level.Warning, "Set folder " + tmpPath + " permission failed, error code:"
                             + resultCode);
             }
-            catch (Exception msgbox)
+            catch (Exception ex)
             {
                 MetricCollection.Exception("Failed to set TMP folder permission");
                 Messages.ShowStaticMessage(string.Format(permissionExceptionMessage, tmpPath), "Evritra System Update",
                     Dialogs.Messages.MessageType.ERROR, false);
                 // The exception is rethrown after the message so that Main stops startup.
-                throw msgbox;
+                throw ex;
             }
         }
 
@@ -324,11 +324,11 @@ namespace Tvsukernel
             {
                 // GetParentProcessID returns 0 when the lookup fails. GetProcessById then throws,
                 // and the method reports false.
-                Process res = Process.GetProcessById(GetParentProcessID());
-                if (res != null)
+                Process parentProcess = Process.GetProcessById(GetParentProcessID());
+                if (parentProcess != null)
                 {
-                    string processName = res.MainModule.FileName;
-                    if (Path.GetFileName(processName).ToLower() == "explorer.exe")
+                    string processPath = parentProcess.MainModule.FileName;
+                    if (Path.GetFileName(processPath).ToLower() == "explorer.exe")
                         return (true);
                 }
             }
@@ -345,17 +345,17 @@ namespace Tvsukernel
             int result = 0;
             try
             {
-                ManagementObjectSearcher search_mac = new ManagementObjectSearcher(@"Select * from win32_process where handle=" + current);
-                if (search_mac != null)
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"Select * from win32_process where handle=" + current);
+                if (searcher != null)
                 {
-                    ManagementObjectCollection process = search_mac.Get();
-                    if (process != null)
+                    ManagementObjectCollection processObjects = searcher.Get();
+                    if (processObjects != null)
                     {
-                        foreach (ManagementObject manage_obj in process)
+                        foreach (ManagementObject processObject in processObjects)
                         {
-                            if (manage_obj["ParentProcessId"] != null)
+                            if (processObject["ParentProcessId"] != null)
                             {
-                                int.TryParse(manage_obj["ParentProcessId"].ToString(), out result);
+                                int.TryParse(processObject["ParentProcessId"].ToString(), out result);
                                 break;
                             }
                         }
@@ -424,19 +424,18 @@ namespace Tvsukernel
 
         private static void SendMessageToTray()
         {
-            IntPtr WM_USER = new System.IntPtr(0x0202); //WM_LBUTTONUP
-            IntPtr wParam = new System.IntPtr(0x1);
-            IntPtr lParam = new System.IntPtr(0x2);
+            IntPtr WM_LBUTTONUP = new System.IntPtr(0x0202); //WM_LBUTTONUP
+            IntPtr firstWParam = new System.IntPtr(0x1);
+            IntPtr secondWParam = new System.IntPtr(0x2);
             string lpWindowName = "Hidden NotifyIconTarget Window";
-            IntPtr _value = new System.IntPtr(0);
             // If the window is not found, nothing is sent and the caller still exits.
-            _value = FindWindow(null, lpWindowName);
-            if (!_value.Equals(System.IntPtr.Zero))
+            IntPtr trayWindow = FindWindow(null, lpWindowName);
+            if (!trayWindow.Equals(System.IntPtr.Zero))
             {
                 // Two messages are sent, differing only in wParam (1, then 2). Both carry the same
                 // lParam.
-                SendMessage(_value, 0x400, wParam, WM_USER); //0x0400 WM_USER
-                SendMessage(_value, 0x400, lParam, WM_USER); //0x0400 WM_USER
+                SendMessage(trayWindow, 0x400, firstWParam, WM_LBUTTONUP); //0x0400 WM_USER
+                SendMessage(trayWindow, 0x400, secondWParam, WM_LBUTTONUP); //0x0400 WM_USER
             }
         }
 
@@ -454,12 +453,12 @@ namespace Tvsukernel
                     TvsuLogger.Instance.Logger.Log(Tvt.Util.Log.Level.Warning, "Set folder " + path + " permission failed, error code:"
                              + resultCode);
             }
-            catch (Exception msgbox)
+            catch (Exception ex)
             {
                 MetricCollection.Exception("Failed to set sessionSE folder permission");
                 Messages.ShowStaticMessage(string.Format(permissionExceptionMessage, path), "Evritra System Update",
                     Dialogs.Messages.MessageType.ERROR, false);
-                throw msgbox;
+                throw ex;
             }
         }
 
@@ -475,12 +474,12 @@ namespace Tvsukernel
                     TvsuLogger.Instance.Logger.Log(Tvt.Util.Log.Level.Warning, "Set folder " + path + " permission failed, error code:"
                              + resultCode);
             }
-            catch (Exception msgbox)
+            catch (Exception ex)
             {
                 MetricCollection.Exception("Failed to set QualityStats folder permission");
                 Messages.ShowStaticMessage(string.Format(permissionExceptionMessage, path), "Evritra System Update",
                     Dialogs.Messages.MessageType.ERROR, false);
-                throw msgbox;
+                throw ex;
             }
         }
 
@@ -488,14 +487,14 @@ namespace Tvsukernel
         private const string permissionExceptionMessage = "The folder \"{0}\" is locked by another process and cannot be modified.\u00A0" +
             "Please delete the folder manually or restart your computer. Then, launch System Update again.";
 
-        private static void ShowSingletonMessage(string[] mode)
+        private static void ShowSingletonMessage(string[] args)
         {
             string parameter = "";
             // The leading '/' and every '-' are stripped, so "/TVT", "-TVT" and "TVT" all match.
             // The comparison with TVT stays case-sensitive.
-            if (mode != null && mode.Length > 0)
+            if (args != null && args.Length > 0)
             {
-                parameter = mode[0].Replace("/", "");
+                parameter = args[0].Replace("/", "");
                 parameter = parameter.Replace("-", "");
             }
 
@@ -505,21 +504,21 @@ namespace Tvsukernel
             {
                 GUIManager.InitializeGUI();
 
-                string modeCopy = "";
+                string runningMode = "";
                 if (LAUNCH_ARGS.Length > 0)
                 {
-                    modeCopy = LAUNCH_ARGS.Trim().Replace("/", "");
-                    modeCopy = modeCopy.Replace("-", "");
+                    runningMode = LAUNCH_ARGS.Trim().Replace("/", "");
+                    runningMode = runningMode.Replace("-", "");
                 }
 
                 // An empty LAUNCH_ARGS means the running instance was opened manually with no
                 // arguments.
-                if (modeCopy == "" || modeCopy == BEGIN_SEARCH)
+                if (runningMode == "" || runningMode == BEGIN_SEARCH)
                 {
                     Messages.ShowStaticMessage(ResourceManager.GetString("AU_SU_CLOSE_MESSAGE"),
                         ResourceManager.ActiveUpdateName, Dialogs.Messages.MessageType.INFORMATION, false);
                 }
-                else if (modeCopy.ToUpper().IndexOf(SCHEDULER) >= 0)
+                else if (runningMode.ToUpper().IndexOf(SCHEDULER) >= 0)
                 {
                     Messages.ShowStaticMessage(ResourceManager.GetString("AU_SCHEDULER_IS_RUNNING_MESSAGE"),
                         ResourceManager.ActiveUpdateName, Dialogs.Messages.MessageType.INFORMATION, false);
@@ -554,7 +553,7 @@ namespace Tvsukernel
                 // Any argument containing "install", in any case, sets BOfferEnabled to false.
                 if (arrayPrint.ToLower().Contains("install"))
                 {
-                    EnvironmentManager.BOfferEnabled = false as bool?;
+                    EnvironmentManager.BOfferEnabled = false;
                 }
             }
 
@@ -579,15 +578,15 @@ namespace Tvsukernel
                 // minus four. When "/extra1" is absent or first, the array becomes empty.
                 if (index != 0)
                 {
-                    string[] a = new string[arguments.Length - 4];
+                    string[] keptArguments = new string[arguments.Length - 4];
                     for (int i = 0; i < index; i++)
                     {
-                        a[i] = arguments[i];
+                        keptArguments[i] = arguments[i];
                     }
                     // The caller's array is replaced through ref. LaunchApplication computes
-                    // arrayArgs2 before calling this, so the launch modes still get their original
+                    // modeArgs before calling this, so the launch modes still get their original
                     // arguments.
-                    arguments = a;
+                    arguments = keptArguments;
                 }
                 else
                 {
@@ -696,9 +695,7 @@ namespace Tvsukernel
                     RegistryKey evritraHKLMroot =
                         Microsoft.Win32.Registry.LocalMachine.OpenSubKey(REGISTRY_TVSU_ROOT_ENTRY);
 
-                    string installDir = evritraHKLMroot.GetValue(REGISTRY_INSTALL_DIRECTORY_ENTRY) as string;
-
-                    return (installDir);
+                    return evritraHKLMroot.GetValue(REGISTRY_INSTALL_DIRECTORY_ENTRY) as string;
                 }
                 catch (Exception) { }
 
@@ -714,9 +711,7 @@ namespace Tvsukernel
                 {
                     RegistryKey evritraHKLMroot =
                         Microsoft.Win32.Registry.LocalMachine.OpenSubKey(REGISTRY_TVSU_ROOT_ENTRY);
-                    string last_launched_args = evritraHKLMroot.GetValue(LAST_LAUNCH_ARGS) as string;
-
-                    return last_launched_args ?? "";
+                    return evritraHKLMroot.GetValue(LAST_LAUNCH_ARGS) as string ?? "";
                 }
                 catch (Exception) { }
                 return "";
@@ -764,9 +759,7 @@ namespace Tvsukernel
 
         private void LaunchContinueInstallingAfterReboot(string[] arguments)
         {
-            ContinueAfterReboot continueAfterReboot;
-
-            continueAfterReboot = new ContinueAfterReboot();
+            ContinueAfterReboot continueAfterReboot = new ContinueAfterReboot();
             continueAfterReboot.StartAfterReboot(arguments);
         }
 
@@ -805,7 +798,7 @@ namespace Tvsukernel
                 CreateUserDefaultSchedulerReg();
             }
 
-            bool isbeginingSearch = false;
+            bool isBeginSearch = false;
             // The connection settings dialog is shown only for a launch with no arguments, or when
             // any argument contains "beginsearch" in any case.
             if ((args == null) || (args.Length == 0))
@@ -818,11 +811,11 @@ namespace Tvsukernel
                 {
                     if (arg.ToLower().Contains("beginsearch"))
                     {
-                        isbeginingSearch = true;
+                        isBeginSearch = true;
                     }
                 }
 
-                if (isbeginingSearch)
+                if (isBeginSearch)
                 {
                     ConnectionSettings.ShowDialog = true;
                 }
@@ -834,9 +827,9 @@ namespace Tvsukernel
 
             // A begin-search launch skips the subscription schedule update. Every other launch,
             // including manual, reapplies it.
-            if (!isbeginingSearch)
+            if (!isBeginSearch)
             {
-                ProcessScheduleSettingsInSubsriptionFile();
+                ProcessScheduleSettingsInSubscriptionFile();
             }
 
             //launch manual
@@ -857,19 +850,19 @@ namespace Tvsukernel
             taskName = taskName.Replace("/", "");
             taskName = taskName.Replace("-", "");
 
-            ArrayList Lvalue = new ArrayList(args);
+            ArrayList remainingArgs = new ArrayList(args);
             // This removes an element equal to the stripped name. That only matches when args[0]
             // carried no '/' or '-'.
-            Lvalue.Remove(taskName);
-            string[] arrayArgs2;
-            if (Lvalue.Count == 0)
-                arrayArgs2 = new string[0];
+            remainingArgs.Remove(taskName);
+            string[] modeArgs;
+            if (remainingArgs.Count == 0)
+                modeArgs = new string[0];
             else
             {
-                // This removes the original first argument. For {"/CM","-search","A"}, arrayArgs2
+                // This removes the original first argument. For {"/CM","-search","A"}, modeArgs
                 // is {"-search","A"}.
-                Lvalue.Remove(args[0]);
-                arrayArgs2 = (String[])Lvalue.ToArray(typeof(String));
+                remainingArgs.Remove(args[0]);
+                modeArgs = (String[])remainingArgs.ToArray(typeof(String));
             }
 
             // Metric collection
@@ -892,17 +885,17 @@ namespace Tvsukernel
             else if (SCHEDULER == taskName)
             {
                 SetLastLaunchArgs(ref args);
-                LaunchScheduler(arrayArgs2);
+                LaunchScheduler(modeArgs);
             }
             else if (StringUtilities.Compare(COMMANDLINE, taskName, true))
             {
                 SetLastLaunchArgs(ref args);
-                LaunchCommandLine(arrayArgs2);
+                LaunchCommandLine(modeArgs);
             }
             else if (CONTINUE_INSTALLING == taskName)
             {
                 SetLastLaunchArgs(ref args);
-                LaunchContinueInstallingAfterReboot(arrayArgs2);
+                LaunchContinueInstallingAfterReboot(modeArgs);
             }
             else if (BEGIN_SEARCH == taskName)
             {
@@ -916,7 +909,7 @@ namespace Tvsukernel
             }
         }
 
-        private void ProcessScheduleSettingsInSubsriptionFile()
+        private void ProcessScheduleSettingsInSubscriptionFile()
         {
             try
             {
@@ -933,63 +926,63 @@ namespace Tvsukernel
                 string notifyOption = String.Empty;
                 string time = String.Empty;
                 string day = String.Empty;
-                Random radom = new Random();
+                Random random = new Random();
                 // Next(1000) % 9 gives 0–8 and zero is redrawn, so 1–8. Adding 9 makes the hour
                 // 10–17.
-                int randomResult = radom.Next(1000) % 9;
-                while (0 == randomResult)
+                int randomHour = random.Next(1000) % 9;
+                while (0 == randomHour)
                 {
-                    randomResult = radom.Next(1000) % 9;
+                    randomHour = random.Next(1000) % 9;
                 }
-                randomResult += 9;
+                randomHour += 9;
 
                 // Minute and second both fall in 1–58, because % 59 gives 0–58 and zero is
                 // redrawn.
-                int randomTimeMinute = radom.Next(1000) % 59;
+                int randomTimeMinute = random.Next(1000) % 59;
                 while (0 == randomTimeMinute)
                 {
-                    randomTimeMinute = radom.Next(1000) % 59;
+                    randomTimeMinute = random.Next(1000) % 59;
                 }
 
-                int randomTimeScend = radom.Next(1000) % 59;
-                while (0 == randomTimeScend)
+                int randomTimeSecond = random.Next(1000) % 59;
+                while (0 == randomTimeSecond)
                 {
-                    randomTimeScend = radom.Next(1000) % 59;
+                    randomTimeSecond = random.Next(1000) % 59;
                 }
 
                 // Weekday is 1–4, which maps to Monday–Thursday. Month day is 1–27, formatted with
                 // two digits, for example "07".
-                int randomWeekday = radom.Next(1000) % 5;
+                int randomWeekday = random.Next(1000) % 5;
                 while (0 == randomWeekday)
                 {
-                    randomWeekday = radom.Next(1000) % 5;
+                    randomWeekday = random.Next(1000) % 5;
                 }
 
-                int randomMonthday = radom.Next(1000) % 28;
+                int randomMonthday = random.Next(1000) % 28;
                 while (0 == randomMonthday)
                 {
-                    randomMonthday = radom.Next(1000) % 28;
+                    randomMonthday = random.Next(1000) % 28;
                 }
 
                 // Example default time: hour 14, minute 7, second 33 give "14:07:33".
-                string defaultTime = randomResult.ToString("00") + ":" + randomTimeMinute.ToString("00") + ":" + randomTimeScend.ToString("00");
+                string defaultTime = randomHour.ToString("00") + ":" + randomTimeMinute.ToString("00") + ":" + randomTimeSecond.ToString("00");
                 string defaultWeekday = Enum.GetName(typeof(DayOfWeek), randomWeekday).ToUpper();
                 string defaultMonthday = randomMonthday.ToString("00");
 
-                string geFrequencyFromSubscritpionSettings = string.Empty;
-                string getSearchModeFromSubscritpionSettings = string.Empty;
-                string getNotifyOptionFromSubscritpionSettings = string.Empty;
+                string subscriptionFrequency = string.Empty;
+                string subscriptionSearchMode = string.Empty;
+                string subscriptionNotifyOption = string.Empty;
                 if (SubscriptionFile.InitSettings())
                 {
-                    geFrequencyFromSubscritpionSettings = SubscriptionFile.GetSetting("SchedulerFrequency");
-                    getSearchModeFromSubscritpionSettings = SubscriptionFile.GetSetting("SchedulerSearchMode");
-                    getNotifyOptionFromSubscritpionSettings = SubscriptionFile.GetSetting("SchedulerNotifyOptions");
+                    subscriptionFrequency = SubscriptionFile.GetSetting("SchedulerFrequency");
+                    subscriptionSearchMode = SubscriptionFile.GetSetting("SchedulerSearchMode");
+                    subscriptionNotifyOption = SubscriptionFile.GetSetting("SchedulerNotifyOptions");
 
                     // An empty frequency in the subscription file leaves the schedule unchanged.
                     // It is only logged.
-                    if (geFrequencyFromSubscritpionSettings != string.Empty)
+                    if (subscriptionFrequency != string.Empty)
                     {
-                        frequency = geFrequencyFromSubscritpionSettings;
+                        frequency = subscriptionFrequency;
 
                         // Without a user change, the subscription's search mode and notify option
                         // win. Otherwise the user's own values are kept, and only the frequency
@@ -998,11 +991,11 @@ namespace Tvsukernel
                         {
                             TvsuLogger.Instance.Logger.Log(Tvt.Util.Log.Level.Info, "User haven't set own setting, Update schedule task with web settings");
 
-                            searchMode = getSearchModeFromSubscritpionSettings;
-                            notifyOption = getNotifyOptionFromSubscritpionSettings;
+                            searchMode = subscriptionSearchMode;
+                            notifyOption = subscriptionNotifyOption;
                             // When the frequency is unchanged (ignoring case), the stored day and
                             // time are kept. Otherwise the day is re-drawn for the new frequency.
-                            if (String.Compare(geFrequencyFromSubscritpionSettings,
+                            if (String.Compare(subscriptionFrequency,
                                 EnvironmentManager.Instance.SchedulerFrecuency, true) == 0)
                             {
                                 day = EnvironmentManager.Instance.SchedulerRunOn;
@@ -1020,7 +1013,7 @@ namespace Tvsukernel
                             searchMode = EnvironmentManager.Instance.SchedulerSearchMode;
                             notifyOption = EnvironmentManager.Instance.SchedulerNotifyOptions;
 
-                            if (String.Compare(geFrequencyFromSubscritpionSettings,
+                            if (String.Compare(subscriptionFrequency,
                                EnvironmentManager.Instance.SchedulerFrecuency, true) == 0)
                             {
                                 day = EnvironmentManager.Instance.SchedulerRunOn;
@@ -1201,32 +1194,32 @@ namespace Tvsukernel
         {
             try
             {
-                Random radom = new Random();
-                int randomResult = radom.Next(1000) % 9;
-                while (0 == randomResult)
+                Random random = new Random();
+                int randomHour = random.Next(1000) % 9;
+                while (0 == randomHour)
                 {
-                    randomResult = radom.Next(1000) % 9;
+                    randomHour = random.Next(1000) % 9;
                 }
-                randomResult += 9;
+                randomHour += 9;
 
-                int randomTimeMinute = radom.Next(1000) % 59;
+                int randomTimeMinute = random.Next(1000) % 59;
                 while (0 == randomTimeMinute)
                 {
-                    randomTimeMinute = radom.Next(1000) % 59;
+                    randomTimeMinute = random.Next(1000) % 59;
                 }
 
-                int randomTimeScend = radom.Next(1000) % 59;
-                while (0 == randomTimeScend)
+                int randomTimeSecond = random.Next(1000) % 59;
+                while (0 == randomTimeSecond)
                 {
-                    randomTimeScend = radom.Next(1000) % 59;
+                    randomTimeSecond = random.Next(1000) % 59;
                 }
-                int randomWeekday = radom.Next(1000) % 5;
+                int randomWeekday = random.Next(1000) % 5;
                 while (0 == randomWeekday)
                 {
-                    randomWeekday = radom.Next(1000) % 5;
+                    randomWeekday = random.Next(1000) % 5;
                 }
 
-                string defaultTime = randomResult.ToString("00") + ":" + randomTimeMinute.ToString("00") + ":" + randomTimeScend.ToString("00");
+                string defaultTime = randomHour.ToString("00") + ":" + randomTimeMinute.ToString("00") + ":" + randomTimeSecond.ToString("00");
 
                 string directory = EnvironmentManager.InstallDirectory;
                 if (directory.EndsWith(@"\"))
@@ -1290,8 +1283,7 @@ namespace Tvsukernel
                 if (Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\System Update").GetValue("FirstTimeRun") == null ||
                     Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\System Update").GetValue("FirstTimeRun").ToString().ToUpper() == "TRUE")
                 {
-                    bool result = false;
-                    result = Tools.SetServiceTriggerStart(
+                    bool result = Tools.SetServiceTriggerStart(
                         Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evritra\System Update").GetValue(REGISTRY_INSTALL_DIRECTORY_ENTRY).ToString());
                     if (result == true)
                     {
