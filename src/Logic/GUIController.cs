@@ -178,12 +178,12 @@ namespace Tvsukernel.Logic
             }
         }
 
-        public GUIController(SuSdk s, GUIModel mo)
+        public GUIController(SuSdk sdk, GUIModel model)
         {
             this.logger.Fine("Creating GUIController...");
             this.environment = EnvironmentManager.Instance;
-            this.sdk = s;
-            this.model = mo;
+            this.sdk = sdk;
+            this.model = model;
             this.systemVendor = Tools.SystemVendor;
 
             this.navigationevents = new RoutedEventHandler[] { 
@@ -310,7 +310,7 @@ namespace Tvsukernel.Logic
                 this.title = ResourceManager.ProductName;
                 this.messagetype = Tvsukernel.Dialogs.Messages.MessageType.QUESTION;
                 this.mainframe.Dispatcher.Invoke(new Action(this.ShowMessage));
-                if (this.messagechoice.Equals((Enum) Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
+                if (this.messagechoice.Equals(Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
                 {
                     choice = true;
                     // When the cancel is accepted, a message is also sent to any open login
@@ -328,15 +328,14 @@ namespace Tvsukernel.Logic
         /// </summary>
         private static void SendMessageToCredentialDialog()
         {
-            IntPtr WM_CLOSE = new IntPtr(0x800);
-            IntPtr IDNO = new IntPtr(8);
-            IntPtr Temp = new IntPtr(0);
-            string className = "LoginDialog";
+            IntPtr lParam = new IntPtr(0x800);
+            IntPtr wParam = new IntPtr(8);
+            string windowTitle = "LoginDialog";
 
-            Temp = FindWindow(null, className);
-            if (!Temp.Equals(IntPtr.Zero))
+            IntPtr loginWindow = FindWindow(null, windowTitle);
+            if (!loginWindow.Equals(IntPtr.Zero))
             {
-                SendMessage(Temp, 0x400, IDNO, WM_CLOSE);
+                SendMessage(loginWindow, 0x400, wParam, lParam);
             }
         }
 
@@ -347,7 +346,7 @@ namespace Tvsukernel.Logic
             this.title = ResourceManager.ProductName;
             this.messagetype = Tvsukernel.Dialogs.Messages.MessageType.QUESTION;
             this.mainframe.Dispatcher.Invoke(new Action(this.ShowMessage));
-            if (this.messagechoice.Equals((Enum) Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
+            if (this.messagechoice.Equals(Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
             {
                 choice = true;
             }
@@ -361,7 +360,7 @@ namespace Tvsukernel.Logic
             this.title = ResourceManager.ProductName;
             this.messagetype = Tvsukernel.Dialogs.Messages.MessageType.QUESTION;
             this.mainframe.Dispatcher.Invoke(new Action(this.ShowMessage));
-            if (this.messagechoice.Equals((Enum) Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
+            if (this.messagechoice.Equals(Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
             {
                 choice = true;
             }
@@ -375,7 +374,7 @@ namespace Tvsukernel.Logic
             this.title = ResourceManager.ProductName;
             this.messagetype = Tvsukernel.Dialogs.Messages.MessageType.QUESTION;
             this.mainframe.Dispatcher.Invoke(new Action(this.ShowMessage));
-            if (this.messagechoice.Equals((Enum) Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
+            if (this.messagechoice.Equals(Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
             {
                 choice = true;
             }
@@ -387,16 +386,16 @@ namespace Tvsukernel.Logic
         /// made to match the current window, maximized or normal, so the window opens the same way
         /// after the reboot. Any error while saving is ignored and still returns true.
         /// </summary>
-        private bool RebootSystemMessage(string message, string updateTitles = "")
+        private bool RebootSystemMessage(string messageKey, string updateTitles = "")
         {
             bool result = false;
             // The resource text comes first, then a blank line, then the optional list of update
             // titles.
-            this.message = ResourceManager.GetString(message, new string[0]) + "\r\n\r\n" + updateTitles;
+            this.message = ResourceManager.GetString(messageKey, new string[0]) + "\r\n\r\n" + updateTitles;
             this.title = ResourceManager.ProductName;
             this.messagetype = Tvsukernel.Dialogs.Messages.MessageType.INFORMATIONWITHCANCEL;
             mainframe.Dispatcher.Invoke(new Action(this.ShowMessage));
-            if (this.messagechoice.Equals((Enum)Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
+            if (this.messagechoice.Equals(Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
             {
                 try
                 {
@@ -551,7 +550,7 @@ namespace Tvsukernel.Logic
                     {
                         closeApp = true;
                     }
-                    else if (choice.Equals((Enum)Tvsukernel.Dialogs.Messages.MessageChoice.DONOTSHOW))
+                    else if (choice.Equals(Tvsukernel.Dialogs.Messages.MessageChoice.DONOTSHOW))
                     {
                         closeApp = true;
                         environment.AskBeforeClosing = "NO";
@@ -569,10 +568,9 @@ namespace Tvsukernel.Logic
                     // paused thread.
                     if (pausing)
                     {
-                        bool cancel = false;
                         pausing = false;
 
-                        cancel = CancelPausedInstallation();
+                        bool cancel = CancelPausedInstallation();
 
                         if (!cancel)
                         {
@@ -583,7 +581,7 @@ namespace Tvsukernel.Logic
                     // Stopping with "EXIT" may fail while a critical step runs. The window then
                     // stays open and closing is set, so later close requests skip the prompts and
                     // return false until the process finishes.
-                    if (this.progressthread.Stop("EXIT").Equals((Enum)ProgressThread.ThreadStatus.CancelSuccessful))
+                    if (this.progressthread.Stop("EXIT").Equals(ProgressThread.ThreadStatus.CancelSuccessful))
                     {
                         this.exiting = true;
                         closeApp = true;
@@ -622,7 +620,7 @@ namespace Tvsukernel.Logic
                 this.messagetype = Tvsukernel.Dialogs.Messages.MessageType.QUESTION;
                 logger.Info("A second-chance for accepting a package license is displayed for: " + u.Title);
                 this.mainframe.Dispatcher.Invoke(new Action(this.ShowMessage));
-                if (this.messagechoice.Equals((Enum) Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
+                if (this.messagechoice.Equals(Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
                 {
                     choice = true;
                 }
@@ -968,7 +966,7 @@ namespace Tvsukernel.Logic
                     title = ResourceManager.ProductName;
                     messagetype = Tvsukernel.Dialogs.Messages.MessageType.QUESTION;
                     mainframe.Dispatcher.Invoke(new Action(ShowMessage));
-                    if (messagechoice.Equals((Enum)Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
+                    if (messagechoice.Equals(Tvsukernel.Dialogs.Messages.MessageChoice.ACCEPT))
                     {
                         choice = true;
                     }
@@ -1017,10 +1015,10 @@ namespace Tvsukernel.Logic
         #region Business Logic that should be moved from the Logic layer!
 
         /// <summary>
-        /// Despite the name, this returns true when at least one update is visible, not declined,
-        /// not DOWNLOADED and not RECOMMENDED. It returns false for an empty array.
+        /// Returns true when at least one update is visible, not declined, not DOWNLOADED and not
+        /// RECOMMENDED. It returns false for an empty array.
         /// </summary>
-        public static bool IsAllDeferOrHiddenUpdates(Update[] ups)
+        public static bool HasImportantUpdates(Update[] ups)
         {
             bool findImportantUpdate = false;
             foreach (Update update in ups)
@@ -1357,10 +1355,10 @@ namespace Tvsukernel.Logic
                     conn.DoEvent(UNCAction.ShowUrl, url);
                 }
             }
-            catch (Exception oe)
+            catch (Exception ex)
             {
                 this.message = ResourceManager.GetString("MSG_ERR_OPEN_URL", new string[0]);
-                logger.Info("Can open the url ", oe);
+                logger.Info("Can open the url ", ex);
                 this.title = ResourceManager.ProductName;
                 this.messagetype = Tvsukernel.Dialogs.Messages.MessageType.ERROR;
                 this.mainframe.Dispatcher.Invoke(new Action(this.ShowMessage));
@@ -1426,37 +1424,37 @@ namespace Tvsukernel.Logic
             logger.Info("Installing updates...");
 
             Tvsukernel.FlowScreens.ReviewUpdates reviewScreen = (Tvsukernel.FlowScreens.ReviewUpdates)mainframe.CurrentControl;
-            LicenseHandling lh;            
+            LicenseHandling licenseHandling;            
             
             try
             {
                 // LicenseHandling may show licence dialogs through AskForLicenseAgreement. Any
                 // exception from it is shown to the user and sends the window back to the Welcome
                 // screen.
-                lh = new LicenseHandling(reviewScreen.UpdatesToInstall, reviewScreen.UpdatesToDefer, reviewScreen.AllUpdates, this);
-                lh.ProcessUpdates();
+                licenseHandling = new LicenseHandling(reviewScreen.UpdatesToInstall, reviewScreen.UpdatesToDefer, reviewScreen.AllUpdates, this);
+                licenseHandling.ProcessUpdates();
             }
-            catch (Exception oe)
+            catch (Exception ex)
             {
-                ShowErrorMessage(oe);
+                ShowErrorMessage(ex);
                 BackToMain();
                 return;
             }
 
             // If both lists are empty, for example because every licence was declined, the method
             // does nothing and the Review screen stays.
-            if (lh.InstallDetails.Length + lh.DeferDetails.Length > 0)
+            if (licenseHandling.InstallDetails.Length + licenseHandling.DeferDetails.Length > 0)
             {
-                logger.Info("**About to Install " + lh.InstallDetails.Length +
-                    " updates.\n**About to Defer " + lh.DeferDetails.Length + " updates.");
+                logger.Info("**About to Install " + licenseHandling.InstallDetails.Length +
+                    " updates.\n**About to Defer " + licenseHandling.DeferDetails.Length + " updates.");
 
                 //Check if the package is selected from aggregation screen.
                 EnvironmentManager.PackageFromUser = true;
-                this.model.UpdatesToInstall = lh.InstallDetails;
-                this.model.UpdatesToDefer = lh.DeferDetails;
+                this.model.UpdatesToInstall = licenseHandling.InstallDetails;
+                this.model.UpdatesToDefer = licenseHandling.DeferDetails;
 
-                bool rebootRequired = false, rebootDelayed = false, closeApp = false;
-                foreach (Update update in lh.InstallDetails)
+                bool rebootRequired = false, rebootDelayed = false, proceedToInstall = false;
+                foreach (Update update in licenseHandling.InstallDetails)
                 {
                     if (update.Package.Reboot != null)
                     {
@@ -1481,10 +1479,10 @@ namespace Tvsukernel.Logic
                 if (rebootDelayed || rebootRequired)
                 {
                     char bullet = '\u2022';
-                    String BULLET_INDENTION = bullet + "  ";
+                    String bulletIndentation = bullet + "  ";
                     String updateTitles = string.Empty;
 
-                    foreach (Update u in lh.InstallDetails)
+                    foreach (Update u in licenseHandling.InstallDetails)
                     {
                         if (u.Package.Reboot != null)
                         {
@@ -1492,7 +1490,7 @@ namespace Tvsukernel.Logic
                                 u.Package.Reboot.Type == RebootType.RebootForced ||
                                 u.Package.Reboot.Type == RebootType.RebootRequired)
                             {
-                                updateTitles += BULLET_INDENTION + u.Title + "\r\n";
+                                updateTitles += bulletIndentation + u.Title + "\r\n";
                             }
                         }
                     }
@@ -1502,30 +1500,30 @@ namespace Tvsukernel.Logic
                     if (rebootDelayed)
                     {
                         // Only an accepted prompt lets the install go ahead. If it is declined,
-                        // closeApp stays false and no ProgressThread is started, so the Review
-                        // screen stays as it is.
+                        // proceedToInstall stays false and no ProgressThread is started, so the
+                        // Review screen stays as it is.
                         if (RebootSystemMessage("REBOOTDELAYED_BEFORE_INSTALL_MESSAGE", updateTitles))
                         {
-                            closeApp = true;
+                            proceedToInstall = true;
                             this.forceRebootDueToRebootDelayed = true;
                             EnvironmentManager.HasRebootDelayed = true;
                         }
                     }
                     else if (RebootSystemMessage("REBOOT_BEFORE_INSTALL_MESSAGE2", updateTitles))
                     {
-                        closeApp = true;
+                        proceedToInstall = true;
                         this.rebooting = true;
                     }
                 }
-                // lh.InstallDetails has no updates which require reboot.
+                // licenseHandling.InstallDetails has no updates which require reboot.
                 else
                 {
-                    closeApp = true;
+                    proceedToInstall = true;
                 }
                 
-                // closeApp means "go on to install", not "close the application". It is true when
-                // no reboot is needed or when the user accepted the reboot prompt.
-                if (closeApp.Equals(true))
+                // proceedToInstall is true when no reboot is needed or when the user accepted the
+                // reboot prompt.
+                if (proceedToInstall.Equals(true))
                 {
                     #region RebootDelayed exclude update routine
                     // The ignore list is reset on every install round, so updates skipped earlier
@@ -1539,7 +1537,7 @@ namespace Tvsukernel.Logic
                             EnvironmentManager.UpdatesToIgnoreDueToNoACPower = null;
                             List<Update> ignoreDueToNoACPower = new List<Update>();
                             List<Update> updatesToInstallOnThisRound = new List<Update>();
-                            foreach (Update rebootDelayedUpdate in lh.InstallDetails)
+                            foreach (Update rebootDelayedUpdate in licenseHandling.InstallDetails)
                             {
                                 if (rebootDelayedUpdate.Package.Reboot != null && rebootDelayedUpdate.Package.Reboot.Type == RebootType.RebootDelayed)
                                 {
@@ -1550,7 +1548,7 @@ namespace Tvsukernel.Logic
                             // Each install update appears at most once. Contains checks both the
                             // ignore list and the list being built, so duplicates in
                             // InstallDetails collapse.
-                            foreach (Update update in lh.InstallDetails)
+                            foreach (Update update in licenseHandling.InstallDetails)
                             {
                                 if (!ignoreDueToNoACPower.Contains(update)
                                     && !updatesToInstallOnThisRound.Contains(update))
@@ -1598,9 +1596,9 @@ namespace Tvsukernel.Logic
             u.LoadUpdateDetector();
             if (u.Detector != null && u.Detector.ChildUpdates != null)
             {
-                foreach (Update u2 in u.Detector.ChildUpdates)
+                foreach (Update child in u.Detector.ChildUpdates)
                 {
-                    IgnoreChildUpdates(u2, ref ignoreDueToNoACPower);
+                    IgnoreChildUpdates(child, ref ignoreDueToNoACPower);
                 }
             }
         }
@@ -1629,10 +1627,9 @@ namespace Tvsukernel.Logic
                 // resumed unless the user confirms cancelling the paused install.
                 if (pausing)
                 {
-                    bool cancel = false;
                     pausing = false;
 
-                    cancel = CancelPausedInstallation();
+                    bool cancel = CancelPausedInstallation();
 
                     if (!cancel)
                     {
@@ -1645,7 +1642,7 @@ namespace Tvsukernel.Logic
                 // rebooting is cleared only when the cancel really succeeded. Otherwise the reboot
                 // chosen for the running install stays pending, and AskBeforeClosing keeps
                 // skipping its prompt.
-                if (this.progressthread.Stop("CANCEL").Equals((Enum)ProgressThread.ThreadStatus.CancelSuccessful))
+                if (this.progressthread.Stop("CANCEL").Equals(ProgressThread.ThreadStatus.CancelSuccessful))
                 {
                     this.rebooting = false;
                 }
@@ -1659,17 +1656,17 @@ namespace Tvsukernel.Logic
         /// </summary>
         private void PauseInstall(object sender, EventArgs args)
         {
-            Button butt = sender as Button;
-            if (butt != null)
+            Button button = sender as Button;
+            if (button != null)
             {
-                butt.IsEnabled = false;
+                button.IsEnabled = false;
 
                 if (!pausing)
                 {
                     if(progressthread.Pause(true))
                     {
                         // The string is fetched with a single argument "0".
-                        butt.Content = ResourceManager.GetString("CONTINUE_TEXT", new string[] { "0" });
+                        button.Content = ResourceManager.GetString("CONTINUE_TEXT", new string[] { "0" });
                         pausing = true;
                     }
                 }
@@ -1677,12 +1674,12 @@ namespace Tvsukernel.Logic
                 {
                     if (progressthread.Pause(false))
                     {
-                        butt.Content = ResourceManager.GetString("PAUSE_TEXT", new string[] { "0" });
+                        button.Content = ResourceManager.GetString("PAUSE_TEXT", new string[] { "0" });
                         pausing = false;
                     }
                 }
 
-                butt.IsEnabled = true;
+                button.IsEnabled = true;
             }
         }
 
@@ -1888,13 +1885,11 @@ namespace Tvsukernel.Logic
                     // 0. Otherwise RunOn is padded to two digits, so 5 becomes "05".
                     if (scheInfo.Frequency == 0) 
                     {
-                        int num = (int)Enum.Parse(typeof(DayOfWeek), scheInfo.RunOnKey, true);
-                        day = num.ToString();
+                        day = ((int)Enum.Parse(typeof(DayOfWeek), scheInfo.RunOnKey, true)).ToString();
                     }
                     else
                     {
-                        int num = scheInfo.RunOn;
-                        day = num.ToString("00");
+                        day = scheInfo.RunOn.ToString("00");
                     }
                     // The date part is fixed, and only the time counts. For example, 14:30:00 on a
                     // Monday, weekly, with argument 2 gives "update time=2000-01-01T14:30:00 day=1
