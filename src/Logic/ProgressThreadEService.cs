@@ -83,7 +83,7 @@ namespace Tvsukernel.Logic
         private static TvsuLogger logger = TvsuLogger.Instance;
         private const int hellomax = 15;
         private const int taskmax = 100;
-        static object static_obj = new object();   // varuable used in static block locked to fix multithread failure
+        static object progressFileLock = new object();   // varuable used in static block locked to fix multithread failure
 
         private CancellationTokenSource _cancelHelloProcess;
         private CancellationTokenSource _cancelListProcess;
@@ -105,7 +105,7 @@ namespace Tvsukernel.Logic
         private SystemProperties properties;
         private Update[] updatedetails;
         
-        private object safeclose = new object();	 /* Used to lock SetThreadStatus(). */
+        private object statusLock = new object();	 /* Used to lock SetThreadStatus(). */
         private bool pausing;
     
         private int currentstep;
@@ -182,9 +182,8 @@ namespace Tvsukernel.Logic
                 // so the search is not run and the method returns null at the end.
                 if (!(e is RestartNeededException))
                 {
-                    string RevResult = string.Empty;
-                    RevResult = MetricCollectionSub.CheckResult.NETWORK_HOSTKEY_ERROR.ToString() + String.Format("(rc={0},reason={1})", HandleResultStatus(e), e.Message);
-                    MetricCollection.CheckForUpdates(MetricCollection.LaunchMode, MetricCollection.RepoType, RevResult, "0");
+                    string metricResult = MetricCollectionSub.CheckResult.NETWORK_HOSTKEY_ERROR.ToString() + String.Format("(rc={0},reason={1})", HandleResultStatus(e), e.Message);
+                    MetricCollection.CheckForUpdates(MetricCollection.LaunchMode, MetricCollection.RepoType, metricResult, "0");
                     ExitWithException(e);
                     return null;
                 }
@@ -196,8 +195,8 @@ namespace Tvsukernel.Logic
 
                 if (bOK)
                 {
-                    ThreadStart TCSearch = new ThreadStart(ReportSearchProgress);
-                    listprogressthread = new Thread(TCSearch);
+                    ThreadStart searchReporter = new ThreadStart(ReportSearchProgress);
+                    listprogressthread = new Thread(searchReporter);
                     listprogressthread.Name = "GUISearchThread";
 
                     processfinished = false;
@@ -228,8 +227,8 @@ namespace Tvsukernel.Logic
                             // were not cancels are reported as metrics and end the application.
                             if (!threadstatus.Equals(ThreadStatus.CancelSuccessful))
                             {
-                                string RevResult = MetricCollectionSub.CheckResult.NETWORK_HOSTKEY_ERROR.ToString() + "(rc=" + HandleResultStatus(e) + ")";
-                                MetricCollection.CheckForUpdates(MetricCollection.LaunchMode, MetricCollection.RepoType, RevResult, sw.Elapsed.TotalSeconds.ToString());
+                                string metricResult = MetricCollectionSub.CheckResult.NETWORK_HOSTKEY_ERROR.ToString() + "(rc=" + HandleResultStatus(e) + ")";
+                                MetricCollection.CheckForUpdates(MetricCollection.LaunchMode, MetricCollection.RepoType, metricResult, sw.Elapsed.TotalSeconds.ToString());
                                 logger.Info(string.Format("Exception while handling StartSearch.exception info:{0}",e.ToString()));
                                 ExitWithException(e);
                             }
@@ -254,7 +253,7 @@ namespace Tvsukernel.Logic
 
         private void ReportProgress(int initial, float factor)
         {
-            int progress = 0, task, max = 100;
+            int progress = 0, task, max = taskmax;
             processfinished = false;
 
             #region initial
@@ -391,7 +390,7 @@ namespace Tvsukernel.Logic
         {
             int progress = 0, current = 0, max = taskmax;
             processfinished = false;
-            string groupid = "x";
+            string groupName = "x";
             TaskEvent te = null;
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -402,14 +401,14 @@ namespace Tvsukernel.Logic
                 {
                     te =sdk.getCurrentTaskProgress();
 
-                    if (!groupid.Equals(te.Event.GroupProcessName))
+                    if (!groupName.Equals(te.Event.GroupProcessName))
                     {
-                        groupid = te.Event.GroupProcessName;
+                        groupName = te.Event.GroupProcessName;
 
                         currentstep++;
 						// A first group named "HelloGroup" counts as two steps, so the third group
 						// seen maps to DownloadPackageInfo.
-						if (currentstep == 1 && groupid.Equals("HelloGroup")) // skip those two groups because WPE no need
+						if (currentstep == 1 && groupName.Equals("HelloGroup")) // skip those two groups because WPE no need
 						{
 							plugincurrentstep = CURRENT_STEP_TYPE.SearchAgentPackage;
 							currentstep++;
@@ -419,7 +418,7 @@ namespace Tvsukernel.Logic
 						{
 							plugincurrentstep = CURRENT_STEP_TYPE.DownloadPackageInfo;
 						}
-						else if (groupid.Equals("RecognizerGroup"))
+						else if (groupName.Equals("RecognizerGroup"))
 						{
 							plugincurrentstep = CURRENT_STEP_TYPE.ProcessPackageInfo;
 						}
@@ -581,7 +580,7 @@ namespace Tvsukernel.Logic
         /// </summary>
         private void LogUpdateProgress(UpdateProcessStage stage, int percentage)
         {
-            lock (static_obj)
+            lock (progressFileLock)
             {
                 try
                 {
@@ -590,19 +589,19 @@ namespace Tvsukernel.Logic
                     doc.InsertBefore(xmldecl, doc.DocumentElement);
                     XmlElement root = doc.CreateElement("Progress");
                     doc.AppendChild(root);
-                    XmlElement st = doc.CreateElement("Stage");
+                    XmlElement stageElement = doc.CreateElement("Stage");
                     if (stage == UpdateProcessStage.Search)
                     {
-                        st.InnerText = "Search";
+                        stageElement.InnerText = "Search";
                     }
                     else
                     {
-                        st.InnerText = "DownloadAndInstall";
+                        stageElement.InnerText = "DownloadAndInstall";
                     }
-                    root.AppendChild(st);
-                    XmlElement per = doc.CreateElement("Percentage");
-                    per.InnerText = percentage.ToString();
-                    root.AppendChild(per);
+                    root.AppendChild(stageElement);
+                    XmlElement percentageElement = doc.CreateElement("Percentage");
+                    percentageElement.InnerText = percentage.ToString();
+                    root.AppendChild(percentageElement);
                     // This call rebuilds the whole file, replacing the nodes that ReportProgress
                     // created, such as Step and LocaleExceptionMessage.
                     doc.Save(CommandLineParameters.StrProgressFileForEService);
@@ -613,13 +612,12 @@ namespace Tvsukernel.Logic
             }
         }
 
-        private void ReportSearchProgress(int Percentage)
+        private void ReportSearchProgress(int percentage)
         {
-            int percentage = Percentage;
             // The file is written only when the percentage changes.
             if (percentage != iSearchPercentage)
             {
-                LogUpdateProgress(UpdateProcessStage.Search, Percentage);
+                LogUpdateProgress(UpdateProcessStage.Search, percentage);
                 iSearchPercentage = percentage;
             }
         }
@@ -683,7 +681,7 @@ namespace Tvsukernel.Logic
 		/// </summary>
 		private ThreadStatus SetThreadStatus(ThreadStatus status)
 		{
-			lock (safeclose)
+			lock (statusLock)
 			{
 				if (status.Equals(ThreadStatus.ProcessFinishedAlready))
 				{
@@ -787,17 +785,17 @@ namespace Tvsukernel.Logic
             /* Egather Exception */
             if (e is Tvsu.Engine.Process.EgatherException)
             {
-                return ResourceManager.GetString("HELLO_ERR_PROCESS".ToString());
+                return ResourceManager.GetString("HELLO_ERR_PROCESS");
             }
             /* Mapping Interface Exception */
             else if (e is Tvsu.Engine.Process.MappingInterfaceException)
             {
-                return ResourceManager.GetString("HELLO_ERR_PROCESS".ToString());
+                return ResourceManager.GetString("HELLO_ERR_PROCESS");
             }
             /* Hello Interface Exception */
             else if (e is Tvsu.Engine.Process.HelloProcessException)
             {
-                return ResourceManager.GetString("HELLO_ERR_PROCESS".ToString());
+                return ResourceManager.GetString("HELLO_ERR_PROCESS");
             }
             /* Certificate Validation Exception */
             else if (e is CertificateValidationException)
