@@ -130,7 +130,7 @@ namespace Tvsukernel.FlowScreens
             {
                 rb_yes.IsEnabled = false;
                 rb_no.IsEnabled = false;
-                // This raises cb_decline_Checked, which calls SetDelinedOffer again. Its Contains
+                // This raises cb_decline_Checked, which calls SetDeclinedOffer again. Its Contains
                 // check keeps the offer id from being appended twice.
                 cb_decline.IsChecked = true;
             }
@@ -229,16 +229,16 @@ namespace Tvsukernel.FlowScreens
             // then.
             if (null != EnvironmentManager.OfferPackage.Package.OfferRadio1)
             {
-                foreach (Tvt.XmlPackageProcessor.TextElement radio_yp in EnvironmentManager.OfferPackage.Package.OfferRadio1.Descs)
+                foreach (Tvt.XmlPackageProcessor.TextElement radio_yes_ in EnvironmentManager.OfferPackage.Package.OfferRadio1.Descs)
                 {
-                    if (radio_yp.Id == lang)
+                    if (radio_yes_.Id == lang)
                     {
-                        radio_yes = radio_yp.Desc;
+                        radio_yes = radio_yes_.Desc;
                         break;
                     }
-                    else if (radio_yp.Id == Tvt.XmlPackageProcessor.Language.ENUS)
+                    else if (radio_yes_.Id == Tvt.XmlPackageProcessor.Language.ENUS)
                     {
-                        english_radio_yes = radio_yp.Desc;
+                        english_radio_yes = radio_yes_.Desc;
                     }
                 }
 
@@ -396,7 +396,7 @@ namespace Tvsukernel.FlowScreens
                 rb_no.IsEnabled = true;
                 bDeclined = false;
             }
-            SetDelinedOffer();
+            SetDeclinedOffer();
             if (true == bDeclined || bTryForFree.HasValue)
             {
 
@@ -412,7 +412,7 @@ namespace Tvsukernel.FlowScreens
         /// DeclinedOffer is a comma-terminated list of offer ids, for example "a,b,". Declining
         /// appends "Id," only if it is not already present.
         /// </summary>
-        private void SetDelinedOffer()
+        private void SetDeclinedOffer()
         {
             if(true == bDeclined)
             {

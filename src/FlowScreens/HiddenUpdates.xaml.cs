@@ -23,7 +23,7 @@ namespace Tvsukernel.FlowScreens
 				/// </summary>
 				private RoutedEventHandler[] updateactions;
 				private RoutedEventHandler showhidden;
-				private Update[] updatedetails;
+				private Update[] updates;
 
 				public HiddenUpdates()
 				{
@@ -36,7 +36,7 @@ namespace Tvsukernel.FlowScreens
 				/// </summary>
 				public HiddenUpdates(Update[] ud, RoutedEventHandler[] eh)
 				{
-						this.updatedetails = ud;
+						this.updates = ud;
 						this.updateactions = eh;
 
 						InitializeComponent();
@@ -82,9 +82,9 @@ namespace Tvsukernel.FlowScreens
 				/// </summary>
 				private void SetUpdates()
 				{
-						if (this.updatedetails != null)
+						if (this.updates != null)
 						{
-								foreach (Update eachupdate in this.updatedetails)
+								foreach (Update eachupdate in this.updates)
 								{
 										UpdateDetails ud = new UpdateDetails(eachupdate);
 

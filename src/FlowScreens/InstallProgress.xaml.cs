@@ -57,18 +57,18 @@ namespace Tvsukernel.FlowScreens
           pb_progress_install.Value = value;
 
           // The bar's Tag copies the detail text at most once every 3 seconds, measured by
-          // watchDeatails. SetInstallNumber uses 5 seconds and SetPercentaje 10; all three share
+          // watchDetails. SetInstallNumber uses 5 seconds and SetPercentaje 10; all three share
           // lLastWatchTimeDetails.
-          if (watchDeatails.ElapsedMilliseconds - lLastWatchTimeDetails > 3000)
+          if (watchDetails.ElapsedMilliseconds - lLastWatchTimeDetails > 3000)
           {
             this.pb_progress_install.Tag = details.Text;
-            lLastWatchTimeDetails = watchDeatails.ElapsedMilliseconds;
+            lLastWatchTimeDetails = watchDetails.ElapsedMilliseconds;
           }
 
           // The watch stops at 99 or more, which freezes ElapsedMilliseconds, so the Tag stops
           // changing for the rest of the run.
-          if ((value >= 99) && (watchDeatails.IsRunning))
-            watchDeatails.Stop();
+          if ((value >= 99) && (watchDetails.IsRunning))
+            watchDetails.Stop();
         };
 
         Dispatcher.Invoke(work);
@@ -138,14 +138,14 @@ namespace Tvsukernel.FlowScreens
         step3.Text = ResourceManager.GetString("INSTALLING_STEP_TEXT", "" + current, "" + total);
         pb_progress_install.Value = progress;
 
-        if (watchDeatails.ElapsedMilliseconds - lLastWatchTimeDetails > 5000)
+        if (watchDetails.ElapsedMilliseconds - lLastWatchTimeDetails > 5000)
         {
           this.pb_progress_install.Tag = details.Text;
-          lLastWatchTimeDetails = watchDeatails.ElapsedMilliseconds;
+          lLastWatchTimeDetails = watchDetails.ElapsedMilliseconds;
         }
 
-        if ((progress >= 99) && (watchDeatails.IsRunning))
-          watchDeatails.Stop();
+        if ((progress >= 99) && (watchDetails.IsRunning))
+          watchDetails.Stop();
       };
       
       Dispatcher.Invoke(work);
@@ -174,14 +174,14 @@ namespace Tvsukernel.FlowScreens
         {
           pb_progress_install.Value = val;
 
-          if (watchDeatails.ElapsedMilliseconds - lLastWatchTimeDetails > 10000)
+          if (watchDetails.ElapsedMilliseconds - lLastWatchTimeDetails > 10000)
           {
             this.pb_progress_install.Tag = details.Text;
-            lLastWatchTimeDetails = watchDeatails.ElapsedMilliseconds;
+            lLastWatchTimeDetails = watchDetails.ElapsedMilliseconds;
           }
 
-          if ((val >= 99) && (watchDeatails.IsRunning)) 
-            watchDeatails.Stop();
+          if ((val >= 99) && (watchDetails.IsRunning)) 
+            watchDetails.Stop();
         }
       };
       
@@ -259,7 +259,7 @@ namespace Tvsukernel.FlowScreens
     /// </summary>
     public void Start()
     {
-      watchDeatails.Start();
+      watchDetails.Start();
       watchOverall.Start();
       progressthread.Start();
     }
@@ -269,7 +269,7 @@ namespace Tvsukernel.FlowScreens
     /// </summary>
     public void Cancel()
     {
-      if (watchDeatails.IsRunning) watchDeatails.Stop();
+      if (watchDetails.IsRunning) watchDetails.Stop();
       if (watchOverall.IsRunning) watchOverall.Stop();
 
       Action work = () =>
@@ -317,7 +317,7 @@ namespace Tvsukernel.FlowScreens
       AdjustComponent();      
     }
 
-    private Stopwatch watchDeatails = new Stopwatch();
+    private Stopwatch watchDetails = new Stopwatch();
     private Stopwatch watchOverall = new Stopwatch();
     private long lLastWatchTimeDetails = 0;
     private long lLastWatchTimeOverall = 0;

@@ -37,7 +37,7 @@ namespace Tvsukernel.FlowScreens
             set
             {
                 // Enum values other than the two listed leave the current selection unchanged.
-                switch ((SchedulerInfo.UpdateTypeEnum)value)
+                switch (value)
                 {
                     case SchedulerInfo.UpdateTypeEnum.RecomendedUpdates:
                         cb_packagetype.SelectedIndex = 0;
@@ -92,23 +92,23 @@ namespace Tvsukernel.FlowScreens
                     info.RunOn = cb_selectDay.SelectedIndex;
                 }
                 
-                Random ra = new Random();
+                Random rand = new Random();
                 // Hour starts from 1..8 (zeros redrawn) and is shifted by 9, giving 10..17. For
                 // example, a draw of 3 becomes 12.
-                int hour = ra.Next(1000) % 9;
+                int hour = rand.Next(1000) % 9;
 
                 while (hour == 0)
-                    hour = ra.Next(1000) % 9;
+                    hour = rand.Next(1000) % 9;
                 hour = hour + 9;
                 // Minutes and seconds come from % 59 with zeros redrawn, so they fall in 1..58.
                 // Neither 00 nor 59 is ever produced.
-                int min = ra.Next(1000) % 59;
+                int min = rand.Next(1000) % 59;
 
                 while (min == 0)
-                    min = ra.Next(1000) % 59;
-                int sec = ra.Next(1000) % 59;
+                    min = rand.Next(1000) % 59;
+                int sec = rand.Next(1000) % 59;
                 while (sec == 0)
-                    sec = ra.Next(1000) % 59;
+                    sec = rand.Next(1000) % 59;
 
                 // Format is HH:mm:ss with two digits each, e.g. "12:07:45".
                 info.RunAt = hour.ToString("00") + ":" + min.ToString("00") + ":" + sec.ToString("00");
@@ -186,12 +186,12 @@ namespace Tvsukernel.FlowScreens
             cb_enable_scheduler.Unchecked += new RoutedEventHandler(EnableDisableComponents);
 
             // attach for changes to enable the save button
-            cb_packagetype.SelectionChanged += new SelectionChangedEventHandler(DisableRadio);
+            cb_packagetype.SelectionChanged += new SelectionChangedEventHandler(PackageTypeChanged);
             cb_selectDay.SelectionChanged += new SelectionChangedEventHandler(RunOnChanged);
-            rb_notify.Checked += new RoutedEventHandler(Radio2Selected);
-            rb_notify.Unchecked += new RoutedEventHandler(Radio2Selected);
-            rb_downloadinstall.Checked += new RoutedEventHandler(Radio1Selected);
-            rb_downloadinstall.Unchecked += new RoutedEventHandler(Radio1Selected);
+            rb_notify.Checked += new RoutedEventHandler(NotifySelected);
+            rb_notify.Unchecked += new RoutedEventHandler(NotifySelected);
+            rb_downloadinstall.Checked += new RoutedEventHandler(DownloadInstallSelected);
+            rb_downloadinstall.Unchecked += new RoutedEventHandler(DownloadInstallSelected);
             cb_includereboot.Checked += new RoutedEventHandler(IncludeRebootChanged);
             cb_includereboot.Unchecked += new RoutedEventHandler(IncludeRebootChanged);
 
@@ -440,7 +440,7 @@ namespace Tvsukernel.FlowScreens
             rb_notify.IsEnabled = b;
         }
 
-        private void DisableRadio(object sender, EventArgs args)
+        private void PackageTypeChanged(object sender, EventArgs args)
         {
             EnableSaveAndReset(true);
             rb_downloadinstall.IsEnabled = true;
@@ -460,7 +460,7 @@ namespace Tvsukernel.FlowScreens
             EnableSaveAndReset(true);
         }
 
-        private void Radio1Selected(object sender, EventArgs args)
+        private void DownloadInstallSelected(object sender, EventArgs args)
         {
             // While the scheduler is off, the radio events fired by programmatic changes do not
             // touch the reboot box or Save.
@@ -480,7 +480,7 @@ namespace Tvsukernel.FlowScreens
         /// <summary>
         /// Notify-only excludes reboot, so the reboot box is disabled and cleared.
         /// </summary>
-        private void Radio2Selected(object sender, EventArgs args)
+        private void NotifySelected(object sender, EventArgs args)
         {
             if (cb_enable_scheduler.IsChecked == true)
             {

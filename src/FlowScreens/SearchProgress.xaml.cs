@@ -204,7 +204,7 @@ namespace Tvsukernel.FlowScreens
         {
             // The lambda parameters are unused; the body reads the captured repName and folderName
             // instead.
-            this.Dispatcher.Invoke(new Action<string, string>((param0, param1) =>
+            this.Dispatcher.Invoke(new Action<string, string>((rep, folder) =>
                 {
                     if (repName != null)
                     {
@@ -221,8 +221,7 @@ namespace Tvsukernel.FlowScreens
                     {
                         if (folderName != null)
                         {
-                            string strMessage = ResourceManager.GetString("SEARCHING_TEXT", folderName);
-                            this.downloadxofy.Text = strMessage;
+                            this.downloadxofy.Text = ResourceManager.GetString("SEARCHING_TEXT", folderName);
                         }
                     }
                     catch

@@ -122,7 +122,7 @@ namespace Tvsukernel.FlowScreens
         /// Loads a text, rtf or xaml file (any file as text when plainText is set) into the rich
         /// text box and returns its plain text
         /// </summary>
-        private static void LoadFile(string filename, RichTextBox richTextBox, ref string richContent, bool plainText = false)
+        private static void LoadFile(string filename, RichTextBox richTextBox, ref string documentText, bool plainText = false)
         {
             // Missing or empty paths are skipped quietly, so the FileNotFoundException handler in
             // the caller is only hit if the file vanishes between this check and the open.
@@ -144,7 +144,7 @@ namespace Tvsukernel.FlowScreens
 
                 range.Load(stream, dataFormat);
                 // Returns the flattened text with formatting dropped, used as the accessible name.
-                richContent = range.Text;
+                documentText = range.Text;
             }
         }
 
