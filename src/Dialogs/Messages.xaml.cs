@@ -124,25 +124,25 @@ namespace Tvsukernel.Dialogs
         private void InitEvritraSupportWebSite()
         {
             string text = ResourceManager.GetString("VISIT_EVRITRA_SUPPORT_FOR_MORE");
-            string delimiters = "?????";
+            string marker = "?????";
             // The localized string must hold the marker exactly once with text on both sides,
             // giving two parts; any other count leaves the support line collapsed.
-            string[] splittext = text.Split(new string[] { delimiters }, StringSplitOptions.RemoveEmptyEntries);
+            string[] splittext = text.Split(new string[] { marker }, StringSplitOptions.RemoveEmptyEntries);
             if (splittext != null && splittext.Length == 2)
             {
                 tb_SupportSite.Inlines.Add(splittext[0]);
-                Hyperlink myH = new Hyperlink();
-                if (text.Contains(delimiters))
+                Hyperlink supportLink = new Hyperlink();
+                if (text.Contains(marker))
                 {
                     // The accessible name of the link is the whole sentence with the marker
                     // replaced, so screen readers read the full context rather than only the link
                     // text.
-                    string tt = text.Replace(delimiters, "Evritra Support Website");
-                    AutomationProperties.SetName(myH, tt);
+                    string accessibleName = text.Replace(marker, "Evritra Support Website");
+                    AutomationProperties.SetName(supportLink, accessibleName);
                 }
-                myH.Inlines.Add(ResourceManager.GetString("EVRITRA_SUPPORT_WEBSITE"));
-                myH.Click += link_Click;
-                tb_SupportSite.Inlines.Add(myH);
+                supportLink.Inlines.Add(ResourceManager.GetString("EVRITRA_SUPPORT_WEBSITE"));
+                supportLink.Click += link_Click;
+                tb_SupportSite.Inlines.Add(supportLink);
                 tb_SupportSite.Inlines.Add(splittext[1]);
                 tb_SupportSite.Visibility = Visibility.Visible;
             }
@@ -375,7 +375,7 @@ namespace Tvsukernel.Dialogs
             });
         }
 
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private void btn_Cancel_Click(object sender, RoutedEventArgs e)
         {
             choice = MessageChoice.CANCEL;
             Close();
@@ -393,20 +393,20 @@ namespace Tvsukernel.Dialogs
             // plus 20 per line break; for example, three breaks give a height of 35 + 60 = 95.
             if (tb_content.Text.Contains("\n"))
             {
-                double height;
-                string[] arrayTemp = tb_content.Text.Split('\n');
-                foreach (var temp in arrayTemp)
+                double lineBreaks;
+                string[] lines = tb_content.Text.Split('\n');
+                foreach (var line in lines)
                 {
-                    if (temp != null && ResourceManager.MeasureTextSize(temp, 10.5).Width > width)
+                    if (line != null && ResourceManager.MeasureTextSize(line, 10.5).Width > width)
                     {
-                        width = ResourceManager.MeasureTextSize(temp, 10.5).Width;
+                        width = ResourceManager.MeasureTextSize(line, 10.5).Width;
                     }
                 }
 
-                height = System.Text.RegularExpressions.Regex.Matches(tb_content.Text, "\n").Count;
+                lineBreaks = System.Text.RegularExpressions.Regex.Matches(tb_content.Text, "\n").Count;
 
                 columnMiddle.Width = new GridLength(width);
-                RowContent.Height = new GridLength(35 + 20 * height);
+                RowContent.Height = new GridLength(35 + 20 * lineBreaks);
             }
             else
             {

@@ -70,14 +70,14 @@ namespace Tvsukernel.Dialogs
             // dialog.
             if (EnvironmentManager.IsMetricsEnabledByPolicy() == null)
             {
-                string act = "";
+                string action = "";
                 bool change = false;
                 if (cb_accept.IsChecked == true)
                 {
                     if ("YES" != EnvironmentManager.Instance.MetricsEnabled)
                     {
                         change = true;
-                        act = "on";
+                        action = "on";
                         EnvironmentManager.Instance.MetricsEnabled = "YES";
                     }
                 }
@@ -86,7 +86,7 @@ namespace Tvsukernel.Dialogs
                     if ("NO" != EnvironmentManager.Instance.MetricsEnabled)
                     {
                         change = true;
-                        act = "off";
+                        action = "off";
                         EnvironmentManager.Instance.MetricsEnabled = "NO";
                     }
                 }
@@ -94,7 +94,7 @@ namespace Tvsukernel.Dialogs
                 // Sends the update only when the stored value actually changes, so pressing OK
                 // again with the same state sends nothing.
                 if (change)
-                    Tvsu.Util.MetricCollection.UpdateMetricsStatus(act);
+                    Tvsu.Util.MetricCollection.UpdateMetricsStatus(action);
             }
 
             Close();

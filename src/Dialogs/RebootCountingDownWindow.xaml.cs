@@ -63,7 +63,7 @@ namespace Tvsukernel.Dialogs
         /// </summary>
         public static Messages.MessageChoice ShowWindow()
         {
-            bool useOwner = false;
+            bool needRetry = false;
             try
             {
                 instance = new RebootCountingDownWindow();
@@ -118,9 +118,9 @@ namespace Tvsukernel.Dialogs
             {
                 // On any failure the dialog is shown again without an owner or countdown, and the
                 // result comes from that second window.
-                useOwner = true;
+                needRetry = true;
             }
-            if (useOwner)
+            if (needRetry)
             {
                 instance = new RebootCountingDownWindow();
                 instance.Topmost = true;
