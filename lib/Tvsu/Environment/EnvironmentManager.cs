@@ -22,7 +22,7 @@ namespace Tvsu.Environment
         /// <summary>Key of the general user settings.</summary>
         public const string GeneralKey = RootKey + @"\Preferences\UserSettings\General";
 
-        /// <summary>Key of the scheduler settings (written directly by the first commit too).</summary>
+        /// <summary>Key of the scheduler settings (also written directly by the kernel).</summary>
         public const string SchedulerKey = RootKey + @"\Preferences\UserSettings\Scheduler";
 
         /// <summary>Key of the machine policies set by an administrator.</summary>
