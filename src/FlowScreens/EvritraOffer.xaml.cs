@@ -229,16 +229,16 @@ namespace Tvsukernel.FlowScreens
             // then.
             if (null != EnvironmentManager.OfferPackage.Package.OfferRadio1)
             {
-                foreach (Tvt.XmlPackageProcessor.TextElement radio_yes_ in EnvironmentManager.OfferPackage.Package.OfferRadio1.Descs)
+                foreach (Tvt.XmlPackageProcessor.TextElement desc in EnvironmentManager.OfferPackage.Package.OfferRadio1.Descs)
                 {
-                    if (radio_yes_.Id == lang)
+                    if (desc.Id == lang)
                     {
-                        radio_yes = radio_yes_.Desc;
+                        radio_yes = desc.Desc;
                         break;
                     }
-                    else if (radio_yes_.Id == Tvt.XmlPackageProcessor.Language.ENUS)
+                    else if (desc.Id == Tvt.XmlPackageProcessor.Language.ENUS)
                     {
-                        english_radio_yes = radio_yes_.Desc;
+                        english_radio_yes = desc.Desc;
                     }
                 }
 
@@ -251,16 +251,16 @@ namespace Tvsukernel.FlowScreens
 
             if (null != EnvironmentManager.OfferPackage.Package.OfferRadio2)
             {
-                foreach (Tvt.XmlPackageProcessor.TextElement radio_no_ in EnvironmentManager.OfferPackage.Package.OfferRadio2.Descs)
+                foreach (Tvt.XmlPackageProcessor.TextElement desc in EnvironmentManager.OfferPackage.Package.OfferRadio2.Descs)
                 {
-                    if (radio_no_.Id == lang)
+                    if (desc.Id == lang)
                     {
-                        radio_no = radio_no_.Desc;
+                        radio_no = desc.Desc;
                         break;
                     }
-                    else if (radio_no_.Id == Tvt.XmlPackageProcessor.Language.ENUS)
+                    else if (desc.Id == Tvt.XmlPackageProcessor.Language.ENUS)
                     {
-                        english_radio_no = radio_no_.Desc;
+                        english_radio_no = desc.Desc;
                     }
                 }
 
@@ -289,7 +289,7 @@ namespace Tvsukernel.FlowScreens
                 rb_no.Content = radio_no + "(_O)";
             }
             tb_title.Text = title;        
-            BitmapImage adBmp = new BitmapImage(new Uri(adImgPath, UriKind.Absolute)); ;
+            BitmapImage adBmp = new BitmapImage(new Uri(adImgPath, UriKind.Absolute));
             img_ad.Source = adBmp;
             
             cb_decline.Content = Logic.ResourceManager.GetString("EvritraOffer_DECLINE");

@@ -8,7 +8,6 @@ using Tvsu.Util;
 using Tvsu.Util.Log;
 using Tvsukernel.CustomControls;
 using Tvsukernel.Logic;
-using Excep = System.Exception;
 
 namespace Tvsukernel.FlowScreens
 {
@@ -346,9 +345,9 @@ namespace Tvsukernel.FlowScreens
             }
             catch (System.IO.FileNotFoundException)
             {
-                logger.Logger.Log(Tvt.Util.Log.Level.ERROR, String.Format("File not found"));
+                logger.Logger.Log(Tvt.Util.Log.Level.ERROR, "File not found");
             }
-            catch (Excep e)
+            catch (Exception e)
             {
                 logger.Logger.Log(Tvt.Util.Log.Level.ERROR, String.Format("Unknown error ocurred while installing {0}", update.Title), e);
             }

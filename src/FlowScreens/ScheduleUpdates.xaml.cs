@@ -64,7 +64,7 @@ namespace Tvsukernel.FlowScreens
         }
 
         /// <summary>
-        /// Obtiene la configuracion hecha al formulario
+        /// Gets the settings made on the form.
         /// </summary>
         public SchedulerInfo SchedulerInfo
         {

@@ -83,7 +83,7 @@ namespace Tvsukernel.Logic
         private static TvsuLogger logger = TvsuLogger.Instance;
         private const int hellomax = 15;
         private const int taskmax = 100;
-        static object progressFileLock = new object();   // varuable used in static block locked to fix multithread failure
+        static object progressFileLock = new object();   // variable used in static block locked to fix multithread failure
 
         private CancellationTokenSource _cancelHelloProcess;
         private CancellationTokenSource _cancelListProcess;
