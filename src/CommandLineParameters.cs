@@ -73,11 +73,11 @@ namespace Tvsukernel
         private const string EXPORTTOWMI = "-exporttowmi";
         private const string SCHTASK = "-schtask";
 
-        private const string SEVERITY1 = "Critical";
-        private const string SEVERITY2 = "Recommended";
-        private const string SEVERITY3 = "Optional";
-        private const string SEVERITY9 = "Extra";
-        private const string SEVERITY10 = "Offer";
+        private const string SEVERITY_CRITICAL = "Critical";
+        private const string SEVERITY_RECOMMENDED = "Recommended";
+        private const string SEVERITY_OPTIONAL = "Optional";
+        private const string SEVERITY_EXTRA = "Extra";
+        private const string SEVERITY_OFFER = "Offer";
 
         //Alert notifications
         private static bool iconClicked = false;
@@ -93,7 +93,7 @@ namespace Tvsukernel
         private bool hasRebootForced = false;
         private bool hasRebootShutDown = false;
         private bool rebootNow = false;
-        private System.Timers.Timer aTimer;
+        private System.Timers.Timer balloonTimer;
 
         private bool showSchedulerLic = false;
         private static bool bDeleteSession = true;
@@ -202,16 +202,16 @@ namespace Tvsukernel
                 bool IgnoreLocalLicense = ((u.RepositoryType == RepositoryTypes.CACHE_USERJOB) || (u.RepositoryType == RepositoryTypes.CACHE_SYSTEMJOB))
                     && StringUtilities.Compare(EnvironmentManager.Instance.IgnoreLocalLicense, "YES", true);
                 bool isAvailable = IgnoreLocalLicense || (!IgnoreLocalLicense && !u.LicenseAvailable);
-                bool types1 = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY1, true);
-                bool types2 = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY2, true);
-                bool types3 = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY3, true);
-                bool types9 = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY9, true);
-                bool types10 = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY10, true);
+                bool isCritical = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY_CRITICAL, true);
+                bool isRecommended = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY_RECOMMENDED, true);
+                bool isOptional = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY_OPTIONAL, true);
+                bool isExtra = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY_EXTRA, true);
+                bool isOffer = StringUtilities.Compare(u.Package.Severity.Type.ToString(), SEVERITY_OFFER, true);
                 bool supportcenter = StringUtilities.Compare("SUPPORTCENTER", u.RepositoryType.ToString().Trim(), true);
                 bool isrebootnoneed = StringUtilities.Compare(sType, "Default", true)
                     || (includerebootpackages && arrRebootType.Contains(sType));
 
-                if (types9 || types10)
+                if (isExtra || isOffer)
                 {
                     if (notifyMethod == LIST)
                     {
@@ -222,19 +222,19 @@ namespace Tvsukernel
 
                 switch (searchMode)
                 {
-                    case "C":
-                        if ( !types1)
+                    case CRITICAL:
+                        if ( !isCritical)
                         {
                             tvsuLogger.Warning("Update is filter out since it it not a critical update, update id:" + u.Id);
                             return false;
                         }
                         break;
-                    case "R":
+                    case RECOMMENDED:
                         if (IsSchedule)
                         {
-                            if (!types1)
+                            if (!isCritical)
                             {
-                                if (types3)
+                                if (isOptional)
                                 {
                                     return false;
                                 }
@@ -250,7 +250,7 @@ namespace Tvsukernel
                                 }
                             }
                         }
-                        else if (types3)
+                        else if (isOptional)
                         {
                             tvsuLogger.Warning("Update is filter out since it it a optional update, update id:" + u.Id);
                             return false;
@@ -334,16 +334,16 @@ namespace Tvsukernel
             {
                 foreach (Update update in updates)
                 {
-                    bool blt = true;
+                    bool passesFilters = true;
                     for (int i = 0; i < FilterUpdateFuncs.Count; i++)
                     {
-                        blt = blt && ((FilterUpdate)FilterUpdateFuncs[i]).Invoke(update);
-                        if (!blt)
+                        passesFilters = passesFilters && ((FilterUpdate)FilterUpdateFuncs[i]).Invoke(update);
+                        if (!passesFilters)
                         {
                             break;
                         }
                     }
-                    if (blt)
+                    if (passesFilters)
                     {
                         newUpdates.Add(update);
                     }
@@ -363,7 +363,7 @@ namespace Tvsukernel
 
         private void RemoveUnneededUpdate( ref IList updateList)
         {
-            ArrayList filtedList = new ArrayList();
+            ArrayList filteredList = new ArrayList();
             ArrayList coreqlist = new ArrayList();
             bool needremove = true;
             for (int i = 0; i < updateList.Count; i++)
@@ -388,21 +388,21 @@ namespace Tvsukernel
                 Update updt = (Update)updateList[i];
                 if (updt.Status != UpdateStatus.NotApplicable)
                 {
-                    filtedList.Add(updt);
+                    filteredList.Add(updt);
                 }
                 else
                 {
                     if (coreqlist.Contains(updt.Id))
                     {
-                        filtedList.Add(updt);
+                        filteredList.Add(updt);
                     }
                 }
             }
 
-            foreach (object o in filtedList)
+            foreach (object o in filteredList)
             {
-                Update ttp =(Update) o;
-                if (SeverityType.Offer != ttp.Package.Severity.Type)
+                Update filtered =(Update) o;
+                if (SeverityType.Offer != filtered.Package.Severity.Type)
                 {
                     needremove = false;
                 }
@@ -413,7 +413,7 @@ namespace Tvsukernel
             }
             else
             {
-                updateList = filtedList;
+                updateList = filteredList;
             }
         }
 
@@ -791,7 +791,7 @@ namespace Tvsukernel
             Tvt.Singleton.CreateMutexForTray("Tvsu_tray");
 
             String notification_text = "";
-            String title2 = ResourceManager.ProductName;
+            String balloonTitle = ResourceManager.ProductName;
             if (bUTSTrayPrompt)
             {
                 notification_text = NlsResources.Instance.TranslatedStrings["CMD_LINE_LIST"];
@@ -823,10 +823,10 @@ namespace Tvsukernel
                             {
                                 tvsuLogger.Info("The value of NotifyInterval is invalid, and use the default value 300s ");
                             }
-                            aTimer = new System.Timers.Timer(interval);
-                            aTimer.Elapsed += new ElapsedEventHandler(BalloonInstall);
-                            aTimer.AutoReset = true;
-                            aTimer.Enabled = true;
+                            balloonTimer = new System.Timers.Timer(interval);
+                            balloonTimer.Elapsed += new ElapsedEventHandler(BalloonInstall);
+                            balloonTimer.AutoReset = true;
+                            balloonTimer.Enabled = true;
                         }
                         else if (this.rebootReqAfter && !this.noreboot)
                         {
@@ -841,7 +841,7 @@ namespace Tvsukernel
                 }
             }
             InitializeComponents();
-            notifyIcon.ShowBalloon(title2, notification_text, NotificationIcon.NotifyInfoFlags.Info, 10000);
+            notifyIcon.ShowBalloon(balloonTitle, notification_text, NotificationIcon.NotifyInfoFlags.Info, 10000);
             Application.Run();
         }
 
@@ -874,7 +874,7 @@ namespace Tvsukernel
             notifyIcon.BalloonClick += NotifyIcon_BalloonClick;
         }
 
-        private void InitializeComponents2()
+        private void InitializeExitOnlyComponents()
         {
             contextMenu = new ContextMenu();
             menuItemExit = new MenuItem();
@@ -894,9 +894,9 @@ namespace Tvsukernel
             notifyIcon.Visible = true;
             notifyIcon.ContextMenu = this.contextMenu;
 
-            notifyIcon.Click += NotifyIcon_Click2;
-            notifyIcon.DoubleClick += NotifyIcon_DoubleClick2;
-            notifyIcon.BalloonClick += NotifyIcon_BalloonClick2;
+            notifyIcon.Click += ExitOnlyIcon_Click;
+            notifyIcon.DoubleClick += ExitOnlyIcon_DoubleClick;
+            notifyIcon.BalloonClick += ExitOnlyIcon_BalloonClick;
         }
 
 
@@ -935,8 +935,8 @@ namespace Tvsukernel
                 if (Tvsukernel.Dialogs.Messages.ShowStaticMessage(strMsg, title, Tvsukernel.Dialogs.Messages.MessageType.INFORMATIONWITHCANCEL) == Tvsukernel.Dialogs.Messages.MessageChoice.OK)
                 {
                     Tvt.Singleton.ReleaseMutexForTray();
-                    aTimer.Enabled = false;
-                    aTimer.Close();
+                    balloonTimer.Enabled = false;
+                    balloonTimer.Close();
                     notifyIcon.Dispose();
                     System.Windows.Forms.Application.ExitThread();
                 }
@@ -1122,10 +1122,10 @@ namespace Tvsukernel
                         this.propertyList.Add("id", updt.Id);
                         this.childnodeList.Clear();
                         this.childnodeList.Add("Title", updt.Title);
-                        IList filebean = updt.GetInstallerFiles();
-                        if (filebean != null && filebean.Count > 0)
+                        IList installerFiles = updt.GetInstallerFiles();
+                        if (installerFiles != null && installerFiles.Count > 0)
                         {
-                            this.childnodeList.Add("Url", ((FileToDownloadBean)filebean[0]).ServerPath);
+                            this.childnodeList.Add("Url", ((FileToDownloadBean)installerFiles[0]).ServerPath);
                         }
                         else
                         {
@@ -1150,19 +1150,19 @@ namespace Tvsukernel
                         this.childnodeList.Add("RebootType", updt.Package.Reboot != null ? updt.Package.Reboot.Type.ToString() : "");
                         this.childnodeList.Add("DownloadSize", updt.DownloadSize.ToString());
                         this.childnodeList.Add("DiskSpaceNeeded", updt.DiskSpaceNeeded.ToString());
-                        IList filebean1 = updt.GetReadmeFiles();
-                        if (filebean1 != null && filebean1.Count > 0)
+                        IList readmeFiles = updt.GetReadmeFiles();
+                        if (readmeFiles != null && readmeFiles.Count > 0)
                         {
-                            this.childnodeList.Add("ReadMe", ((FileToDownloadBean)filebean1[0]).ServerPath);
+                            this.childnodeList.Add("ReadMe", ((FileToDownloadBean)readmeFiles[0]).ServerPath);
                         }
                         else
                         {
                             this.childnodeList.Add("ReadMe", "");
                         }
-                        IList filebean2 = updt.GetLicenseFiles();
-                        if (filebean2 != null && filebean2.Count > 0)
+                        IList licenseFiles = updt.GetLicenseFiles();
+                        if (licenseFiles != null && licenseFiles.Count > 0)
                         {
-                            this.childnodeList.Add("License", ((FileToDownloadBean)filebean2[0]).ServerPath);
+                            this.childnodeList.Add("License", ((FileToDownloadBean)licenseFiles[0]).ServerPath);
                         }
                         else
                         {
@@ -1190,20 +1190,18 @@ namespace Tvsukernel
             try
             {
                 List<string> res = new List<string>();
-                StreamReader readerPackageToInstall = null;
                 XPathDocument docPackageToInstallList = null;
-                XPathNavigator naviPackageToInstallList = null;
 
-                readerPackageToInstall = new StreamReader(strPackageToInstallForEService, true);
-                XmlReaderSettings setting1 = new XmlReaderSettings();
-                setting1.XmlResolver = null;
-                setting1.DtdProcessing = DtdProcessing.Ignore;
-                setting1.CloseInput = true;
-                using (XmlReader xmlreader1 = XmlReader.Create(readerPackageToInstall, setting1))
+                StreamReader readerPackageToInstall = new StreamReader(strPackageToInstallForEService, true);
+                XmlReaderSettings settings = new XmlReaderSettings();
+                settings.XmlResolver = null;
+                settings.DtdProcessing = DtdProcessing.Ignore;
+                settings.CloseInput = true;
+                using (XmlReader xmlReader = XmlReader.Create(readerPackageToInstall, settings))
                 {
-                    docPackageToInstallList = new XPathDocument(xmlreader1);
+                    docPackageToInstallList = new XPathDocument(xmlReader);
                 }
-                naviPackageToInstallList = docPackageToInstallList.CreateNavigator();
+                XPathNavigator naviPackageToInstallList = docPackageToInstallList.CreateNavigator();
                 XPathNodeIterator packageNode = naviPackageToInstallList.Select("/PackagesToInstall/Package");
                 while (packageNode.MoveNext())
                 {
@@ -1308,8 +1306,7 @@ namespace Tvsukernel
                     }
                     catch (Exception e)
                     {
-                        string result = String.Empty;
-                        result = Tvsu.Util.MetricCollectionSub.CheckResult.ERROR.ToString() + string.Format("(rc={0},reason={1})", ProgressThreadEService.HandleResultStatus(e), e.Message);
+                        string result = Tvsu.Util.MetricCollectionSub.CheckResult.ERROR.ToString() + string.Format("(rc={0},reason={1})", ProgressThreadEService.HandleResultStatus(e), e.Message);
                         MetricCollection.CheckForUpdates(MetricCollection.LaunchMode, MetricCollection.RepoType, result, sw.Elapsed.TotalSeconds.ToString());
                     }
                     if (bUTSTrayPrompt)
@@ -1346,16 +1343,16 @@ namespace Tvsukernel
                                 }
                                 tvsuLogger.Info("run after check notify method");
                                 ArrayList firstRoundUpdateArray = new ArrayList();
-                                foreach (Update instupt in updates)
+                                foreach (Update firstRoundCandidate in updates)
                                 {
 
-                                    if (instupt.Package.Reboot != null)
+                                    if (firstRoundCandidate.Package.Reboot != null)
                                     {
-                                        if (instupt.Package.Reboot.Type == RebootType.Default || instupt.Package.Reboot.Type == RebootType.RebootRequired)
+                                        if (firstRoundCandidate.Package.Reboot.Type == RebootType.Default || firstRoundCandidate.Package.Reboot.Type == RebootType.RebootRequired)
                                         {
-                                            if (!FilterCoreqReboot(instupt))
+                                            if (!FilterCoreqReboot(firstRoundCandidate))
                                             {
-                                                firstRoundUpdateArray.Add(instupt);
+                                                firstRoundUpdateArray.Add(firstRoundCandidate);
                                             }
                                         }
                                     }
@@ -1434,11 +1431,11 @@ namespace Tvsukernel
                                     }
                                 }
 
-                                foreach (Update secondrobound in updates)
+                                foreach (Update secondRoundCandidate in updates)
                                 {
-                                    if (secondrobound.Package.Reboot != null && !firstRoundUpdateArray.Contains(secondrobound))
+                                    if (secondRoundCandidate.Package.Reboot != null && !firstRoundUpdateArray.Contains(secondRoundCandidate))
                                     {
-                                        secondRoundUpdateArray.Add(secondrobound);
+                                        secondRoundUpdateArray.Add(secondRoundCandidate);
                                     }
                                 }
                                 secondRoundUpdateArray = FilterRebootDelayedPackageIfNoACadapter(secondRoundUpdateArray);
@@ -1566,18 +1563,18 @@ namespace Tvsukernel
             }
             if (upd.Detector != null && upd.Detector.CoreqUpdates != null)
             {
-                foreach (Update cupd in upd.Detector.CoreqUpdates)
+                foreach (Update coreq in upd.Detector.CoreqUpdates)
                 {
-                    if (cupd.Package.Reboot != null)
+                    if (coreq.Package.Reboot != null)
                     {
-                        if (cupd.Package.Reboot.Type == RebootType.RebootDelayed || cupd.Package.Reboot.Type == RebootType.RebootForced
-                            || cupd.Package.Reboot.Type == RebootType.Shutdown)
+                        if (coreq.Package.Reboot.Type == RebootType.RebootDelayed || coreq.Package.Reboot.Type == RebootType.RebootForced
+                            || coreq.Package.Reboot.Type == RebootType.Shutdown)
                         {
                             retResult = true;
                             continue;
                         }
                     }
-                    retResult |= FilterCoreqReboot(cupd);
+                    retResult |= FilterCoreqReboot(coreq);
                 }
             }
 
@@ -1587,7 +1584,6 @@ namespace Tvsukernel
         private bool IsNeedForceRebootAfterRebootDelayedInstallation(Update[] updates)
         {
             bool needRebootOrNot = false;
-            bool iac = false;
             foreach (Update upd in updates)
             {
                 if (upd.Package.Reboot != null)
@@ -1608,7 +1604,7 @@ namespace Tvsukernel
                 }
 
             }
-            return needRebootOrNot && !iac;
+            return needRebootOrNot;
         }
 
         private void RecordMetricEventForRebootDelayedInstallation(Update upd, string reason)
@@ -1771,17 +1767,17 @@ namespace Tvsukernel
                     ArrayList availableList = new ArrayList();
                 
                     SystemProperties sProperties = SuSdk.Instance.GetSystemProperties();
-                    Tvsu.Beans.Update[] apo = SuSdk.Instance.GetApplicableUpdates();
+                    Tvsu.Beans.Update[] applicableUpdates = SuSdk.Instance.GetApplicableUpdates();
                     Dictionary<string, Tvsu.Beans.Update> tmpSecondSourceUpdateDB = new Dictionary<string, Tvsu.Beans.Update>();
                     Dictionary<Tvsu.Beans.Update, string> tmpSecondSourceIndexTable = new Dictionary<Tvsu.Beans.Update, string>();
                     SecondaryDataBase.Instance.GetDataBase(ref tmpSecondSourceUpdateDB, ref tmpSecondSourceIndexTable);
 
-                    foreach (Tvsu.Beans.Update ap in apo)
+                    foreach (Tvsu.Beans.Update applicableUpdate in applicableUpdates)
                     {
-                        if (!tmpSecondSourceUpdateDB.ContainsKey(ap.Id))
+                        if (!tmpSecondSourceUpdateDB.ContainsKey(applicableUpdate.Id))
                         {
-                            tmpSecondSourceUpdateDB.Add(ap.Id, ap);
-                            tmpSecondSourceIndexTable.Add(ap, ap.Id);
+                            tmpSecondSourceUpdateDB.Add(applicableUpdate.Id, applicableUpdate);
+                            tmpSecondSourceIndexTable.Add(applicableUpdate, applicableUpdate.Id);
                         }
                     }
                     SecondaryDataBase.Instance.SaveDatabase(tmpSecondSourceUpdateDB, tmpSecondSourceIndexTable);
@@ -1789,9 +1785,9 @@ namespace Tvsukernel
                     {
                         bool existOrNot = false;
 
-                        foreach (Update aup in apo)
+                        foreach (Update applicableUpdate in applicableUpdates)
                         {
-                            if (id == aup.Id)
+                            if (id == applicableUpdate.Id)
                             {
                                 existOrNot = true;
                                 break;
@@ -2033,10 +2029,9 @@ namespace Tvsukernel
         {
             try
             {
-                string xmlFileName = string.Empty;
                 ArrayList filelist = new ArrayList();
 
-                xmlFileName = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"sessionSE\searchresult.xml");
+                string xmlFileName = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"sessionSE\searchresult.xml");
                 filelist.Add(xmlFileName);
 
                 xmlFileName = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"sessionSE\searchprogress.xml");
@@ -2092,9 +2087,7 @@ namespace Tvsukernel
                 strXmlFileForEService = EnvironmentManager.GetAppDataFolder() + @"sessionSE\installresult.xml";
                 XmlHelp.StrXmlFileForEService = strXmlFileForEService;
                 //checked and delete installresult.xml confirmation.xml 
-                string strConfirmFile = string.Empty;
-
-                strConfirmFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"confirmation.xml");
+                string strConfirmFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"confirmation.xml");
 
                 try
                 {
@@ -2153,15 +2146,15 @@ namespace Tvsukernel
                     {
                         try
                         {
-                            string strConfirmFile2 = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"confirmation.xml");
+                            string confirmationFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"confirmation.xml");
                             System.Xml.XmlDocument xdom = new System.Xml.XmlDocument();
-                            System.Xml.XmlDeclaration xDel = xdom.CreateXmlDeclaration("1.0", "utf-8", null);
+                            System.Xml.XmlDeclaration xDecl = xdom.CreateXmlDeclaration("1.0", "utf-8", null);
                             System.Xml.XmlElement root = xdom.DocumentElement;
-                            xdom.InsertBefore(xDel, root);
-                            System.Xml.XmlElement rt = xdom.CreateElement("Confirmation");
-                            rt.InnerText = "Yes";
-                            xdom.AppendChild(rt);
-                            xdom.Save(strConfirmFile2);
+                            xdom.InsertBefore(xDecl, root);
+                            System.Xml.XmlElement confirmation = xdom.CreateElement("Confirmation");
+                            confirmation.InnerText = "Yes";
+                            xdom.AppendChild(confirmation);
+                            xdom.Save(confirmationFile);
                         }
                         catch
                         {
@@ -2172,15 +2165,15 @@ namespace Tvsukernel
                     {
                         try
                         {
-                            string strConfirmFile2 = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"confirmation.xml");
+                            string confirmationFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"confirmation.xml");
                             System.Xml.XmlDocument xdom = new System.Xml.XmlDocument();
-                            System.Xml.XmlDeclaration xDel = xdom.CreateXmlDeclaration("1.0", "utf-8", null);
+                            System.Xml.XmlDeclaration xDecl = xdom.CreateXmlDeclaration("1.0", "utf-8", null);
                             System.Xml.XmlElement root = xdom.DocumentElement;
-                            xdom.InsertBefore(xDel, root);
-                            System.Xml.XmlElement rt = xdom.CreateElement("Confirmation");
-                            rt.InnerText = "No";
-                            xdom.AppendChild(rt);
-                            xdom.Save(strConfirmFile2);
+                            xdom.InsertBefore(xDecl, root);
+                            System.Xml.XmlElement confirmation = xdom.CreateElement("Confirmation");
+                            confirmation.InnerText = "No";
+                            xdom.AppendChild(confirmation);
+                            xdom.Save(confirmationFile);
                         }
                         catch
                         {
@@ -2319,9 +2312,8 @@ namespace Tvsukernel
 
         private bool IsInternetConnected(bool retry)
         {
-            bool status = false;
             int val = 0;
-            status = InternetGetConnectedState(out val, 0);
+            bool status = InternetGetConnectedState(out val, 0);
             if (!status)
             {
                 if (retry)
@@ -2418,21 +2410,21 @@ namespace Tvsukernel
             NotifyIcon_Click(sender, e);
         }
 
-        private void NotifyIcon_Click2(object sender, EventArgs e)
+        private void ExitOnlyIcon_Click(object sender, EventArgs e)
         {
             tvsuLogger.Close();
             ExitApplication();
         }
-        private void NotifyIcon_DoubleClick2(object sender, EventArgs e)
+        private void ExitOnlyIcon_DoubleClick(object sender, EventArgs e)
         {
         }
 
-        private void NotifyIcon_BalloonClick2(object sender, EventArgs e)
+        private void ExitOnlyIcon_BalloonClick(object sender, EventArgs e)
         {
             ExitApplication();
         }
 
-        private void menuItemExit_Click2(object sender, EventArgs e)
+        private void menuItemExit_ClickExitOnly(object sender, EventArgs e)
         {
             tvsuLogger.Close();
             ExitApplication();
