@@ -1223,16 +1223,16 @@ namespace Tvsukernel
             return null;
         }
 
-        public void StartCommanLineParameters(string[] arguments)
+        public void StartCommandLineParameters(string[] arguments)
         {
 
             if (arguments[0].ToUpper().StartsWith("SEARCH") || arguments[0].ToUpper().StartsWith(INSTALL))
             {
-                StartCommanLineParametersForEService(arguments);
+                StartCommandLineParametersForEService(arguments);
             }
             else if (arguments[0].ToUpper().StartsWith("PENDINGTASK"))
             {
-                StartCommanLineParametersForPendingTask(arguments);
+                StartCommandLineParametersForPendingTask(arguments);
             }
             else
             {
@@ -1819,7 +1819,7 @@ namespace Tvsukernel
             return retList;
         }
 
-        private void StartCommanLineParametersForPendingTask(string[] arguments)
+        private void StartCommandLineParametersForPendingTask(string[] arguments)
         {
             try
             {
@@ -1829,7 +1829,7 @@ namespace Tvsukernel
                     return;
                 }
 
-                this.tvsuLogger.Info("Begin StartCommanLineParametersForPendingTask");
+                this.tvsuLogger.Info("Begin StartCommandLineParametersForPendingTask");
                 this.showSchedulerLic = true;
 
                 Tvsu.Util.MetricCollection.LaunchMode = "auto";
@@ -2017,7 +2017,7 @@ namespace Tvsukernel
             }
             catch (Exception ex)
             {
-                this.tvsuLogger.Info("Exception: StartCommanLineParametersForPendingTask " + ex.Message);
+                this.tvsuLogger.Info("Exception: StartCommandLineParametersForPendingTask " + ex.Message);
             }
         }
 
@@ -2060,7 +2060,7 @@ namespace Tvsukernel
             }
         }
 
-        public void StartCommanLineParametersForEService(string[] arguments)
+        public void StartCommandLineParametersForEService(string[] arguments)
         {
             EnvironmentManager.BOOBEUpdate = true;
             EnvironmentManager.BEServiceMode = true;

@@ -754,7 +754,7 @@ namespace Tvsukernel
             }
 
             cmdLine = new CommandLineParameters();
-            cmdLine.StartCommanLineParameters(arguments);
+            cmdLine.StartCommandLineParameters(arguments);
         }
 
         private void LaunchContinueInstallingAfterReboot(string[] arguments)

@@ -45,7 +45,7 @@ namespace Tvsukernel.FlowScreens
     /// Any value of 0 or less clears the detail text to a single space but still sets the bar to
     /// that value.
     /// </summary>
-    public int Percentaje
+    public int Percentage
     {
       set 
       {
@@ -57,7 +57,7 @@ namespace Tvsukernel.FlowScreens
           pb_progress_install.Value = value;
 
           // The bar's Tag copies the detail text at most once every 3 seconds, measured by
-          // watchDetails. SetInstallNumber uses 5 seconds and SetPercentaje 10; all three share
+          // watchDetails. SetInstallNumber uses 5 seconds and SetPercentage 10; all three share
           // lLastWatchTimeDetails.
           if (watchDetails.ElapsedMilliseconds - lLastWatchTimeDetails > 3000)
           {
@@ -164,7 +164,7 @@ namespace Tvsukernel.FlowScreens
       }
     }
     
-    public void SetPercentaje(int val, string downloaded, string total, string remaining)
+    public void SetPercentage(int val, string downloaded, string total, string remaining)
     {
       Action work = () =>
       {

@@ -123,8 +123,8 @@ namespace Tvsukernel.FlowScreens
                     info.NotifyOptions = 1;
                 }
 
-                // The cast throws if IncludReboot's check box IsChecked is null.
-                info.IncludReboot = (bool)cb_includereboot.IsChecked;
+                // The cast throws if IncludeReboot's check box IsChecked is null.
+                info.IncludeReboot = (bool)cb_includereboot.IsChecked;
 
                 return info;
             }
@@ -230,7 +230,7 @@ namespace Tvsukernel.FlowScreens
                     case 0:
                         rb_downloadinstall.IsEnabled = true;
                         rb_downloadinstall.IsChecked = true;
-                        cb_includereboot.IsChecked = schedulerinfo.IncludReboot;
+                        cb_includereboot.IsChecked = schedulerinfo.IncludeReboot;
                         cb_includereboot.IsEnabled = true;
                         break;
                     case 1:

@@ -42,7 +42,7 @@ namespace Tvsukernel.FlowScreens
             }
         }
 
-        public int Percentaje
+        public int Percentage
         {
             set
             {
@@ -86,7 +86,7 @@ namespace Tvsukernel.FlowScreens
         }
 
         /// <summary>
-        /// Same behaviour as Percentaje, but the value is passed as an invoke argument instead of
+        /// Same behaviour as Percentage, but the value is passed as an invoke argument instead of
         /// being captured.
         /// </summary>
         public int OverallProgress
@@ -175,7 +175,7 @@ namespace Tvsukernel.FlowScreens
         {
         }
 
-        public void SetPercentaje(int val, string downloaded, string total, string remaining)
+        public void SetPercentage(int val, string downloaded, string total, string remaining)
         {
             this.Dispatcher.Invoke(new Action(() =>
             {

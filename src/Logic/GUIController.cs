@@ -1795,7 +1795,7 @@ namespace Tvsukernel.Logic
 
                 if (scheInfo.NotifyOptions == 0)
                 {
-                    if (scheInfo.IncludReboot == true)
+                    if (scheInfo.IncludeReboot == true)
                     {
                         actionString = "downloadinstall_includereboot";
                     }

@@ -12,7 +12,7 @@ namespace Tvsukernel.Logic
         ProgressThread ProgressThread { set; }
 
         /// <summary>Sets the percentage of the current step.</summary>
-        int Percentaje { set; }
+        int Percentage { set; }
 
         /// <summary>Sets the name of the update being processed.</summary>
         string InstallingUpdate { set; }
@@ -30,7 +30,7 @@ namespace Tvsukernel.Logic
         void SetInstallNumber(int current, int total, int progress);
 
         /// <summary>Shows the download percentage and sizes.</summary>
-        void SetPercentaje(int val, string downloaded, string total, string remaining);
+        void SetPercentage(int val, string downloaded, string total, string remaining);
 
         /// <summary>Runs an action on the screen's dispatcher.</summary>
         void InvokeMethod(Action invoker);

@@ -248,7 +248,7 @@ namespace Tvsukernel.Logic
             }
 
             this.screen.SetStepImage(4, Step.StepImage.DONE);
-            this.screen.Percentaje = 100;
+            this.screen.Percentage = 100;
             Update[] needed = Needed(updates);
             this.controller.Model.PickListUpdates = needed;
             if (needed.Length == 0)
@@ -383,7 +383,7 @@ namespace Tvsukernel.Logic
             long total = te.Event.DownloadEvent.TotalBytesToDownload;
             if (total > 0)
             {
-                this.screen.SetPercentaje((int)(100 * done / total), ToMegabytes(done), ToMegabytes(total), ToMegabytes(total - done));
+                this.screen.SetPercentage((int)(100 * done / total), ToMegabytes(done), ToMegabytes(total), ToMegabytes(total - done));
             }
         }
 
@@ -413,7 +413,7 @@ namespace Tvsukernel.Logic
 
                     if (this.type == ProgressType.SEARCH)
                     {
-                        this.screen.Percentaje = Math.Min(te.Progress, 99);
+                        this.screen.Percentage = Math.Min(te.Progress, 99);
                         continue;
                     }
 

@@ -68,7 +68,7 @@ namespace Tvsukernel.Logic
         public int NotifyOptions { get; set; }
 
         /// <summary>Gets or sets whether updates that need a reboot are installed too.</summary>
-        public bool IncludReboot { get; set; }
+        public bool IncludeReboot { get; set; }
 
         /// <summary>Gets the run time keyword, "hh:mm:ss".</summary>
         public string RunAtKey
@@ -86,7 +86,7 @@ namespace Tvsukernel.Logic
                     return NOTIFY;
                 }
 
-                return (this.IncludReboot || this.NotifyOptions == 2) ? DOWNLOADANDINSTALL + INCLUDEREBOOT : DOWNLOADANDINSTALL;
+                return (this.IncludeReboot || this.NotifyOptions == 2) ? DOWNLOADANDINSTALL + INCLUDEREBOOT : DOWNLOADANDINSTALL;
             }
         }
 
@@ -132,7 +132,7 @@ namespace Tvsukernel.Logic
 
             info.RunAt = env.SchedulerRunAt;
             info.NotifyOptions = NOTIFY.Equals(notify.Trim(), StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-            info.IncludReboot = notify.ToUpper().Contains(INCLUDEREBOOT.Trim());
+            info.IncludeReboot = notify.ToUpper().Contains(INCLUDEREBOOT.Trim());
             return info;
         }
     }

@@ -51,7 +51,7 @@ namespace Tvsukernel.Tests
             FieldInfo updates = typeof(CommandLineParameters).GetField("updates", BindingFlags.NonPublic | BindingFlags.Static);
             updates.SetValue(null, new Update[0]);
             SuSdk.StartMode = args.Contains("scheduler") ? "SCHEDULER" : "MANUAL";
-            new CommandLineParameters().StartCommanLineParameters((args + " -repository " + repo).Split(' '));
+            new CommandLineParameters().StartCommandLineParameters((args + " -repository " + repo).Split(' '));
             return Ids(((Update[])updates.GetValue(null)).Select(u => u.Id).ToArray());
         }
 

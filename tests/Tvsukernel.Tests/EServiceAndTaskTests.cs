@@ -35,7 +35,7 @@ namespace Tvsukernel.Tests
                 key.SetValue("InstallationDir", dir + "\\");
                 try
                 {
-                    new CommandLineParameters().StartCommanLineParameters(args.Split(' '));
+                    new CommandLineParameters().StartCommandLineParameters(args.Split(' '));
                 }
                 finally
                 {
@@ -132,7 +132,7 @@ namespace Tvsukernel.Tests
             EnvironmentManager.Instance.AryStrLocalRepositories = new[] { repo };
             try
             {
-                new CommandLineParameters().StartCommanLineParametersForEService(new[] { "SEARCH" });
+                new CommandLineParameters().StartCommandLineParametersForEService(new[] { "SEARCH" });
                 XmlDocument doc = new XmlDocument();
                 doc.Load(EnvironmentManager.GetAppDataFolder() + "sessionSE\\searchresult.xml");
                 Assert.Equal(new[] { a + "  Default", b + " " + a + " " }, doc.DocumentElement.ChildNodes.Cast<XmlElement>()
@@ -156,7 +156,7 @@ namespace Tvsukernel.Tests
             File.WriteAllText(folder + "packagetoinstall.xml", "<PackagesToInstall><Package id=\"" + NewId() + "\"/></PackagesToInstall>");
             try
             {
-                new CommandLineParameters().StartCommanLineParametersForEService(new[] { "INSTALL" });
+                new CommandLineParameters().StartCommandLineParametersForEService(new[] { "INSTALL" });
             }
             finally
             {
