@@ -2135,6 +2135,8 @@ namespace Tvsukernel
                         }
                     }
 
+                    // The window is made inside a delegate, so this method names no WPF type and its
+                    // earlier steps also run where WPF is absent.
                     bool? dialogResult = new Func<bool?>(() =>
                     {
                         PromptForEService pfes = new PromptForEService();
